@@ -1,0 +1,299 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+using Velnefen.Net;
+using Velnefen.Search.HtmlParser;
+
+namespace Velnefen.Search.Hotel
+{
+    /// <summary>
+    /// One hotel result; which columns it has depends on the region passed in.
+    /// </summary>
+    public class JalanRecord : Record
+    {
+        /// <summary>
+        /// Three column sets: 0 for Japan, 1 for the listed Asian and Pacific areas, 2 for
+        /// everything else.
+        /// </summary>
+        public static string[] Keys(JalanArea area)
+        {
+            switch (area)
+            {
+                case JalanArea.Japan:
+                    return new JalanRecordKey(0).Keys;
+
+                case JalanArea.Korea:
+                case JalanArea.HongKong:
+
+                case JalanArea.BeiJing:
+                case JalanArea.ShangHai:
+                case JalanArea.DaLian:
+
+                case JalanArea.Guam:
+                case JalanArea.Saipan:
+                case JalanArea.Hawaii:
+                    return new JalanRecordKey(1).Keys;
+
+                case JalanArea.Other:
+                default:
+                    return new JalanRecordKey(2).Keys;
+            }
+        }
+
+        private JalanArea _area;
+        public JalanRecord(ISearch engine)
+            : base(engine)
+        {
+            _area = JalanArea.Japan;
+        }
+        /// <summary>
+        /// The switch must match Keys so that Data lines up with the header built by Jalan.
+        /// </summary>
+        public JalanRecord(ISearch engine, JalanArea area)
+            : this(engine)
+        {
+            _area = area;
+
+            switch (_area)
+            {
+                case JalanArea.Japan:
+                    _infomation = new JalanRecordKey(0);
+                    break;
+
+                case JalanArea.Korea:
+                case JalanArea.HongKong:
+
+                case JalanArea.BeiJing:
+                case JalanArea.ShangHai:
+                case JalanArea.DaLian:
+                case JalanArea.Guam:
+                case JalanArea.Saipan:
+                case JalanArea.Hawaii:
+                    _infomation = new JalanRecordKey(1);
+                    break;
+
+                case JalanArea.Other:
+                default:
+                    _infomation = new JalanRecordKey(2);
+                    break;
+            }
+
+        }
+        private string _lon = string.Empty;
+        private string _lat = string.Empty;
+        private JalanRecordKey _infomation = new JalanRecordKey(0);
+
+        /// <summary>
+        /// Name and link come from the result block; overseas links drop their query string so the
+        /// URL stays stable.
+        /// </summary>
+        public override bool GetBrief(HtmlNode node)
+        {
+            HtmlNode aNode = node.SelectSingleNode(".//a[@class =\"s16_00 fb\"]");
+
+            if (aNode != null)
+            {
+                _name = Velnefen.Net.HtmlDoc.Decode(aNode.InnerText);
+
+                _link = Engine.Site + Velnefen.Net.HtmlDoc.Decode(aNode.Attributes["href"].Value);
+
+                // IndexOf("?") > 0 excludes a link that starts with "?"; the substring keeps
+                // everything before the first "?".
+                if (_link.IndexOf("?") > 0 && _link.ToLower().Contains("kaigai"))
+                {
+                    _link = _link.Substring(0, _link.IndexOf("?"));
+                }
+
+            }
+
+            _GetLatLon(node);
+
+            return base.GetBrief(node);
+        }
+
+
+        /// <summary>
+        /// Loads the hotel page, reads the hotel number and fills each column through its XPath;
+        /// returns false on any failure, leaving earlier values in place.
+        /// </summary>
+        public override bool RefreshDetails()
+        {
+            bool success = false;
+
+            try
+            {
+                HtmlDocument doc = htmldoc.Get(_link, "UTF-8");
+
+                if (doc == null || doc.DocumentNode == null)
+                    throw new Exception();
+
+                HtmlNode html = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
+
+                HtmlNode p = html.SelectSingleNode(".//p[@id = \"yado_header_num\"]") != null ? html.SelectSingleNode(".//p[@id = \"yado_header_num\"]") : html.SelectSingleNode(".//p[@class = \"yado_header_num\"]");
+
+                
+                if (p != null)
+                {
+                    
+                    // IndexOf returns -1 when the full-width colon is missing, so the test below
+                    // passes and Substring(0) keeps the whole text.
+                    int pos = p.InnerText.IndexOf("：");
+
+
+                    if (pos != 0)
+                    {
+                        _id[Code.OTHER] = p.InnerText.Substring(pos + 1);
+                        // The numeric check reuses pos as the out variable; only a numeric hotel
+                        // number rewrites the link to "?yadNo=" plus that number.
+                        if (int.TryParse(_id[Code.OTHER], out pos) 
+                            && _link.IndexOf("?") > 0)
+                        {
+                            _link = _link.Substring(0, _link.IndexOf("?"));
+                            _link = _link + "?yadNo=" + _id[Code.OTHER];
+                        }
+
+                    }
+                }
+
+
+                foreach (string key in _infomation.Keys)
+                {
+                    string xpath = _infomation.KeyXPath(key);
+                    if (!xpath.Equals(string.Empty))
+                    {
+                        HtmlNode node = doc.DocumentNode.SelectSingleNode(xpath);
+
+                        if (node != null)
+                        {
+                            if (node.Name.Equals("img"))
+                            {
+                                _infomation[key] = Velnefen.Net.HtmlDoc.Decode(node.Attributes["src"].Value);
+                            }
+                            else
+                            {
+                                // TrimStart removes any leading characters that occur in the key's
+                                // own text, so a value starting with one of those characters loses
+                                // it as well.
+                                _infomation[key] = Velnefen.Net.HtmlDoc.Decode(node.InnerText).Trim().TrimStart(key.ToCharArray()).Trim();
+                            }
+                        }
+                    }
+                }
+                // These four columns are always set last, overriding whatever their XPaths found.
+                _infomation["宿番号"] = _id[Code.OTHER];
+                _infomation["緯度"] = _lat;
+                _infomation["経度"] = _lon;
+                _infomation["じゃらんURL"] = _link;
+
+                success = true;
+            }
+            catch (Exception)
+            {
+            }
+
+            return success;
+        }
+
+
+        public string[] Data 
+        { 
+            get
+            {
+                List<string> data = new List<string>();
+
+                foreach (string key in _infomation.Keys)
+                {
+                    data.Add(_infomation[key]);
+                }
+
+                return data.ToArray();
+            }
+        }
+
+        public override bool GetExtendedInfo(out IDictionary<string, string> reference)
+        {
+            _info["Name"] = _name;
+            _info["URL"] = _link;
+
+            reference = _info;
+
+            return base.GetExtendedInfo(out reference);
+        }
+
+        private bool _GetLatLon(HtmlNode node)
+        {
+            bool success = false;
+
+            try
+            {
+                // The XPath starts with "//", so it searches the whole document, not just this
+                // result block, and finds the first MAP image on the page.
+                HtmlNode view_map = node.SelectSingleNode("//img[@alt =\"MAP\"]");
+
+                if (view_map != null)
+                {
+                    HtmlNode map = view_map.ParentNode;
+
+                    string vmapUrl = Engine.Site + Velnefen.Net.HtmlDoc.Decode(map.Attributes["href"].Value);
+
+                    HtmlDocument doc = htmldoc.Get(vmapUrl, "UTF-8");
+
+                    if (doc == null || doc.DocumentNode == null)
+                        throw new Exception();
+
+
+                    // First tries the degree-style strings with four dot-separated numbers; their
+                    // text is kept as it is, not converted.
+                    Regex str = new Regex("lon = String\\(degreeToMilsec\\(\\\"[0-9]*\\.[0-9]*\\.[0-9]*\\.[0-9]*\\\"\\)\\)");
+                    Match m = str.Match(doc.DocumentNode.InnerText);
+                    if (m.Success)
+                    {
+                        _lon = m.Value.Replace("lon = String(degreeToMilsec(\"", "").Replace("\"))", "");
+                    }
+                    str = new Regex("lat = String\\(degreeToMilsec\\(\\\"[0-9]*\\.[0-9]*\\.[0-9]*\\.[0-9]*\\\"\\)\\)");
+
+                    m = str.Match(doc.DocumentNode.InnerText);
+                    if (m.Success)
+                    {
+                        _lat = m.Value.Replace("lat = String(degreeToMilsec(\"", "").Replace("\"))", "");
+                    }
+
+                    // Falls back to the iniPx and iniPy values, mapped to longitude and latitude,
+                    // when either of the first pair is missing.
+                    if (_lat.Equals(string.Empty) || _lon.Equals(string.Empty))
+                    {
+                        str = new Regex("iniPx = [0-9\\.\\-]*");
+                        m = str.Match(doc.DocumentNode.InnerText);
+                        if (m.Success)
+                        {
+                            _lon = m.Value.Replace("iniPx =", "").Replace(";", "").Trim();
+                        }
+                        str = new Regex("iniPy = [0-9\\.\\-]*");
+
+                        m = str.Match(doc.DocumentNode.InnerText);
+                        if (m.Success)
+                        {
+                            _lat = m.Value.Replace("iniPy =", "").Replace(";", "").Trim();
+                        }
+                    }
+
+
+                    if (!_lat.Equals(string.Empty) && !_lon.Equals(string.Empty))
+                    {
+                        success = true;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+
+            return success;
+        }
+
+
+
+    }
+}
