@@ -23,7 +23,7 @@ namespace Velnefen.Net
         static object lock_request_cnt;
         static int _milisec = 30000;
         static int request_cnt;
-        static int request_cnt_max = 64;
+        internal static int request_cnt_max = 64;
         static Ini _setting;
 
         /// <summary>
@@ -43,6 +43,10 @@ namespace Velnefen.Net
         /// Makes one GET right away and throws the response away, so the site is contacted during
         /// construction; with a CookieContainer this also loads its first cookies.
         /// </summary>
+        public HttpClientEx()
+        {
+        }
+
         public HttpClientEx(string url)
         {
             using (var res = GetResponse(url))

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using Velnefen.IO;
-using Velnefen.String;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;

@@ -9,12 +9,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 
-using Velnefen.Params;
-using Velnefen.Num;
 using Velnefen.IO;
-using Velnefen.Net.HTML;
 using Velnefen.Net;
-using Velnefen.Web;
 
 namespace Velnefen.Search
 {

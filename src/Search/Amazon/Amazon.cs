@@ -14,7 +14,6 @@ namespace Velnefen.Search.Amazon {
     using Velnefen.Net;
     using Velnefen.Search;
     using Velnefen.Search.HtmlParser;
-    using Velnefen.Threading;
 
     /// <summary>
     /// 亚马逊抓取的分支类，用于抓取各个国家亚马逊网站数据

@@ -8,7 +8,6 @@ using System.Threading;
 
 using Velnefen.Net;
 using Velnefen.Search.HtmlParser;
-using AnalyzerUtility;
 using Json;
 using System.Web;
 

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Velnefen.Net;
 using Velnefen.Search.HtmlParser;
-using Velnefen.Search.Core;
-using Velnefen.Search.Setting;
 using System.Xml;
 using System.Diagnostics;
 using System.Threading.Tasks;
@@ -336,7 +334,7 @@ namespace Velnefen.Search.Ccr
                 }
                 // The goods id is taken from the item link and later used to fetch the track list.
                 // Items without a "goods/<n>" link are rejected.
-                ID[Record.Code.OTHER] = m.Value.Replace("goods/", string.Empty);
+                ID[Code.OTHER] = m.Value.Replace("goods/", string.Empty);
 
                 var price = node.SelectSingleNode("./div[@class = \"g_price\"]/b");
                 _price = HtmlDoc.Decode(price.InnerText.Replace("NT$:", "").Trim());
@@ -414,7 +412,7 @@ namespace Velnefen.Search.Ccr
 
                 if (body.SelectNodes(".//div[@id = \"goodssongs\"]") != null)
                 {
-                    _GetAlbumn(_id[Record.Code.OTHER]);
+                    _GetAlbumn(_id[Code.OTHER]);
                 }
 
                 _info["タイトル"] = _name;
@@ -447,25 +445,25 @@ namespace Velnefen.Search.Ccr
                         // finds nothing.
                         if (tempCode.Equals(formatedCode))
                         {
-                            recordCollection = e.Value.Do(new Search.Condition()
+                            recordCollection = e.Value.Do(new Condition()
                             {
                                 Keys = new List<string>(new string[] { tempCode }),
-                                Status = Velnefen.Search.Core.CondStatus.CondKeys,
+                                Status = CondStatus.CondKeys,
                             });
                         }
                         else
                         {
-                            recordCollection = e.Value.Do(new Search.Condition()
+                            recordCollection = e.Value.Do(new Condition()
                             {
                                 Keys = new List<string>(new string[] { tempCode }),
-                                Status = Velnefen.Search.Core.CondStatus.CondKeys,
+                                Status = CondStatus.CondKeys,
                             });
                             if (recordCollection.Count == 0)
                             {
-                                recordCollection = e.Value.Do(new Search.Condition()
+                                recordCollection = e.Value.Do(new Condition()
                                 {
                                     Keys = new List<string>(new string[] { formatedCode }),
-                                    Status = Velnefen.Search.Core.CondStatus.CondKeys,
+                                    Status = CondStatus.CondKeys,
                                 });
                             }
                         }
@@ -478,10 +476,10 @@ namespace Velnefen.Search.Ccr
                     if (recordCollection.Count == 0 && _info.ContainsKey("產品編號") && _info["產品編號"].Length != 0 && !_info["產品編號"].Equals(_info["產品條碼(オリジナル)"]))
                     {
                         var tempCode = _info["產品編號"];
-                        recordCollection = e.Value.Do(new Search.Condition()
+                        recordCollection = e.Value.Do(new Condition()
                         {
                             Keys = new List<string>(new string[] { tempCode }),
-                            Status = Velnefen.Search.Core.CondStatus.CondKeys,
+                            Status = CondStatus.CondKeys,
                         });
                         _yesasiaRecord[e.Key].AddRange(recordCollection);
                     }

@@ -1,5 +1,5 @@
 using System;
-using Velnefen.Json;
+using Json;
 using Velnefen.Search.HtmlParser;
 using System.Text.RegularExpressions;
 using Velnefen.Net;
@@ -234,7 +234,7 @@ namespace Velnefen.Search.Ebay
 				}
 				// Needs both a country code and the item number read from the item page.
 				if(_ships2Code.Length > 0 && ID[Code.OTHER].Length > 0){
-					_shipping = _GetShippingCost(ID[EbayRecord.Code.OTHER], _ships2Code, _zipCode);
+					_shipping = _GetShippingCost(ID[Code.OTHER], _ships2Code, _zipCode);
 				}
 			}	
 		}

@@ -6,7 +6,6 @@ using System.Xml;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using Velnefen.Search.HtmlParser;
-using Velnefen.Search.Product;
 using Velnefen.Net;
 
 namespace Velnefen.Search.Ebay

@@ -10,7 +10,6 @@ using System.Diagnostics;
 
 using Velnefen.Search.HtmlParser;
 
-using Velnefen.Tools.Serializer;
 
 namespace Velnefen.Search.Hotel
 {

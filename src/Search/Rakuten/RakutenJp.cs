@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml;
-using Velnefen.Search.Serializable;
 using Velnefen.Search.HtmlParser;
 using Velnefen.Net;
 

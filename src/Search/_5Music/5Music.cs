@@ -9,9 +9,8 @@ namespace Velnefen.Search._5Music
     using System.Xml;
 
     using Velnefen.Net;
-    using Velnefen.Paradise.Library.Utility;
-    using Velnefen.Search.Scrap;
     using Velnefen.Search.HtmlParser;
+    using HtmlNodeType = HtmlAgilityPack.HtmlNodeType;
 
     public class _5Music : Search
     {
