@@ -32,6 +32,13 @@ namespace Velnefen.IO
       /// </summary>
       public static FileSystemAccessRule GetCurrentAccessRule(string path)
       {
+         // No ACLs outside Windows (Mono throws for them): a rule for the current user, with write
+         // rights unless the file, or for a missing file its folder, is read-only.
+         if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            return new FileSystemAccessRule(new NTAccount(Environment.UserName),
+               (File.GetAttributes(File.Exists(path) ? path : Path.GetDirectoryName(path)) & FileAttributes.ReadOnly) == 0
+                  ? FileSystemRights.Read | FileSystemRights.Write : FileSystemRights.Read, AccessControlType.Allow);
+
 	      FileSecurity fsec = null;
          DirectorySecurity dsec = null;
 

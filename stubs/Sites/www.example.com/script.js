@@ -1,0 +1,1 @@
+var example = { title: "Example page", count: 2 };
