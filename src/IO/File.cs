@@ -18,7 +18,7 @@ namespace Velnefen.IO
             {
                 XmlSerializer xs = new XmlSerializer(typeof(T));
                 FileStream fs = new FileStream(name, FileMode.Open);
-                XmlReaderSettings settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
+                XmlReaderSettings settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, IgnoreWhitespace = true };
                 using (XmlReader reader = XmlReader.Create(fs, settings))
                 {
                     ftp = (T)xs.Deserialize(reader);

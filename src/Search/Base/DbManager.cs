@@ -192,6 +192,8 @@ namespace Velnefen.Search.Base
 
         private static void FinalReleaseComObject(object obj)
         {
+            // The ADOX stand-in where there is no COM hands out plain objects, with nothing to release.
+            if (!System.Runtime.InteropServices.Marshal.IsComObject(obj)) return;
             do { } while (System.Runtime.InteropServices.Marshal.ReleaseComObject(obj) > 0);
         }
 
