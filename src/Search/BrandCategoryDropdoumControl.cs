@@ -248,6 +248,16 @@ namespace Velnefen.Search
                             });
                         }
 
+                        foreach (Record rec in list)
+                        {
+                            _csv.Add(new string[]{
+                                    rec.Uri, category["name"], rec.Name, string.Empty,
+                                    rec.ImageLinks.ElementAtOrDefault(0) ?? string.Empty, rec.ImageLinks.ElementAtOrDefault(1) ?? string.Empty, rec.ImageLinks.ElementAtOrDefault(2) ?? string.Empty,
+                                    rec.Description, string.Empty, rec.Price
+                                }
+                            );
+                        }
+
                         // The file is flushed in Shift_JIS after every URL, and several URL tasks
                         // may flush the same CSV at once.
                         _csv.flush("shift_jis");
