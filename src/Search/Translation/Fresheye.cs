@@ -363,6 +363,133 @@ namespace Velnefen.Search.Translation
     }
 
     /// <summary>
+    /// Japanese and English through the form of mt.fresheye.com, in Shift_JIS.
+    /// </summary>
+    public class Fresheye : ITranslator
+    {
+        private Velnefen.Net.HtmlDoc html = new Velnefen.Net.HtmlDoc();
+
+        public string Name { get { return "Fresheye"; } }
+        public int Priority { get; set; }
+        public int Counter { get; set; }
+        public string Domain { get { return "mt.fresheye.com"; } }
+
+        public bool Accessibility
+        {
+            get { return Velnefen.Net.HtmlDoc.GetStatusCode("http://" + Domain) == System.Net.HttpStatusCode.OK; }
+        }
+
+        public bool ICanTrans(string from, string to)
+        {
+            return (from == "ja" && to == "en") || (from == "en" && to == "ja");
+        }
+
+        /// <summary>
+        /// Posts gen_text with e=EJ (English to Japanese) or JE and reads the textarea gen_text2 of
+        /// the answer; empty where the service fails.
+        /// </summary>
+        public string TranslateText(string input, string from, string to)
+        {
+            ++Counter;
+            string body = "gen_text=" + HttpUtility.UrlEncode(input, Velnefen.Net.HtmlDoc.GetEncoding("Shift_JIS"))
+                + "&e=" + (from == "en" ? "EJ" : "JE");
+            HtmlDocument doc = html.GetByPost("http://" + Domain + "/ft_result.cgi", string.Empty, body, "Shift_JIS");
+            HtmlNode result = doc == null ? null : doc.DocumentNode.SelectSingleNode("//textarea[@name='gen_text2']");
+            return result == null ? string.Empty : Velnefen.Net.HtmlDoc.Decode(result.InnerText).Trim();
+        }
+    }
+
+    /// <summary>
+    /// Japanese, English and Chinese through the transapi of fanyi.baidu.com (Japanese is "jp" there).
+    /// </summary>
+    public class Baidu : ITranslator
+    {
+        private Velnefen.Net.HtmlDoc html = new Velnefen.Net.HtmlDoc();
+        private static readonly Dictionary<string, string> codes = new Dictionary<string, string> { { "ja", "jp" }, { "en", "en" }, { "zh", "zh" } };
+
+        public string Name { get { return "Baidu"; } }
+        public int Priority { get; set; }
+        public int Counter { get; set; }
+        public string Domain { get { return "fanyi.baidu.com"; } }
+
+        public bool Accessibility
+        {
+            get { return Velnefen.Net.HtmlDoc.GetStatusCode("http://" + Domain) == System.Net.HttpStatusCode.OK; }
+        }
+
+        public bool ICanTrans(string from, string to)
+        {
+            return from != to && codes.ContainsKey(from) && codes.ContainsKey(to);
+        }
+
+        /// <summary>
+        /// Posts from, to and query; the answer is JSON whose data entries each hold a translated
+        /// line in dst. Empty where the service fails.
+        /// </summary>
+        public string TranslateText(string input, string from, string to)
+        {
+            ++Counter;
+            try
+            {
+                string body = string.Format("from={0}&to={1}&query={2}", codes[from], codes[to], Velnefen.Net.HtmlDoc.Encode(input));
+                HtmlDocument doc = html.GetByPost("http://" + Domain + "/transapi", string.Empty, body);
+                IDictionary<string, object> json = JsonParser.FromJson(doc.DocumentNode.InnerText);
+                return string.Join("\n", (json["data"] as List<object>).Select(d => (d as IDictionary<string, object>)["dst"]));
+            }
+            catch (Exception)
+            {
+                return string.Empty;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Japanese and English through the JSONP service of translation.babylon.com, whose languages
+    /// are numbers.
+    /// </summary>
+    public class Babylon : ITranslator
+    {
+        private Velnefen.Net.HtmlDoc html = new Velnefen.Net.HtmlDoc();
+        private static readonly Dictionary<string, int> codes = new Dictionary<string, int> { { "en", 0 }, { "ja", 8 } };
+
+        public string Name { get { return "Babylon"; } }
+        public int Priority { get; set; }
+        public int Counter { get; set; }
+        public string Domain { get { return "translation.babylon.com"; } }
+
+        public bool Accessibility
+        {
+            get { return Velnefen.Net.HtmlDoc.GetStatusCode("http://" + Domain) == System.Net.HttpStatusCode.OK; }
+        }
+
+        public bool ICanTrans(string from, string to)
+        {
+            return from != to && codes.ContainsKey(from) && codes.ContainsKey(to);
+        }
+
+        /// <summary>
+        /// The answer is ret({"translatedText":...}); empty where the service fails.
+        /// </summary>
+        public string TranslateText(string input, string from, string to)
+        {
+            ++Counter;
+            string url = string.Format("http://{0}/translate/babylon.php?v=1.0&q={1}&langpair={2}%7C{3}&callback=ret",
+                Domain, Velnefen.Net.HtmlDoc.Encode(input), codes[from], codes[to]);
+            try
+            {
+                string jsonp = html.GetJavascript(url, "UTF-8");
+                int open = jsonp.IndexOf('(');
+                IDictionary<string, object> json = JsonParser.FromJson(jsonp.Substring(open + 1, jsonp.LastIndexOf(')') - open - 1));
+                return (json["translatedText"] as string).Trim();
+            }
+            catch (Exception)
+            {
+                return string.Empty;
+            }
+        }
+    }
+
+    /// <summary>
     /// Tries the registered services in priority order, lower values first. A failing service, or
     /// one used more than gear_change times, is moved to the back.
     /// </summary>

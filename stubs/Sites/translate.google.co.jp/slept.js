@@ -1,0 +1,1 @@
+[[["日が昇るまで眠った","slept until the sun rose","",""]],,"en"]

@@ -1,0 +1,1 @@
+ret({"translatedText":"Thanks a lot","responseDetails":"","responseStatus":200});
