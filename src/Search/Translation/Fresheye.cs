@@ -591,14 +591,14 @@ namespace Velnefen.Search.Translation
         }
 
         /// <summary>
-        /// The demoted service is first set to the list count, then every priority, its own
-        /// included, drops by one. This leaves it at count-1, the last position after the next
-        /// sort.
+        /// The demoted service is first set one above the highest priority, then every priority,
+        /// its own included, drops by one. This leaves it above all others, the last position
+        /// after the next sort.
         /// </summary>
         private void change2lowest(ITranslator translator)
         {
             // 翻訳順位を入れてくる
-            translator.Priority = _myCore.Count;
+            translator.Priority = _myCore.Max(t => t.Priority) + 1;
 
             // 翻訳順位を下げる
             foreach (ITranslator trans in _myCore)
