@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Mail;
 
@@ -32,7 +33,7 @@ namespace Velnefen.Search.WinForm
             try
             {
                 message.From = new MailAddress(Sender);
-                if (!message.To.Contains(new MailAddress(to)))
+                if (!message.To.Any(a => a.Address == to))
                     message.To.Add(to);
                 using (SmtpClient client = new SmtpClient(Host, Port))
                 {
