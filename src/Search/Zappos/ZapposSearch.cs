@@ -179,23 +179,17 @@ namespace Velnefen.Search.Zappos
                             if (record.GetBrief(a))
                             {
                                 list.Add(record);
-                                progress++;
+                                ProgressChanged((100.0 * (++progress)) / count, record);
                             }
                         }
                         break;
                     }
                 }
-
-                if (progress == 0)
-                {
-                    // Runs only when no record was added; the reported value is 100 divided by the
-                    // result count.
-                    ProgressChanged((100.0 * (++progress)) / count, null);
-                }
             }
             catch
             {
             }
+            ProgressChanged(100.0, null);
             // Returns the site's result count, not the number of records added.
             return count;
         }
