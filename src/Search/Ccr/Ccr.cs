@@ -155,9 +155,10 @@ namespace Velnefen.Search.Ccr
                         if (tempRecord.GetBrief(td))
                         {
                             tempRecord.RefreshDetails();
-                            // t is the thread-local list, yet the two inner workers add to it at
-                            // the same time without a lock.
-                            t.Add(tempRecord);
+                            lock (lock4RecordAdd)
+                            {
+                                t.Add(tempRecord);
+                            }
 
                             // This passes the page count times 20 as the progress figure, which
                             // suggests about 20 items per result page.
@@ -473,7 +474,7 @@ namespace Velnefen.Search.Ccr
                     }
 
                     // YesAsia 商品番号検索
-                    if (recordCollection.Count == 0 && _info.ContainsKey("產品編號") && _info["產品編號"].Length != 0 && !_info["產品編號"].Equals(_info["產品條碼(オリジナル)"]))
+                    if (recordCollection.Count == 0 && _info.ContainsKey("產品編號") && _info["產品編號"].Length != 0 && !_info["產品編號"].Equals(_info["產品條碼"]))
                     {
                         var tempCode = _info["產品編號"];
                         recordCollection = e.Value.Do(new Condition()
