@@ -219,6 +219,7 @@ namespace Velnefen.Search.Hotel {
                                 kt["name"] = fontmedium.InnerText.Trim();
                                 kt["url"] = HtmlDoc.Decode(url);
                                 kt["count"] = fontxlarge.InnerText.Trim();
+                                kt["document"] = htmldoc.DocumentNode.OuterHtml;
                                 list.Add(kt);
                             }
                         }
@@ -276,7 +277,8 @@ namespace Velnefen.Search.Hotel {
         }
 
         /// <summary>
-        /// Parses the page's stored "document" HTML instead of downloading. When no result items
+        /// Parses the page's stored "document" HTML (the country search answer, kept by
+        /// _LoadSubCategory) instead of downloading. When no result items
         /// exist, AddRange throws and the empty list is returned; count is always 0.
         /// </summary>
         private List<HtmlNode> _GetResultNum(SiteCategory page, out int count) {

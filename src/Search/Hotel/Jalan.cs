@@ -485,10 +485,10 @@ namespace Velnefen.Search.Hotel
                     }
                     else
                     {
-                        // Only in this branch is p["url"] left unset, so a plain href link yields
-                        // an empty url and ends paging.
                         nextUrl = Site + Velnefen.Net.HtmlDoc.Decode(nextUrl);
                         Trace.WriteLine(nextUrl);
+                        p["url"] = nextUrl;
+                        p["referer"] = url;
                     }
                     
                 }

@@ -228,9 +228,7 @@ namespace Velnefen.Search.Hotel
 
             try
             {
-                // The XPath starts with "//", so it searches the whole document, not just this
-                // result block, and finds the first MAP image on the page.
-                HtmlNode view_map = node.SelectSingleNode("//img[@alt =\"MAP\"]");
+                HtmlNode view_map = node.SelectSingleNode(".//img[@alt =\"MAP\"]");
 
                 if (view_map != null)
                 {
@@ -295,5 +293,64 @@ namespace Velnefen.Search.Hotel
 
 
 
+    }
+
+    /// <summary>
+    /// The columns of one of the three column sets of JalanRecord.Keys, in header order, each with
+    /// the XPath of its node on the hotel page and the value found there.
+    /// </summary>
+    public class JalanRecordKey
+    {
+        // 0 Japan; 1 the overseas areas with full hotel facts; 2 the other overseas areas.
+        private static readonly string[][] _keys =
+        {
+            new[] { "宿番号", "宿名", "写真", "住所", "アクセス", "チェックイン", "チェックアウト", "緯度", "経度", "じゃらんURL" },
+            new[] { "宿番号", "宿名", "英語名", "写真", "住所", "電話番号", "チェックイン", "チェックアウト", "緯度", "経度", "じゃらんURL" },
+            new[] { "宿番号", "宿名", "英語名", "写真", "住所", "緯度", "経度", "じゃらんURL" },
+        };
+
+        // Columns outside the facts table; an empty XPath marks a column JalanRecord sets itself.
+        private static readonly IDictionary<string, string> _xpaths = new Dictionary<string, string>
+        {
+            { "宿番号", "" }, { "緯度", "" }, { "経度", "" }, { "じゃらんURL", "" },
+            { "宿名", "//div[@id = \"yado_header\"]//h1" },
+            { "英語名", "//div[@id = \"yado_header\"]//h2" },
+            { "写真", "//div[@id = \"yado_main_photo\"]//img[@src]" },
+        };
+
+        private int _set;
+        private IDictionary<string, string> _values = new Dictionary<string, string>();
+
+        public JalanRecordKey(int set)
+        {
+            _set = set;
+            foreach (string key in Keys)
+            {
+                _values[key] = string.Empty;
+            }
+        }
+
+        public string[] Keys
+        {
+            get { return _keys[_set]; }
+        }
+
+        /// <summary>
+        /// The other columns are rows of the facts table (shisetsu-table on Japanese pages,
+        /// kaigai-info on overseas ones), whose text starts with the label in th.
+        /// </summary>
+        public string KeyXPath(string key)
+        {
+            if (_xpaths.ContainsKey(key))
+                return _xpaths[key];
+
+            return string.Format("//table[@class = \"{0}\"]//tr[th = \"{1}\"]", _set == 0 ? "shisetsu-table" : "kaigai-info", key);
+        }
+
+        public string this[string key]
+        {
+            get { return _values[key]; }
+            set { _values[key] = value; }
+        }
     }
 }
