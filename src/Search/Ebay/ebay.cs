@@ -664,7 +664,7 @@ namespace Velnefen.Search.Ebay
                             // Each band is refined by _SetPriceFilter into sub-URLs that stay
                             // under the display limit. Bands run in parallel, so the order of URLs
                             // in the result is not fixed.
-                            _SetPriceFilter(ref pSet, cat, (index * _Interval), ((index + 1) * _Interval));
+                            _SetPriceFilter(ref pSet, cat, minValue + index * _Interval, minValue + (index + 1) * _Interval);
                             lock (result)
                             {
                                 result.AddRange(pSet);
@@ -704,7 +704,7 @@ namespace Velnefen.Search.Ebay
                             if (IsStopRequested)
                                 return t;
                             #endregion
-                            t = _GetProductListUrlSub(plist);
+                            t.AddRange(_GetProductListUrlSub(plist));
                             return t;
                         },//與計算式
                         (r) => 
@@ -722,7 +722,7 @@ namespace Velnefen.Search.Ebay
             {
             }
             // Progress is reported as 100 even when the search was stopped or failed.
-            base.ProgressChanged(100, null);
+            base.ProgressChanged(100.0, null);
             return _Result;
         }
 
