@@ -1,0 +1,1 @@
+jQuery17006951390905305743_1371445817816({"shippingSummary":"<span id=\"fshippingCost\">$12.00</span> Standard"})
