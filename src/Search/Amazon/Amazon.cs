@@ -280,7 +280,7 @@ namespace Velnefen.Search.Amazon {
         {
             foreach (KeyValuePair<Nation, string> site in _dicSite)
             {
-                if (uri.AbsoluteUri.StartsWith(site.Value))
+                if (uri.AbsoluteUri.StartsWith(site.Value + "/"))
                 {
                     return site.Key;
                 }
@@ -1775,8 +1775,6 @@ namespace Velnefen.Search.Amazon {
                 HtmlNode body = htmlDoc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
                 int countPerPage = 0;
                 ResultNum = GetResultNum(body, out countPerPage);
-                ResultNum = 526516;
-                countPerPage = 24;
 
                 if (ResultNum == 0)
                 {
@@ -1791,7 +1789,7 @@ namespace Velnefen.Search.Amazon {
                     try
                     {
                         var doc = htmldoc.Get(URL, "UTF-8");
-                        if (htmlDoc == null || htmlDoc.DocumentNode == null)
+                        if (doc == null || doc.DocumentNode == null)
                             throw new Exception();
                         HtmlNodeCollection htmlNodes = doc.DocumentNode.SelectNodes(".//span[@class = \"small\"]/a[contains(@href,\"sample_store_tag\")]");
                         if (htmlNodes != null && htmlNodes.Count > 0)
