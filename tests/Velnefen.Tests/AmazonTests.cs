@@ -152,6 +152,16 @@ namespace Velnefen.Tests
         }
 
         [Fact]
+        public void ALargeCategoryIsScrapedByPriceRange()
+        {
+            // 1,000 results at 2 a page pass the 400-page limit; "$25 to $50 (750)" passes 90% of it
+            Amazon amazon = new Amazon(Nation.UnitedStates);
+            List<Record> asins = amazon.DoSearchAsinFromCategory(Category("Digital Cameras", "http://www.amazon.com/s/ref=sr_nr_n_2?rh=n:281052"));
+            Assert.Equal(new[] { "B000CAM001", "B000CAM002", "B000CAM003" }, asins.Select(r => r.ID[Code.ASIN]).OrderBy(a => a));
+            Assert.All(asins, r => Assert.Equal("$25 to $50", r.Category));
+        }
+
+        [Fact]
         public void SellerScrapeAndWishList()
         {
             Amazon amazon = new Amazon(Nation.UnitedStates);
