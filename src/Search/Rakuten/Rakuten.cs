@@ -369,14 +369,13 @@ namespace Velnefen.Search.Rakuten
                 // nothing is fetched, and only the final 100% progress is reported.
                 if (_SearchResultNum > 0)
                 {
-                    // The thread-local list is replaced with each price range's result and then
-                    // handed to the final step. Only results from a thread's last range reach the
-                    // final step, which merges them into total under myLock.
+                    // Each price range's result is added to the thread-local list, which the final
+                    // step merges into total under myLock.
                     Parallel.ForEach(lists, new ParallelOptions() { MaxDegreeOfParallelism = Math.Min(4, lists.Length) },
                         () => { return new List<Record>(); },
                         (plist, loopState, n, t) =>
                     {
-                        t = _GetProductListUrlSub(plist);
+                        t.AddRange(_GetProductListUrlSub(plist));
                         Trace.WriteLine(string.Format("[Result:{0}]{1}", t.Count, plist));
                         return t;
                     }, (List<Record> r) =>
@@ -403,7 +402,7 @@ namespace Velnefen.Search.Rakuten
 
             // 100% is reported even when the search fails or finds nothing, so a progress display
             // always finishes.
-            ProgressChanged(100, null);
+            ProgressChanged(100.0, null);
             return total;
         }
 

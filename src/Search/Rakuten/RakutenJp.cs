@@ -81,7 +81,7 @@ namespace Velnefen.Search.Rakuten
                                 ProgressChanged(percentage);
                             }
                         });
-                        _cat1.AppendChild(_cat2);
+                        lock (_myLock) _cat1.AppendChild(_cat2);
                     });
                     li.Add(_cat1);
                 }
@@ -146,8 +146,8 @@ namespace Velnefen.Search.Rakuten
                         {
                             report(delta / _lis.Count());
                         });
-                        _list.Add(subCategory);
-                        category.AppendChild(subCategory);
+                        lock (_myLock) _list.Add(subCategory);
+                        lock (_myLock) category.AppendChild(subCategory);
                     }
                 }
                 );
@@ -226,8 +226,8 @@ namespace Velnefen.Search.Rakuten
                                     _name = _name.Replace("（⇒）", "");
 
                                 subCategory["name"] = _name;
-                                _list.Add(subCategory);
-                                category.AppendChild(subCategory);
+                                lock (_myLock) _list.Add(subCategory);
+                                lock (_myLock) category.AppendChild(subCategory);
                                 if (report != null) report(100.0 / _lis.Count());
                             }
                             catch (Exception) { }
@@ -305,7 +305,7 @@ namespace Velnefen.Search.Rakuten
                                 var innerCategories = _LoadSubCategory(subCategory, level + 1, max);
                                 foreach (var innerCategory in innerCategories)
                                     subCategory.AppendChild(innerCategory);
-                                _list.Add(subCategory);
+                                lock (_myLock) _list.Add(subCategory);
                                 if (report != null) report(100.0 / _lis.Count());
                             }
                         }
@@ -458,7 +458,7 @@ namespace Velnefen.Search.Rakuten
                 string _url = _cat["url"];
                 // Page count is total divided by per page plus one, e.g. 2,000 at 45 gives 45
                 // pages.
-                var records = DoScrapSub(_url, 1 + resultNum / numberPerPage, _cat["name"]);
+                var records = DoScrapSub(_url, 1 + resultNum / numberPerPage, category);
                 lock (_myLock)
                     _list.AddRange(records);
                 GC.Collect();
