@@ -11,13 +11,11 @@ namespace Velnefen.Search.Amazon
     /// </summary>
     public class AmazonShop : Provider
     {
-        private ISearch _engine;
-        private Record _owner;
-
+        /// <summary>
+        /// The engine and the record whose offer this is; an offer is read from its own node alone.
+        /// </summary>
         public AmazonShop(ISearch engine, Record owner)
         {
-            _engine = engine;
-            _owner = owner;
         }
 
         public bool ExtractName(HtmlNode offer)
