@@ -39,14 +39,14 @@ namespace Velnefen.Net
                 request_cnt_max = tv; 
         }
 
-        /// <summary>
-        /// Makes one GET right away and throws the response away, so the site is contacted during
-        /// construction; with a CookieContainer this also loads its first cookies.
-        /// </summary>
         public HttpClientEx()
         {
         }
 
+        /// <summary>
+        /// Makes one GET right away and throws the response away, so the site is contacted during
+        /// construction; with a CookieContainer this also loads its first cookies.
+        /// </summary>
         public HttpClientEx(string url)
         {
             using (var res = GetResponse(url))

@@ -197,6 +197,7 @@ namespace Velnefen.Search
             }
 
             worker.ReportProgress(0);
+            int index = 0;
             foreach (SiteCategory pair in data)
             {
                 // The header row has ten columns, matching the 10 passed to the CSV constructor.
@@ -205,8 +206,6 @@ namespace Velnefen.Search
                         "商品ＵＲＬ","商品カテゴリ","商品名","商品名　日本語","商品イメージ画像１","商品イメージ画像２","商品イメージ画像３","商品説明文","商品説明文　日本語","商品価格"
                     }
                 );
-                int index = 0;
-                
                 List<SiteCategory> categories = pair.SubCategory;
                 ParallelOptions _parallelOptions = new ParallelOptions();
                 // Caps at 8 parallel categories. The Math.Min means a brand with zero categories

@@ -445,10 +445,9 @@ namespace Velnefen.Search
 			xml.ReadToNextSibling("SubCategories");
 			xml.MoveToElement();
 
-			num = int.Parse(xml.GetAttribute("Number"));
 			// Sub categories are read only when main categories exist, matching WriteXml, which
 			// omits the section otherwise.
-			if (MainCategories.Count() > 0 && num > 0)
+			if (MainCategories.Count() > 0 && int.Parse(xml.GetAttribute("Number")) > 0)
 			{
 
 

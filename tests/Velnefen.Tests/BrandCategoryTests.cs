@@ -58,19 +58,39 @@ namespace Velnefen.Tests
             ManualResetEventSlim done = new ManualResetEventSlim();
             _control.OnFetchAllCompleted += (sender, e) => done.Set();
             _control.FetchBranch();
-            // The worker reports to the control's thread through its message loop.
-            for (int wait = 0; wait < 300 && !done.IsSet; wait++)
-            {
-                System.Windows.Forms.Application.DoEvents();
-                Thread.Sleep(100);
-            }
-            Assert.True(done.IsSet, "the fetch did not complete");
+            PumpUntil(done);
             string[] lines = File.ReadAllLines("Adidas.csv", Encoding.GetEncoding("shift_jis"));
             File.Delete("Adidas.csv");
             Assert.StartsWith("商品ＵＲＬ,商品カテゴリ,商品名", lines[0]);
             Assert.Equal(new[] { "http://www.zappos.com/p/gazelle,Shoes,Gazelle", "http://www.zappos.com/p/samba,Shoes,Samba" },
                 lines.Skip(1).Select(l => string.Join(",", l.Split(',').Take(3))).OrderBy(l => l));
             Assert.All(lines.Skip(1), l => Assert.Equal(10, l.Split(',').Length));
+        }
+
+        [Fact]
+        public void FetchAllProgressCountsTheCategoriesOfAllBrands()
+        {
+            List<int> progress = new List<int>();
+            ManualResetEventSlim done = new ManualResetEventSlim();
+            _control.Data = new[] { _zappos["Adidas"], _zappos["Asics"] };
+            _control.OnProgressChanged += (sender, percentage) => progress.Add(percentage);
+            _control.OnFetchAllCompleted += (sender, e) => done.Set();
+            _control.FetchAll();
+            PumpUntil(done);
+            File.Delete("Adidas.csv");
+            File.Delete("Asics.csv");
+            Assert.Equal(100, progress.Max());
+        }
+
+        /// <summary>The worker reports to the control's thread through its message loop.</summary>
+        private static void PumpUntil(ManualResetEventSlim done)
+        {
+            for (int wait = 0; wait < 300 && !done.IsSet; wait++)
+            {
+                System.Windows.Forms.Application.DoEvents();
+                Thread.Sleep(100);
+            }
+            Assert.True(done.IsSet, "the fetch did not complete");
         }
     }
 }

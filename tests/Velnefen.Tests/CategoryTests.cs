@@ -56,5 +56,14 @@ namespace Velnefen.Tests
             engine.CategoryImport(loaded);
             AssertTree(engine);
         }
+
+        [Fact]
+        public void AnEngineWithoutCategoriesLoadsBackEmpty()
+        {
+            new Search.Search().CategoryExportXml(_file);
+            Search.Search loaded = File<Search.Search>.CategoryImportXml(_file);
+            Assert.Empty(loaded.MainCategories);
+            Assert.Empty(loaded.SubCategories);
+        }
     }
 }

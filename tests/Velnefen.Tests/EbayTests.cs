@@ -183,7 +183,8 @@ namespace Velnefen.Tests
             Assert.Equal("iPods & MP3 Players", ipods["name"]);
             Assert.Equal("2", ipods["count"]);
             Assert.Equal("L1", ipods.Name);
-            Assert.NotEmpty(reports);
+            // One report a group, each its share of 100
+            Assert.Equal(new[] { 50.0, 50.0 }, reports);
 
             List<SiteCategory> seller = new Ebay().Division(new Provider { Name = "applefan" }, null).ToList();
             Assert.Equal(new[] { "Cell Phones", "Consumer Electronics" }, Names(seller));

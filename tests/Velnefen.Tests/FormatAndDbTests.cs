@@ -57,6 +57,7 @@ namespace Velnefen.Tests
             Assert.True(mdb.Create());
             Assert.True(File.Exists(path));
             File.Delete(path);
+            Assert.False(new MDB(Path.Combine(Path.GetTempPath(), "velnefen-missing", "test.mdb")).Create());
         }
 
         [Fact]

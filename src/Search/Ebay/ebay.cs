@@ -287,10 +287,6 @@ namespace Velnefen.Search.Ebay
                 var displayList = _GetProductListUrlResultNum(url, out dummy).SelectNodes(@".//div").Where(d => (d.Id != null) && (d.Id.Equals("CategoriesGroupContainer")));
                 foreach (HtmlNode d in displayList)
                 {
-                    // Progress is reported twice per group, each time as a share of 100 divided by
-                    // the group count.
-                    if (progress != null)
-                        progress(100.0 / displayList.Count());
                     HtmlNode name_path = d.SelectSingleNode(@"./div/a[@href]");
                     if (name_path != null)
                     {
@@ -376,8 +372,6 @@ namespace Velnefen.Search.Ebay
                 var displayList = _GetProductListUrlResultNum(url, out dummy).SelectNodes(@".//div").Where(d => (d.Id != null) && (d.Id.Equals("CategoriesGroupContainer")));
                 foreach (HtmlNode d in displayList)
                 {
-                    if (progress != null)
-                        progress(100.0 / displayList.Count());
                     HtmlNode name_path = d.SelectSingleNode(@"./div/a[@href]");
                     if (name_path != null)
                     {
