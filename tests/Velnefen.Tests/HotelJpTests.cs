@@ -115,9 +115,20 @@ namespace Velnefen.Tests
 
             // Only results that end with the country and show a count; a country without an answer has none.
             SiteCategory thailand = SiteCategory.Get(main, "Thailand", "L1");
-            Assert.Equal(new[] { "Bangkok, Thailand|2", "Phuket, Thailand|1" }, thailand.SubCategory.Select(c => c["name"] + "|" + c["count"]));
+            Assert.Equal(new[] { "Bangkok, Thailand|2", "Phuket, Thailand|2" }, thailand.SubCategory.Select(c => c["name"] + "|" + c["count"]));
+            // Every area keeps the page's url; its own hotel list is the answer to its postback there.
             Assert.All(thailand.SubCategory, c => Assert.Equal("http://www.agoda.com/asia/thailand.html", c["url"]));
             Assert.Empty(SiteCategory.Get(main, "Japan", "L1").SubCategory);
+        }
+
+        [Fact]
+        public void ScrapGivesEachAreaOfACountryItsOwnHotels()
+        {
+            Agoda agoda = new Agoda();
+            agoda.LoadCategory();
+
+            Assert.Equal(new[] { "Riverside Hotel", "Sukhumvit Inn" }, agoda.Scrap(SiteCategory.Get(agoda.MainCategories, "Bangkok, Thailand", "L2")).Select(r => r.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "Kata Villa", "Patong Bay Resort" }, agoda.Scrap(SiteCategory.Get(agoda.MainCategories, "Phuket, Thailand", "L2")).Select(r => r.Name).OrderBy(n => n));
         }
 
         [Fact]

@@ -146,8 +146,9 @@ namespace Velnefen.Search.Hotel {
         }
 
         /// <summary>
-        /// Posts the site's search form with the country name to list its areas as L2 categories.
-        /// Failures are swallowed and give an empty list.
+        /// Posts the site's search form with the country name to list its areas as L2 categories,
+        /// each holding the answer to its own postback. Failures are swallowed and give an empty
+        /// list.
         /// </summary>
         private List<SiteCategory> _LoadSubCategory(SiteCategory cat, int level = 0) {
             List<SiteCategory> list = new List<SiteCategory>();
@@ -219,7 +220,8 @@ namespace Velnefen.Search.Hotel {
                                 kt["name"] = fontmedium.InnerText.Trim();
                                 kt["url"] = HtmlDoc.Decode(url);
                                 kt["count"] = fontxlarge.InnerText.Trim();
-                                kt["document"] = htmldoc.DocumentNode.OuterHtml;
+                                string target = HtmlDoc.Decode(atag.Attributes["href"].Value).Split('\'')[1];
+                                kt["document"] = base.htmldoc.GetByPost(url, url, "__EVENTTARGET=" + HtmlDoc.Encode(target) + "&__EVENTARGUMENT=&__VIEWSTATE=" + viewstate, "UTF-8").DocumentNode.OuterHtml;
                                 list.Add(kt);
                             }
                         }
@@ -277,7 +279,7 @@ namespace Velnefen.Search.Hotel {
         }
 
         /// <summary>
-        /// Parses the page's stored "document" HTML (the country search answer, kept by
+        /// Parses the page's stored "document" HTML (the answer to the area's postback, kept by
         /// _LoadSubCategory) instead of downloading. When no result items
         /// exist, AddRange throws and the empty list is returned; count is always 0.
         /// </summary>
