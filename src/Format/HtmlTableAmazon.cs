@@ -92,9 +92,7 @@ namespace Velnefen.Format
       public bool Add(Record product)
       {
          int row_size = this._Array.Cast<string>().Count(i => i != null);
-         // Compares against the list's current count, not Capacity, so this does not stop
-         // additions past col*row.
-         if (row_size < this._Array.Count)
+         if (row_size >= this.Capacity)
             return false;
 
          string format_string = FormatImageNamePrice(product);

@@ -374,10 +374,12 @@ namespace Velnefen.Search.Amazon {
                     break;
             }
             // The search runs in the background and its results are only reported through progress
-            // events. The return value is true as soon as the task is queued.
+            // events, then Progress 100. The return value is true as soon as the task is queued.
             Task.Factory.StartNew(() =>
-                DoSearchQuick(url, cond.Limit)
-            );
+            {
+                DoSearchQuick(url, cond.Limit);
+                ProgressChanged(100.0, null);
+            });
             return true;
         }
         /// <summary>
@@ -821,6 +823,7 @@ namespace Velnefen.Search.Amazon {
         /// <returns>搜索结果队列</returns>
         private List<Record> DoScrapSub(string url, int pages, bool briefOnly, string category = "")
         {
+            List<Record> result = new List<Record>();
             try
             {
                 Parallel.For(1, pages + 1, new ParallelOptions { MaxDegreeOfParallelism = Math.Min(pages, MaxDegreeOfParallelism) },
@@ -862,20 +865,19 @@ namespace Velnefen.Search.Amazon {
                     },
                     _list =>
                     {
-                        // Each worker's records are merged into SearchResults under _myLock when
-                        // the worker finishes.
+                        // Each worker's records are merged into SearchResults and this call's
+                        // result under _myLock when the worker finishes.
                         lock (_myLock)
                         {
                             SearchResults.AddRange(_list);
+                            result.AddRange(_list);
                         }
                     });
             }
             catch (Exception ex)
             {
             }
-            // The method returns the shared SearchResults list itself, not a copy of this call's
-            // records.
-            return SearchResults;
+            return result;
         }
         #endregion
         #region 细分类检索

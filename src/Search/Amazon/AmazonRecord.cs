@@ -1308,6 +1308,7 @@ namespace Velnefen.Search.Amazon
             {Nation.Germany, "beschreibung"},
             {Nation.France, "description"},
             {Nation.Italy, "descrizione"},
+            {Nation.Japan, "商品の説明"},
         };
 
         #endregion

@@ -7,7 +7,8 @@ namespace Velnefen.Search.Amazon
     /// <summary>
     /// One offer of an offer-listing page (the div whose class holds olpOffer). Extract* read a
     /// seller named by a link, Get* a seller shown by its logo (Amazon itself), so one offer is
-    /// taken by only one of them. Level stays 1 (new) unless the caller sets 2 (used).
+    /// taken by only one of them. Level stays 1 (new) unless the caller sets 2 (used). Stock is
+    /// the offer's delivery text ("In Stock." / "在庫あり"), read with the condition.
     /// </summary>
     public class AmazonShop : Provider
     {
@@ -38,6 +39,9 @@ namespace Velnefen.Search.Amazon
 
         public bool ExtractCondition(HtmlNode offer)
         {
+            HtmlNode delivery = offer.SelectSingleNode(".//div[contains(@class, \"olpDeliveryColumn\")]");
+            if (delivery != null)
+                Stock = Regex.Replace(HtmlDoc.Decode(delivery.InnerText), @"\s+", " ").Trim();
             HtmlNode condition = offer.SelectSingleNode(".//*[contains(@class, \"olpCondition\")]");
             if (condition == null)
                 return false;
