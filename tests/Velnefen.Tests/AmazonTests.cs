@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Xml;
 using Velnefen.Search;
 using Velnefen.Search.Amazon;
@@ -67,6 +68,19 @@ namespace Velnefen.Tests
         }
 
         [Fact]
+        public void DoAsyncReportsTheRecordsAndThenProgress100()
+        {
+            Amazon amazon = new Amazon(Nation.UnitedStates);
+            List<SearchEventArgs> events = new List<SearchEventArgs>();
+            ManualResetEventSlim done = new ManualResetEventSlim();
+            amazon.OnProgressChanged += (s, e) => { events.Add((SearchEventArgs)e); if (((SearchEventArgs)e).Progress == 100) done.Set(); };
+
+            Assert.True(amazon.DoAsync(new Condition { Keys = { "shoes" }, Limit = 2 }));
+            Assert.True(done.Wait(20000), "no Progress of 100");
+            Assert.Equal(new[] { "B000SHOE01", "B000SHOE02", null }, events.Select(e => e.Product?.ID[Code.ASIN]));
+        }
+
+        [Fact]
         public void CategoryAndAsinConditions()
         {
             Amazon amazon = new Amazon(Nation.UnitedStates);
@@ -92,6 +106,27 @@ namespace Velnefen.Tests
             IDictionary<string, string> info;
             Assert.True(shoe.GetExtendedInfo(out info));
             Assert.Equal("http://www.amazon.com/gp/product/B000SHOE01/ref=wl_it", info["URL"]);
+        }
+
+        [Fact]
+        public void SummaryInStockTakesTheLowestNewOfferInStock()
+        {
+            Amazon amazon = new Amazon(Nation.UnitedStates);
+            Record shoe = new AmazonRecord(amazon, "B000SHOE01", Nation.UnitedStates, "/gp/product/B000SHOE01");
+            amazon.GetProductDetails(ref shoe);
+
+            // Amazon.com ($22.50) and Seller Two ($26.00) are in stock; Seller One and Seller Three ship later
+            ((AmazonRecord)shoe).UpdateSummaryInStock();
+            Assert.Equal("$ 22.50", shoe.Summary.NewLowestPrice);
+        }
+
+        [Fact]
+        public void JapaneseDescriptionBucketBesideTheDetailsBucket()
+        {
+            Amazon amazon = new Amazon(Nation.Japan);
+            Record clock = new AmazonRecord(amazon, "B00JP00003", Nation.Japan, "http://www.amazon.co.jp/gp/product/B00JP00003");
+            amazon.GetProductDetails(ref clock);
+            Assert.Equal("電波を受けて時刻を合わせる目覚まし時計です。", clock.Description);
         }
 
         [Fact]
@@ -159,6 +194,16 @@ namespace Velnefen.Tests
             List<Record> asins = amazon.DoSearchAsinFromCategory(Category("Digital Cameras", "http://www.amazon.com/s/ref=sr_nr_n_2?rh=n:281052"));
             Assert.Equal(new[] { "B000CAM001", "B000CAM002", "B000CAM003" }, asins.Select(r => r.ID[Code.ASIN]).OrderBy(a => a));
             Assert.All(asins, r => Assert.Equal("$25 to $50", r.Category));
+        }
+
+        [Fact]
+        public void ALargeCategoryInTwoPriceRangesGivesEachItemOnce()
+        {
+            // 1,000 results at 2 a page pass the 400-page limit; its two price ranges are scraped in parallel
+            Amazon amazon = new Amazon(Nation.UnitedStates);
+            List<Record> asins = amazon.DoSearchAsinFromCategory(Category("Camcorders", "http://www.amazon.com/s/ref=sr_nr_n_4?rh=n:172421"));
+            Assert.Equal(new[] { "B000CCD001", "B000CCD002", "B000CCD003", "B000CCD004", "B000CCD005", "B000CCD006" },
+                asins.Select(r => r.ID[Code.ASIN]).OrderBy(a => a));
         }
 
         [Fact]

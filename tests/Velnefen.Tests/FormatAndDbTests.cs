@@ -44,6 +44,17 @@ namespace Velnefen.Tests
             Assert.True(table.Add(tagged));
             Assert.False(table.Add(untagged));
         }
+
+        [Fact]
+        public void HtmlTableAmazonRefusesARecordPastColumnsTimesRows()
+        {
+            Record tagged = new Record(new Search.Search(), "http://www.amazon.com/dp/B00001?tag=shop-20");
+            tagged.ID[Code.ASIN] = "B00001";
+            HtmlTableAmazon table = new HtmlTableAmazon();
+            for (int i = 0; i < 20; i++)
+                Assert.True(table.Add(tagged));
+            Assert.False(table.Add(tagged));
+        }
     }
 
     public class DbManagerTests
