@@ -179,5 +179,14 @@ namespace Velnefen.Tests
             Assert.Equal("http://item.rakuten.co.jp/teashop/genmai-02/", genmai.Uri);
             Assert.Equal("genmai-02", genmai.ID[Code.OTHER]);
         }
+
+        [Fact]
+        public void JpScrapReadsASearchOfOnePageAsItIs()
+        {
+            RakutenJp r = new RakutenJp();
+            SiteCategory wagashi = Child(r.Division("green tea", null).Single(c => c["name"] == "スイーツ・お菓子"), "和菓子");
+
+            Assert.Equal("抹茶大福 6個,抹茶羊羹 1本", Names(r.Scrap(wagashi)));
+        }
     }
 }

@@ -470,7 +470,7 @@ namespace Velnefen.Search.Rakuten
 
         /// <summary>
         /// Rewrites the page marker in the URL for each page number from 1 to pages and collects
-        /// the records of every page; a URL with no recognised page marker yields an empty list.
+        /// the records of every page; a URL with no recognised page marker is one page, read as it is.
         /// </summary>
         private List<Record> DoScrapSub(string url, int pages, string category = "")
         {
@@ -478,7 +478,7 @@ namespace Velnefen.Search.Rakuten
             string pageTag = ""; string pageFormat = "";
             // Three URL styles are recognised: "/p=N" or "&p=N", a query string after "/?" that
             // gets "&page=2" appended, and "/p.N" or "-p.N"; pageTag is the exact text replaced
-            // for each page.
+            // for each page, empty for a URL without a marker.
             Regex rgx = new Regex(@"[\/&]p=[1-9]");
             Match match = rgx.Match(url);
             if (match.Success)
@@ -498,7 +498,7 @@ namespace Velnefen.Search.Rakuten
                 rgx = new Regex(@"[\/-]p\.[1-9]");
                 match = rgx.Match(url);
                 if (!match.Success)
-                    return _list;
+                    pages = 1;
 
                 pageTag = match.Value;
                 if (match.Value.StartsWith("/")) pageFormat = "/p.{0}";
@@ -511,7 +511,7 @@ namespace Velnefen.Search.Rakuten
                 () => { return new List<Record>(); },
                 (page, loop, t) =>
                 {
-                    string _url = url.Replace(pageTag, string.Format(pageFormat, page));
+                    string _url = pageTag == "" ? url : url.Replace(pageTag, string.Format(pageFormat, page));
                     try
                     {
                         Trace.WriteLine(_url);
