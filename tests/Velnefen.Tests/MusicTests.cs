@@ -224,6 +224,19 @@ namespace Velnefen.Tests
             Assert.Equal(new[] { "Album Three", "Album Four" }, records.Select(r => r.Name));
             Assert.Equal("未公開", Music.Info(records[1])["在庫有無"]);
         }
+
+        [Fact]
+        public void ScrapTakesTheChildrenOfCategoriesLoadedBackFromXml()
+        {
+            Ccr ccr = new Ccr();
+            ccr.LoadCategory();
+            string file = System.IO.Path.GetTempFileName();
+            ccr.CategoryExportXml(file);
+            Ccr loaded = new Ccr(Velnefen.IO.File<Search.Search>.CategoryImportXml(file));
+            System.IO.File.Delete(file);
+            List<Record> records = loaded.Scrap(loaded.MainCategories.Single(c => c["name"] == "日韓"));
+            Assert.Equal(new[] { "Album Three", "Album Four" }, records.Select(r => r.Name));
+        }
     }
 
     /// <summary>_5Music against www.5music.com.tw of the site stand-in.</summary>

@@ -279,7 +279,7 @@ namespace Velnefen.Search.Ccr
             // items listed under both appear twice.
             if (category.SubCategory.Count > 0)
             {
-                foreach (SiteCategory subCategory in category)
+                foreach (SiteCategory subCategory in category.SubCategory)
                 {
                     Trace.WriteLine(subCategory["url"], subCategory["name"]);
                     _out.AddRange(Scrap(subCategory));
