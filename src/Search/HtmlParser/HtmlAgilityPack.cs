@@ -9,5 +9,11 @@ namespace Velnefen.Search.HtmlParser
 {
     public class HtmlDocument : HtmlAgilityPack.HtmlDocument
     {
+        // As in the library's own parser, <form> is an empty element: the elements written
+        // inside a form are parsed as its siblings.
+        static HtmlDocument()
+        {
+            HtmlNode.ElementsFlags["form"] = HtmlAgilityPack.HtmlElementFlag.CanOverlap | HtmlAgilityPack.HtmlElementFlag.Empty;
+        }
     }
 }
