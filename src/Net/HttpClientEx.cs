@@ -88,7 +88,8 @@ namespace Velnefen.Net
             finally
             {
                 // Records the URI of the last request built, including each redirect hop.
-                lastUri = myReq.RequestUri;
+                if (myReq != null)
+                    lastUri = myReq.RequestUri;
             }
             return myReq;
         }
@@ -159,12 +160,14 @@ namespace Velnefen.Net
 
                         // Redirects are followed by hand because GetNewRequest turns off
                         // AllowAutoRedirect; each hop gets a fresh request carrying the same
-                        // cookie container, so cookies set during the redirect are kept.
-                        while (response.StatusCode == HttpStatusCode.Found || response.StatusCode == HttpStatusCode.MovedPermanently ||
-                               response.StatusCode == HttpStatusCode.MovedPermanently)
+                        // cookie container, so cookies set during the redirect are kept. A relative
+                        // Location is taken against the address of the request it answers.
+                        while ((response.StatusCode == HttpStatusCode.Found || response.StatusCode == HttpStatusCode.MovedPermanently ||
+                               response.StatusCode == HttpStatusCode.SeeOther || response.StatusCode == HttpStatusCode.TemporaryRedirect) &&
+                               response.Headers["Location"] != null)
                         {
                             response.Close();
-                            req = GetNewRequest(response.Headers["Location"]);
+                            req = GetNewRequest(new Uri(req.RequestUri, response.Headers["Location"]).AbsoluteUri);
 
                             if (req == null)
                                 break;
@@ -174,9 +177,15 @@ namespace Velnefen.Net
                     }
                     catch (WebException ex)
                     {
+                        // A failed hop would leave the earlier, already closed response here. The
+                        // error response is closed so that its keep-alive connection is released.
+                        response = null;
                         var errorResponse = ex.Response as HttpWebResponse;
                         if (errorResponse != null)
+                        {
                             hsCode = errorResponse.StatusCode;
+                            errorResponse.Close();
+                        }
                     }
 
                     // Only a 503 leads to a retry; success, any other status, or a failure with no
@@ -250,10 +259,11 @@ namespace Velnefen.Net
 
                 response = req.GetResponse() as HttpWebResponse;
 
-                while (req.AllowAutoRedirect && response.StatusCode == HttpStatusCode.Found || response.StatusCode == HttpStatusCode.MovedPermanently)
+                while ((!req.AllowAutoRedirect && response.StatusCode == HttpStatusCode.Found || response.StatusCode == HttpStatusCode.MovedPermanently) &&
+                       response.Headers["Location"] != null)
                 {
                     response.Close();
-                    req = GetNewRequest(response.Headers["Location"]);
+                    req = GetNewRequest(new Uri(req.RequestUri, response.Headers["Location"]).AbsoluteUri);
 
                     if (req == null)
                         break;
@@ -263,12 +273,17 @@ namespace Velnefen.Net
                 // Only the Set-Cookie header of the last response in the redirect chain is kept.
                 _lastSetCookie = response.Headers["Set-Cookie"];
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // Null on any failure; an error status's response is closed to release its connection.
+                response = null;
+                if (ex is WebException && ((WebException)ex).Response != null)
+                    ((WebException)ex).Response.Close();
             }
             finally
             {
-                lastUri = req.RequestUri;
+                if (req != null)
+                    lastUri = req.RequestUri;
                 lock (lock_request_cnt)
                     request_cnt--;
             }

@@ -127,7 +127,8 @@ namespace Velnefen.Search
             finally
             {
                 // Records the address of the last request built, including each redirect hop.
-                this.lastUri = req.RequestUri;
+                if (req != null)
+                    this.lastUri = req.RequestUri;
             }
             return req;
         }
@@ -210,14 +211,16 @@ namespace Velnefen.Search
                         // AllowAutoRedirect is false.
                         resp = (HttpWebResponse)req.GetResponse();
 
-                        while (resp.StatusCode == HttpStatusCode.Found
+                        while ((resp.StatusCode == HttpStatusCode.Found
                             || resp.StatusCode == HttpStatusCode.MovedPermanently
-                            || resp.StatusCode == HttpStatusCode.MovedPermanently)
+                            || resp.StatusCode == HttpStatusCode.SeeOther
+                            || resp.StatusCode == HttpStatusCode.TemporaryRedirect)
+                            && resp.Headers["Location"] != null)
                         {
                             resp.Close(); // 解除
-                            // Each hop follows Location with a new request. Caller headers,
-                            // referer and accept are not reapplied to hops.
-                            req = this.GetNewRequest(resp.Headers["Location"]);
+                            // Each hop follows Location, taken against the address it answers, with
+                            // a new request. Caller headers, referer and accept are not reapplied to hops.
+                            req = this.GetNewRequest(new Uri(req.RequestUri, resp.Headers["Location"]).AbsoluteUri);
                             if (req == null)
                             {
                                 break;
@@ -228,10 +231,15 @@ namespace Velnefen.Search
                     catch (WebException we)
                     {
                         // Error statuses arrive as a WebException. Only the status code is kept
-                        // for the retry test, and resp keeps whatever it held before.
+                        // for the retry test; the error response is closed to release its
+                        // connection, and resp, which a failed hop leaves closed, is cleared.
+                        resp = null;
                         HttpWebResponse errorResponse = we.Response as HttpWebResponse;
                         if (errorResponse != null)
+                        {
                             StatusCode = errorResponse.StatusCode;
+                            errorResponse.Close();
+                        }
                     }
 
                     // 503
@@ -330,14 +338,14 @@ namespace Velnefen.Search
                 resp = (HttpWebResponse)req.GetResponse();
                 // Postを受けて  移動したときの再要求
 
-                for (; (req.AllowAutoRedirect && resp.StatusCode == HttpStatusCode.Found)
-                        || resp.StatusCode == HttpStatusCode.MovedPermanently; resp = (HttpWebResponse)req.GetResponse())
+                for (; ((!req.AllowAutoRedirect && resp.StatusCode == HttpStatusCode.Found)
+                        || resp.StatusCode == HttpStatusCode.MovedPermanently) && resp.Headers["Location"] != null; resp = (HttpWebResponse)req.GetResponse())
                 {
-                    // Only 301 is followed here. The 302 case is gated on AllowAutoRedirect, which
-                    // every request from GetNewRequest has set to false.
+                    // 301 and 302 are followed here by hand, since every request from GetNewRequest
+                    // has AllowAutoRedirect set to false.
                     resp.Close();
                     // A hop is a new request with the default method, so the body is not resent.
-                    req = this.GetNewRequest(resp.Headers["Location"]);
+                    req = this.GetNewRequest(new Uri(req.RequestUri, resp.Headers["Location"]).AbsoluteUri);
                     if (req == null)
                     {
                         break;
@@ -347,12 +355,18 @@ namespace Velnefen.Search
                 // that header is absent.
                 this._lastSetCookie = resp.Headers["Set-Cookie"];
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                // A step that threw leaves no response; an error status's response is closed to
+                // release its connection.
+                resp = null;
+                if (e is WebException && ((WebException)e).Response != null)
+                    ((WebException)e).Response.Close();
             }
             finally
             {
-                this.lastUri = req.RequestUri;
+                if (req != null)
+                    this.lastUri = req.RequestUri;
                 // The in-flight count is released on every exit path.
                 lock (HttpClientEx.lock_request_cnt)
                 {

@@ -5,7 +5,8 @@
 // with # is one route, its fields separated by spaces or tabs (so no field may contain one):
 //
 //     METHOD URL FILE [CHARSET] [body=PART]      answer 200 with FILE (a path relative to index.txt)
-//     METHOD URL -> LOCATION                     answer 302 with Location: LOCATION
+//     METHOD URL -> LOCATION [STATUS]            answer STATUS (301, 302, 303 or 307; default 302) with
+//                                                Location: LOCATION as written (it may be relative)
 //
 // URL is full (http://host/path?query; https:// is taken as http://) and matches as a prefix of the
 // requested URL, either as the client sent it (percent-encoded) or percent-decoded (as UTF-8, or as
@@ -39,6 +40,8 @@ namespace Velnefen.Stubs
             { ".js", "application/javascript" }, { ".json", "application/json" }, { ".css", "text/css" },
             { ".jpg", "image/jpeg" }, { ".png", "image/png" }, { ".gif", "image/gif" },
         };
+
+        private static readonly string[] Redirects = { "301 Moved Permanently", "302 Found", "303 See Other", "307 Temporary Redirect" };
 
         private readonly List<Route> _routes = new List<Route>();
         private readonly TcpListener _listener;
@@ -159,7 +162,7 @@ namespace Velnefen.Stubs
             }
             else if (route.Location != null)
             {
-                status = "302 Found";
+                status = route.Status;
                 header = "Location: " + route.Location;
             }
             else
@@ -207,6 +210,7 @@ namespace Velnefen.Stubs
         private class Route
         {
             public string Method, Url, FilePath, Name, Location, Body, ContentType;
+            public string Status = "302 Found";
             public Encoding Charset;
             public bool IsText;
 
@@ -214,14 +218,18 @@ namespace Velnefen.Stubs
             {
                 string[] f = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                 Route r = new Route { Method = f[0].ToUpperInvariant(), Url = f.Length > 2 ? Normalize(f[1]) : null };
-                if (f.Length == 4 && f[2] == "->")
+                if ((f.Length == 4 || f.Length == 5) && f[2] == "->")
                 {
                     r.Location = f[3];
+                    if (f.Length == 5 && (r.Status = Redirects.FirstOrDefault(s => s.StartsWith(f[4] + " "))) == null)
+                    {
+                        throw new FormatException(where + ": not a redirect status: " + f[4]);
+                    }
                     return r;
                 }
                 if (f.Length < 3 || f.Length > 5 || f[2] == "->")
                 {
-                    throw new FormatException(where + ": expected METHOD URL FILE [CHARSET] [body=PART] or METHOD URL -> LOCATION");
+                    throw new FormatException(where + ": expected METHOD URL FILE [CHARSET] [body=PART] or METHOD URL -> LOCATION [STATUS]");
                 }
                 r.FilePath = Path.Combine(folder, f[2]);
                 r.Name = Path.GetFileName(folder) + "/" + f[2];

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -84,6 +85,28 @@ namespace Velnefen.Tests
                 Assert.Equal("http://www.example.com/page.html", res.ResponseUri.ToString());
             using (HttpWebResponse res = search.PostResponse("http://www.example.com/post", new BinaryReader(new MemoryStream(Encoding.UTF8.GetBytes("name=z"))), null))
                 Assert.Equal(HttpStatusCode.OK, res.StatusCode);
+        }
+
+        [Fact]
+        public void HttpClientExFollows303307AndRelativeRedirectsAndAnswersNullOnFailure()
+        {
+            var net = new Velnefen.Net.HttpClientEx();
+            var search = new Velnefen.Search.HttpClientEx("http://www.example.com/page.html");
+            AssertRedirects(url => net.GetResponse(url), (url, body) => net.PostResponse(url, body, null));
+            AssertRedirects(url => search.GetResponse(url), (url, body) => search.PostResponse(url, body, null));
+        }
+
+        private static void AssertRedirects(Func<string, HttpWebResponse> get, Func<string, BinaryReader, HttpWebResponse> post)
+        {
+            using (HttpWebResponse res = get("http://www.example.com/latest"))
+                Assert.Equal("http://www.example.com/page.html", res.ResponseUri.ToString());
+            using (HttpWebResponse res = get("http://www.example.com/current"))
+                Assert.Equal("http://www.example.com/second.html", res.ResponseUri.ToString());
+            using (HttpWebResponse res = post("http://www.example.com/comment", new BinaryReader(new MemoryStream(Encoding.UTF8.GetBytes("text=hello")))))
+                Assert.Equal("http://www.example.com/second.html", res.ResponseUri.ToString());
+            // A redirect to a page that is gone, and a post to an address written without http://
+            Assert.Null(get("http://www.example.com/retired"));
+            Assert.Null(post("www.example.com/comment", new BinaryReader(new MemoryStream(Encoding.UTF8.GetBytes("text=hello")))));
         }
     }
 }
