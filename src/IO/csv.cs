@@ -34,6 +34,7 @@ namespace Velnefen.IO
       public CSV(System.Collections.Generic.IEnumerable<string[]> _base)
          : base(_base)
       {
+         thisLock = new Object();
       }
       public CSV(string csv)
          : base(new List<string[]>())// dummy
@@ -110,7 +111,7 @@ namespace Velnefen.IO
          lock (thisLock)
          {
             for (int i = 0; i < _1Row.Length; i++)
-               _1Row[i] = _1Row[i].Replace(",", " ").Replace("\n", "");
+               _1Row[i] = _1Row[i]?.Replace(",", " ").Replace("\n", "");
 
             base.Add((string[])_1Row.Clone());
             this._RowCount = Count;
@@ -133,10 +134,15 @@ namespace Velnefen.IO
       {
          lock (thisLock)
          {
-            while (Write(this, _file, Encoding.GetEncoding(encoding), FileMode.Append, ",") == 6) ;
-            // Rows are cleared after writing so later flushes append only new rows.
-            Clear();
-            _RowCount = Count;
+            int result;
+            while ((result = Write(this, _file, Encoding.GetEncoding(encoding), FileMode.Append, ",")) == 6) ;
+            // Rows are cleared after writing so later flushes append only new rows; a failed write
+            // keeps them.
+            if (result == 0)
+            {
+               Clear();
+               _RowCount = Count;
+            }
          }
       }
 
@@ -149,19 +155,23 @@ namespace Velnefen.IO
       {
          lock (thisLock)
          {
-            while (Write(this, _file, encoding, FileMode.Append, ",") == 6) ;
-            Clear();
-            _RowCount = Count;
+            int result;
+            while ((result = Write(this, _file, encoding, FileMode.Append, ",")) == 6) ;
+            if (result == 0)
+            {
+               Clear();
+               _RowCount = Count;
+            }
          }
       }
 
       /// <summary>
-      /// Writes once with OpenOrCreate, which overwrites from the start without truncating; errors
-      /// are not reported and rows are kept.
+      /// Writes once with Create, which replaces an existing file; errors are not reported and rows
+      /// are kept.
       /// </summary>
       public void flush(string file, string encode = "shift_jis")
       {
-         Write(this, file, Encoding.GetEncoding(encode), FileMode.OpenOrCreate, ",");
+         Write(this, file, Encoding.GetEncoding(encode), FileMode.Create, ",");
       }
 
       public string[] Row(int number)
@@ -201,6 +211,7 @@ namespace Velnefen.IO
          catch (NotSupportedException) { msgNum = 3; }
          catch (System.IO.PathTooLongException) { msgNum = 4; }
          catch (System.Security.SecurityException) { msgNum = 5; }
+         catch (DirectoryNotFoundException) { msgNum = 9; }
          catch (IOException) { msgNum = 6; }
          catch (SystemException) { msgNum = 7; }
          catch (Exception) { msgNum = 8; }

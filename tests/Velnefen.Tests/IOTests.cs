@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Velnefen.IO;
 using Xunit;
 
@@ -48,6 +49,47 @@ namespace Velnefen.Tests
             csv.flush();
             Assert.Equal(new[] { "a b,cd", "e,f" }, File.ReadAllLines(PathOf("out.csv"), Encoding.GetEncoding("shift_jis")));
             Assert.Equal(0, csv.RowCount);
+        }
+
+        [Fact]
+        public void CsvFlushToAFileReplacesItsContent()
+        {
+            File.WriteAllText(PathOf("out.csv"), "old,row\r\nold,row\r\n");
+            CSV csv = new CSV(1, 0);
+            csv.Add(new[] { "new" });
+            csv.flush(PathOf("out.csv"), "shift_jis");
+            Assert.Equal(new[] { "new" }, File.ReadAllLines(PathOf("out.csv")));
+        }
+
+        [Fact]
+        public void CsvKeepsItsRowsWhereFlushCannotWrite()
+        {
+            // no output file, as ColorMeCsv builds its table
+            CSV table = new CSV(2, 0);
+            table.Add(new[] { "a", "b" });
+            table.flush();
+            Assert.Equal(1, table.RowCount);
+
+            CSV rows = new CSV(new[] { new[] { "a", "b" } });
+            rows.flush();
+            Assert.Equal(1, rows.RowCount);
+
+            // the output folder is gone by the time of the flush
+            Directory.CreateDirectory(PathOf("sub"));
+            CSV csv = new CSV(2, 0, Path.Combine(PathOf("sub"), "out.csv"));
+            Directory.Delete(PathOf("sub"));
+            csv.Add(new[] { "a", "b" });
+            Assert.True(Task.Run(() => csv.flush()).Wait(10000), "flush did not return");
+            Assert.Equal(1, csv.RowCount);
+        }
+
+        [Fact]
+        public void CsvSplitsAFileWithRowsShorterThanTheWidest()
+        {
+            File.WriteAllText(PathOf("in.csv"), "a,b,c\r\nd,e\r\nf,g,h\r\n");
+            CSV[] parts = new CSV(PathOf("in.csv")).Split(2);
+            Assert.Equal(new[] { 2, 1 }, parts.Select(c => c.RowCount).ToArray());
+            Assert.Equal(new[] { "d", "e", null }, parts[0].Row(1));
         }
 
         [Fact]
