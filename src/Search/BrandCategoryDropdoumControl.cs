@@ -208,9 +208,9 @@ namespace Velnefen.Search
                 );
                 List<SiteCategory> categories = pair.SubCategory;
                 ParallelOptions _parallelOptions = new ParallelOptions();
-                // Caps at 8 parallel categories. The Math.Min means a brand with zero categories
-                // gives 0, which ParallelOptions rejects.
-                _parallelOptions.MaxDegreeOfParallelism = Math.Min(pair.SubCategory.Count, 8);
+                // Caps at 8 parallel categories and keeps at least 1, which ParallelOptions needs
+                // for a brand with zero categories.
+                _parallelOptions.MaxDegreeOfParallelism = Math.Max(Math.Min(pair.SubCategory.Count, 8), 1);
                 Parallel.ForEach(categories, _parallelOptions, (category, loopState) =>
                 {                    
                     List<string> urls = new List<string>();
@@ -277,8 +277,9 @@ namespace Velnefen.Search
 
         private void WorkerFetchAll_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Always passes an empty list; the rows have already been written to the CSV files.
-            this.FetchAllCompleted(new List<Record>());
+            // Always passes an empty list; the rows have already been written to the CSV files. A
+            // failed fetch passes its error in ErrMsg.
+            this.FetchAllCompleted(new List<Record>(), e.Error != null ? e.Error.Message : string.Empty);
         }
 
         #region イベント
@@ -330,11 +331,11 @@ namespace Velnefen.Search
         /// フェッチ完了イベントの発生
         /// 派生クラスがオーバーライドする場合は、必ず基本クラスのメソッドを呼び出すこと。
         /// </summary>
-        protected void FetchAllCompleted(List<Record> data)
+        protected void FetchAllCompleted(List<Record> data, string errMsg = "")
         {
             if (FetchAllCompletedEvent != null)
             {
-                FetchAllCompletedEvent.Invoke(this, new SearchEventArgs { DataSet = data });
+                FetchAllCompletedEvent.Invoke(this, new SearchEventArgs { DataSet = data, ErrMsg = errMsg });
             }
         }
         #endregion

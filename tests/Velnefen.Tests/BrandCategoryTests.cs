@@ -82,6 +82,22 @@ namespace Velnefen.Tests
             Assert.Equal(100, progress.Max());
         }
 
+        [Fact]
+        public void FetchAllGoesOnPastABrandWithoutCategories()
+        {
+            File.Delete("Adidas.csv");
+            List<int> progress = new List<int>();
+            ManualResetEventSlim done = new ManualResetEventSlim();
+            _control.Data = new[] { _zappos["Bogs"], _zappos["Adidas"] };
+            _control.OnProgressChanged += (sender, percentage) => progress.Add(percentage);
+            _control.OnFetchAllCompleted += (sender, e) => done.Set();
+            _control.FetchAll();
+            PumpUntil(done);
+            Assert.True(File.Exists("Adidas.csv"));
+            File.Delete("Adidas.csv");
+            Assert.Equal(100, progress.Max());
+        }
+
         /// <summary>The worker reports to the control's thread through its message loop.</summary>
         private static void PumpUntil(ManualResetEventSlim done)
         {
