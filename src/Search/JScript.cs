@@ -58,7 +58,7 @@ namespace Velnefen.Search
         public static String GetParameters(string code, string function = "eval")
         {
             string parameter = null;
-            string regExpr = string.Format(@"{0}\(\"".*\""\);", function); // match function(""aaaaa"");
+            string regExpr = string.Format(@"{0}\(\"".*?\""\);", function); // match function(""aaaaa"");
             Regex rx = new Regex(regExpr, RegexOptions.ExplicitCapture);
             Match m = rx.Match(code);
             if (m.Success)

@@ -141,6 +141,12 @@ namespace Velnefen.Tests
         }
 
         [Fact]
+        public void EvalParametersEndAtTheEvalCallOfAMinifiedLine()
+        {
+            Assert.Equal("\"({x:1})\"", JScript.GetParameters("var data = eval(\"({x:1})\"); P.register(\"ImageBlockATF\");"));
+        }
+
+        [Fact]
         public void DepartmentsAndSubcategories()
         {
             Amazon amazon = new Amazon(Nation.UnitedStates);
