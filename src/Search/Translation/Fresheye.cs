@@ -89,11 +89,11 @@ namespace Velnefen.Search.Translation
                 byte[] footer = System.Text.Encoding.UTF8.GetBytes(str);
                 byte[] articleBinary = null;
 
-                System.IO.Stream oDataStream = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(article));
+                System.IO.Stream oDataStream = new System.IO.MemoryStream(System.Text.Encoding.GetEncoding(encoding).GetBytes(article));
                 using (System.IO.BinaryReader r = new System.IO.BinaryReader(oDataStream, System.Text.Encoding.GetEncoding(encoding)))
                 {
-                    // The article is first turned into UTF-8 bytes and the raw bytes are read
-                    // back, so the encoding passed to the reader does not change what is sent.
+                    // The article is turned into bytes of the given encoding, which the form
+                    // declares in its "ie" field, and the raw bytes are read back.
                     articleBinary = r.ReadBytes((int)r.BaseStream.Length);
                 }
 
