@@ -53,6 +53,8 @@ namespace Velnefen.Tests
 
             Assert.Equal("5678", pai.SalesRank("B000SHOE01"));
             Assert.Equal("1234", pai.SalesRank("9780141439518"));
+            // the book comes after a DVD without an ISBN
+            Assert.Equal("1234", pai.SalesRank("0141439513"));
         }
 
         [Fact]

@@ -130,6 +130,32 @@ namespace Velnefen.Tests
         }
 
         [Fact]
+        public void ABritishProductPriceTableAndItsSummaryInStock()
+        {
+            Amazon amazon = new Amazon(Nation.UnitedKingdom);
+            Record wallet = new AmazonRecord(amazon, "B00UK00001", Nation.UnitedKingdom, "http://www.amazon.co.uk/gp/product/B00UK00001");
+            amazon.GetProductDetails(ref wallet);
+            Assert.Equal("£8.99", wallet.Price);
+
+            // no in-stock text is known for amazon.co.uk, so every new offer counts
+            ((AmazonRecord)wallet).UpdateSummaryInStock();
+            Assert.Equal("£ 8.50:£ 5.00:Used - Good", string.Join(":", wallet.Summary.NewLowestPrice, wallet.Summary.UsedLowestPrice, wallet.Summary.UsedCondition));
+        }
+
+        [Fact]
+        public void ABrazilianProductIsReadPastItsImages()
+        {
+            Amazon amazon = new Amazon(Nation.Brazil);
+            Record tenis = new AmazonRecord(amazon, "B00BR00001", Nation.Brazil, "http://www.amazon.com.br/gp/product/B00BR00001");
+            amazon.GetProductDetails(ref tenis);
+
+            Assert.Equal("http://www.amazon.com.br/gp/product/B00BR00001", tenis.Uri);
+            Assert.Equal("Em estoque.", tenis.Stock);
+            // the details bucket's heading is not read as a description in Portuguese
+            Assert.Equal("Tênis leve para corrida de rua.", tenis.Description);
+        }
+
+        [Fact]
         public void CanadianImagesAreReadFromAnEvalScript()
         {
             Amazon amazon = new Amazon(Nation.Canada);
@@ -156,6 +182,20 @@ namespace Velnefen.Tests
 
             SiteCategory camera = electronics.SubCategory[0];
             Assert.Equal(new[] { "Digital Cameras:800", "Lenses:434" }, amazon.Category(camera).Select(c => c["name"] + ":" + c["count"]));
+        }
+
+        [Fact]
+        public void AFrenchCategoryNamedWithJouets()
+        {
+            Amazon amazon = new Amazon(Nation.France);
+            SiteCategory toys = Category("Jouets premier âge", "http://www.amazon.fr/s/ref=sr_nr_n_3?rh=n:364206031");
+            Assert.Equal(new[] { "Hochets:312", "Tapis d'éveil:145" }, amazon.Category(toys).Select(c => c["name"] + ":" + c["count"]));
+        }
+
+        [Fact]
+        public void LoadCategoryOfASiteThatCannotBeReached()
+        {
+            Assert.False(new Amazon(Nation.Germany).LoadCategory());
         }
 
         [Fact]

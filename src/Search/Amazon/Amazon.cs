@@ -516,14 +516,14 @@ namespace Velnefen.Search.Amazon {
             _Category.Add(dir1.ToArray());
 
             // The tree is written to the per-area XML file only when the "Xml" setting under
-            // "amazon.com" is "True".
-            if (_setting["amazon.com", "Xml"].Equals("True"))
+            // "amazon.com" is "True" and departments were loaded.
+            if (dir1.Count > 0 && _setting["amazon.com", "Xml"].Equals("True"))
             {
                 CategoryExportXml(Xml);
             }
 
             
-            return true;
+            return dir1.Count > 0;
         }
         private List<SiteCategory> ScrapSubGetList(SiteCategory category) {
             List<SiteCategory> _list = new List<SiteCategory>();
@@ -698,14 +698,20 @@ namespace Velnefen.Search.Amazon {
                     }
                 }
                 // The shared SearchResults list is emptied before paging this category. The brief
-                // and detail readers use it to skip ASINs already collected.
-                SearchResults.Clear();
+                // and detail readers use it to skip ASINs already collected; categories run in
+                // parallel, so it is emptied and read under _myLock.
+                lock (_myLock)
+                {
+                    SearchResults.Clear();
+                }
                 Parallel.ForEach(urlList, new ParallelOptions { MaxDegreeOfParallelism = Math.Min(MaxDegreeOfParallelism, urlList.Count) }, (pageUrl, state) =>
                 {
-                    int total = GetPageResultNum(ref pageUrl, out countPerPage);
+                    int perPage;
+                    int total = GetPageResultNum(ref pageUrl, out perPage);
                     // Page count is 1 + total / per page. For example, 250 results at 24 per page
-                    // give 11 pages. A total that divides exactly still asks for one extra page.
-                    var records = DoScrapSub(pageUrl, 1 + total / countPerPage, briefOnly, category["name"]);
+                    // give 11 pages. A total that divides exactly still asks for one extra page. A
+                    // page whose count could not be read (per page 0) gives no records.
+                    var records = perPage == 0 ? new List<Record>() : DoScrapSub(pageUrl, 1 + total / perPage, briefOnly, category["name"]);
                     lock (_Result)
                     {
                         _Result.AddRange(records);
@@ -743,7 +749,12 @@ namespace Velnefen.Search.Amazon {
                     {
                         // Items whose ASIN is already in SearchResults are skipped. Items without
                         // an image link are skipped as well.
-                        if (SearchResults.Find(s => s.ID[Code.ASIN].Equals(result.Attributes["name"].Value)) == null)
+                        Record known;
+                        lock (_myLock)
+                        {
+                            known = SearchResults.Find(s => s.ID[Code.ASIN].Equals(result.Attributes["name"].Value));
+                        }
+                        if (known == null)
                         {
                             using (AmazonRecord record = new AmazonRecord(this, result.Attributes["name"].Value, Area, HtmlDoc.Decode(a.Attributes["href"].Value), category))
                             {
@@ -782,7 +793,12 @@ namespace Velnefen.Search.Amazon {
                     HtmlNode a = result.SelectSingleNode("./div[@class = \"image imageContainer\"]/a");
                     if (a != null)
                     {
-                        if (SearchResults.Find(s => s.ID[Code.ASIN].Equals(result.Attributes["name"].Value)) == null)
+                        Record known;
+                        lock (_myLock)
+                        {
+                            known = SearchResults.Find(s => s.ID[Code.ASIN].Equals(result.Attributes["name"].Value));
+                        }
+                        if (known == null)
                         {
                             using (AmazonRecord record = new AmazonRecord(this, Area, result, category))
                             {
@@ -1689,7 +1705,7 @@ namespace Velnefen.Search.Amazon {
                     categoryName = categoryName.Replace("&", "＆");
                     break;
                 case Nation.France:
-                    categoryName = categoryName.Replace("et", "&");
+                    categoryName = categoryName.Replace(" et ", " & ");
                     break;
             }
             try

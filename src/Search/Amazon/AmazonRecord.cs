@@ -428,8 +428,8 @@ namespace Velnefen.Search.Amazon
 
                 _summary.NewLowestPrice = HtmlDoc.FormatPrice(lowest, Engine.Site);
 
-                // get lowest price for new
-                foreach (Provider shop in _shops.Where(shop => shop.Level == 1 && shop.Stock.Contains(_chkStock[_area])))
+                // get lowest price for new (an area without an in-stock text takes every new offer)
+                foreach (Provider shop in _shops.Where(shop => shop.Level == 1 && (!_chkStock.ContainsKey(_area) || shop.Stock.Contains(_chkStock[_area]))))
                 {
                     string val = HtmlDoc.ScrapeValue(shop.Price);
 
@@ -676,7 +676,7 @@ namespace Velnefen.Search.Amazon
                             HtmlNodeCollection nodes = node.SelectNodes(".//tr");
                             foreach (HtmlNode child in nodes)
                             {
-                                var regexHonbai = new Regex(@"Price\:\$[0-9\,\.]*");
+                                var regexHonbai = new Regex(strPriceArea + @"\:[^0-9]*[0-9][0-9\,\.]*");
                                 var matchHonbai = regexHonbai.Match(child.InnerText.Trim().Replace(" ", "").Replace("\n", ""));
                                 if (matchHonbai.Success)
                                 {
@@ -688,7 +688,7 @@ namespace Velnefen.Search.Amazon
                             HtmlNodeCollection nodes2 = node.SelectNodes(".//tr");
                             foreach (HtmlNode child in nodes2)
                             {
-                                var regexHonbai = new Regex(@"Sale\:\$[0-9\,\.]*");
+                                var regexHonbai = new Regex(@"Sale\:[^0-9]*[0-9][0-9\,\.]*");
                                 var matchHonbai = regexHonbai.Match(child.InnerText.Trim().Replace(" ", "").Replace("\n", ""));
                                 if (matchHonbai.Success)
                                 {
@@ -781,7 +781,7 @@ namespace Velnefen.Search.Amazon
                     if (divBucket != null && divBucket.Count() > 0)
                     {
                         foreach (HtmlNode li in divBucket.Where(
-                            delegate(HtmlNode t) { return t.ChildNodes.FindFirst("h2") != null && HtmlDoc.Decode(t.ChildNodes.FindFirst("h2").InnerText).ToLower().Contains(_productDesc[_area]); }))
+                            delegate(HtmlNode t) { return t.ChildNodes.FindFirst("h2") != null && _productDesc.ContainsKey(_area) && HtmlDoc.Decode(t.ChildNodes.FindFirst("h2").InnerText).ToLower().Contains(_productDesc[_area]); }))
                         {
                             HtmlNode conNode = li.SelectSingleNode("./div[@class = \"content\"]");
                             if (conNode != null)
@@ -854,7 +854,7 @@ namespace Velnefen.Search.Amazon
 
             Trace.WriteLine(_area.ToString() + " is not supported!");
 
-            throw new NotSupportedException();
+            return MainImageUrl;
         }
 
         private string GetMainImageCa(HtmlNode body)

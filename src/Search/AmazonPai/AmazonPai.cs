@@ -172,9 +172,9 @@ namespace Velnefen.Search.AmazonPai
 
                         // A record is added and reported only when it passes this test, so unlike
                         // the keyword search, non-matching items raise no progress event.
-                        if (record.GetBrief(item) && key.Equals(record.ID[Code.ASIN])
+                        if (record.GetBrief(item) && (key.Equals(record.ID[Code.ASIN])
                             || key.Equals(record.ID[Code.ISBN]) || key.Equals(record.ID[Code.EAN])
-                            || key.Equals(record.ID[Code.UPC]))
+                            || key.Equals(record.ID[Code.UPC])))
                         {
                             result.Add(record);
                             this.ProgressChanged(capacity, record);
@@ -307,8 +307,8 @@ namespace Velnefen.Search.AmazonPai
                         // The code is compared with the ASIN, ISBN and EAN of each item. The first
                         // match that has a SalesRank wins.
                         if (code.Equals(item["ASIN"].InnerText)
-                            || code.Equals(item["ItemAttributes"]["ISBN"].InnerText)
-                            || code.Equals(item["ItemAttributes"]["EAN"].InnerText))
+                            || code.Equals(item["ItemAttributes"]["ISBN"]?.InnerText)
+                            || code.Equals(item["ItemAttributes"]["EAN"]?.InnerText))
                         {
                             if (item["SalesRank"] != null)
                             {
