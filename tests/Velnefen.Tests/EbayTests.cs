@@ -57,11 +57,11 @@ namespace Velnefen.Tests
             Assert.True(ebay.LoadCategory());
 
             SiteCategory[] main = ebay.MainCategories;
-            Assert.Equal(new[] { "Collectibles", "Electronics" }, Names(main));
+            Assert.Equal(new[] { "Collectibles", "Electronics", "Gift Cards & Coupons" }, Names(main));
             Assert.Equal("L0", main[0].Name);
             Assert.Equal("http://www.ebay.com/Collectibles", main[0]["url"]);
 
-            Assert.Equal(new[] { "Coins", "Stamps" }, Names(main[0].SubCategory));
+            Assert.Equal(new[] { "Coins", "Postcards", "Stamps" }, Names(main[0].SubCategory));
             SiteCategory coins = main[0].SubCategory[0];
             Assert.Equal("L1", coins.Name);
             Assert.Equal("http://www.ebay.com/sch/Coins/11116/i.html?rt=nc&LH_BIN=1&_ipg=200", coins["url"]);
@@ -85,6 +85,13 @@ namespace Velnefen.Tests
             Assert.Equal("Cameras & Photo", cameras["name"]);
             Assert.Equal("http://www.ebay.com/sch/Cameras/625/all.html", cameras["url"]);
             Assert.Equal(new[] { "Compact", "DSLR" }, Names(cameras.SubCategory.Single().SubCategory));
+
+            // The hub page's switch to the list view, which shows the switch again
+            SiteCategory postcards = main[0].SubCategory[1];
+            Assert.Equal("http://www.ebay.com/sch/Postcards/914/i.html?rt=nc&LH_BIN=1&_ipg=200", postcards["url"]);
+            Assert.Equal(new[] { "US States", "World" }, Names(postcards.SubCategory.Single().SubCategory));
+            // A top category without a list of subcategories
+            Assert.Empty(main[2].SubCategory);
         }
 
         [Fact]
@@ -169,6 +176,7 @@ namespace Velnefen.Tests
             Record only = ebay.Scrap(coins).Single();
             Assert.Equal("2020 Silver Eagle", only.Name);
             Assert.Equal("New", only.Condition);
+            Assert.Equal(new[] { "Cents", "Dollars" }, Names(coins.SubCategory));
         }
 
         [Fact]

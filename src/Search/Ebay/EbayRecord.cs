@@ -52,7 +52,7 @@ namespace Velnefen.Search.Ebay
 			try{
 				// Takes the first title block whose link carries both an itemprop of name and a
 				// title attribute.
-				foreach(var d in node.SelectNodes(".//div").Where(d => d.Attributes.Contains("class") && d.Attributes["class"].Value.Equals("ittl") && d.SelectSingleNode(".//a") != null))
+				foreach(var d in (node.SelectNodes(".//div") ?? new HtmlNodeCollection(node)).Where(d => d.Attributes.Contains("class") && d.Attributes["class"].Value.Equals("ittl") && d.SelectSingleNode(".//a") != null))
 				{
 					var a = d.SelectSingleNode(".//a");
 					if(a.Attributes.Contains("itemprop") && a.Attributes["itemprop"].Value.Equals("name") && a.Attributes.Contains("title"))
@@ -63,7 +63,7 @@ namespace Velnefen.Search.Ebay
 					}
 				}
 
-				foreach(var d in node.SelectNodes(".//div").Where(d => d.Attributes.Contains("itemprop") && d.Attributes["itemprop"].Value.Equals("price")))
+				foreach(var d in (node.SelectNodes(".//div") ?? new HtmlNodeCollection(node)).Where(d => d.Attributes.Contains("itemprop") && d.Attributes["itemprop"].Value.Equals("price")))
 				{
 					_price = d.InnerText.Trim();
 					break;
@@ -117,9 +117,8 @@ namespace Velnefen.Search.Ebay
 				if(itemSpecifics != null){
 					HtmlNode prevNodes = itemSpecifics.SelectSingleNode(".//div[contains(@class, \"u-flL iti-act-num\")]");
 					if(prevNodes != null){
-						// The pattern also matches an empty string, so Success is always true and
-						// the value is empty when the text starts with a non-digit.
-						Regex reg = new Regex ("[0-9]*");
+						// The first run of digits, after any label such as "eBay item number:".
+						Regex reg = new Regex ("[0-9]+");
 						Match m = reg.Match(prevNodes.InnerText.Replace("\n", ""));
 						if(m.Success){
 							ID[Code.OTHER] = m.Value;

@@ -218,8 +218,10 @@ namespace Velnefen.Search.Ebay
                 return _result;
 
             var li_set = cat.SelectNodes(@".//ul/li");
-            // The parallel degree is capped by the number of list items. If there are no items,
-            // li_set is null and the call throws into the outer catch.
+            // A block without list items has no subcategories.
+            if (li_set == null)
+                return _result;
+            // The parallel degree is capped by the number of list items.
             ParallelOptions par = new ParallelOptions() { MaxDegreeOfParallelism = Math.Min(li_set.Count(), MaxDegreeOfParallelism) };
             Parallel.ForEach(li_set, par, (div) =>
             {
@@ -265,12 +267,13 @@ namespace Velnefen.Search.Ebay
                 if (htmlDoc == null || htmlDoc.DocumentNode == null) throw new Exception();
                 HtmlNode body = htmlDoc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
                 //Check if exist extra display-setting
-                if (body.SelectSingleNode(@".//div[@class = ""preferSRE""]") != null && body.SelectSingleNode(@".//div[@class = ""preferSRE""]/a") != null)
+                if (body.SelectSingleNode(@".//div[@class = ""preferSRE""]") != null && body.SelectSingleNode(@".//div[@class = ""preferSRE""]/a") != null
+                    && !url.Equals(body.SelectSingleNode(@".//div[@class = ""preferSRE""]/a").Attributes["href"].Value + @"?rt=nc&LH_BIN=1&_ipg=200"))
                 {
                     //process without extra display-setting
                     c["url"] = body.SelectSingleNode(@".//div[@class = ""preferSRE""]/a").Attributes["href"].Value + @"?rt=nc&LH_BIN=1&_ipg=200";
                     // After the URL is switched to the plain display, the same category is loaded
-                    // again. If that page also offers the switch, the recursion does not stop.
+                    // again. A page whose switch leads to itself is read as it is.
                     return _LoadCategory(ref c, level, progress);
                 }
                 //Check if exist "shop by category"
@@ -1009,13 +1012,10 @@ namespace Velnefen.Search.Ebay
                                     if(dummy!=0)
                                     {
                                         var childNodes = new List<SiteCategory>();
-                                        // This empties the original category's children. Only the
-                                        // first matching condition gets the filtered subtree, and
-                                        // later variants find no children left.
-                                        while (category.ChildNodes.Count > 0)
+                                        // Each matching condition gets the filtered subtree of the
+                                        // original category's children, which stay in place.
+                                        foreach (XmlNode node in category.ChildNodes)
                                         {
-                                            XmlNode node = category.FirstChild;
-                                            category.RemoveChild(node);
                                             childNodes.AddRange(SetFilterCondition(new SiteCategory(node), cond));
                                         }
                                         foreach (var c in childNodes)
@@ -1037,10 +1037,8 @@ namespace Velnefen.Search.Ebay
                                     if (dummy != 0)
                                     {
                                         var childNodes = new List<SiteCategory>();
-                                        while (category.ChildNodes.Count > 0)
+                                        foreach (XmlNode node in category.ChildNodes)
                                         {
-                                            XmlNode node = category.FirstChild;
-                                            category.RemoveChild(node);
                                             childNodes.AddRange(SetFilterCondition(new SiteCategory(node), cond));
                                         }
                                         foreach (var c in childNodes)
