@@ -154,6 +154,23 @@ namespace Velnefen.Tests
             Assert.Equal(2, ccr.MainCategories.Length);
         }
 
+        /// <summary>Ccr at an address that no page answers.</summary>
+        private class CcrElsewhere : Ccr
+        {
+            public CcrElsewhere()
+            {
+                Site = "http://ccr.com.tw";
+            }
+        }
+
+        [Fact]
+        public void LoadCategoryFailsWhenTheHomePageCannotBeRead()
+        {
+            Ccr ccr = new CcrElsewhere();
+            Assert.False(ccr.LoadCategory());
+            Assert.Empty(ccr.MainCategories);
+        }
+
         private static Record Item(List<Record> records, string name)
         {
             return records.Single(r => r.Name == name);

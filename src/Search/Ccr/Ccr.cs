@@ -108,9 +108,8 @@ namespace Velnefen.Search.Ccr
             }
             catch (Exception)
             {
+                return false;
             }
-            // Any failure during parsing is swallowed. Whatever categories were built before it
-            // are still sorted, stored and reported as success.
             mainCategory.Sort(CompareByCategoryName);
             _Category.Add(mainCategory.ToArray());
             if (_setting["ccr.com.tw", "Xml"].Equals("True"))
