@@ -164,6 +164,29 @@ namespace Velnefen.Tests
             // Without the address paragraph, the star class alone.
             Assert.True(records.Single(r => r.Name == "Sukhumvit Inn").GetExtendedInfo(out info));
             Assert.Equal(new[] { "3", "", "ประเทศไทย" }, new[] { info["star_rank"], info["address"], info["country"] });
+            // A photo with neither title nor strong text keeps its place with an empty description.
+            Assert.Equal(new[] { "http://pix.agoda.net/2/facade.jpg", "", "http://pix.agoda.net/2/room.jpg", "ห้องพัก" },
+                new[] { info["photo1_url"], info["photo1_description"], info["photo2_url"], info["photo2_description"] });
+        }
+
+        [Fact]
+        public void ScrapReadsEachHotelPageWhateverItsFacilities()
+        {
+            Agoda agoda = new Agoda();
+            agoda.LoadCategory();
+            var infos = HotelWorld.Infos(agoda.Scrap(SiteCategory.Get(agoda.MainCategories, "Phuket, Thailand", "L2")));
+
+            // Only the hotel's facility list counts, not the room's, and the page is read on to the name.
+            IDictionary<string, string> patong = infos["Patong Bay Resort"];
+            Assert.Equal(new[] { "True", "True", "False", "ป่าตอง เบย์ รีสอร์ท", "4" },
+                new[] { patong["สระว่ายน้ำกลางแจ้ง"], patong["ตู้นิรภัย"], patong["ห้องฟิตเนส"], patong["NameThailand"], patong["star_rank"] });
+            // A facility list without entries.
+            IDictionary<string, string> kata = infos["Kata Villa"];
+            Assert.Equal(new[] { "FALSE", "กะตะ วิลล่า", "3.5" }, new[] { kata["สปา"], kata["NameThailand"], kata["star_rank"] });
+
+            // A hotel whose page can't be had keeps the name and link of the list.
+            IDictionary<string, string> rivoli = HotelWorld.Infos(agoda.Scrap(SiteCategory.Get(agoda.MainCategories, "Paris, France", "L2")))["Hotel Rivoli"];
+            Assert.Equal(new[] { "http://www.agoda.co.th/europe/france/paris/hotel_rivoli.html", "" }, new[] { rivoli["URL"], rivoli["NameThailand"] });
         }
     }
 }

@@ -74,10 +74,11 @@ namespace Velnefen.Search.Hotel {
         /// <summary>
         /// Reads world.html: each continent heading (p) pairs by position with the content div that
         /// follows it, so the tree is built only when both counts match. Any error leaves a partial
-        /// or empty list, which is still stored and reported as success.
+        /// or empty list, which is still stored but reported as failure, as is an empty tree.
         /// </summary>
         public override bool LoadCategory() {
             List<SiteCategory> list = new List<SiteCategory>();
+            bool success = false;
             try {
                 String url = Site + @"/world.html";
                 HtmlDocument htmldoc = base.htmldoc.Get(url, "UTF-8");
@@ -131,6 +132,7 @@ namespace Velnefen.Search.Hotel {
                         }
                     }
                 }
+                success = list.Count > 0;
             }
             catch (Exception) {
             }
@@ -142,7 +144,7 @@ namespace Velnefen.Search.Hotel {
             // The tree is exported to XML only when the agoda.com setting reads "True".
             if (_setting["agoda.com", "Xml"].Equals("True"))
                 CategoryExportXml(Xml);
-            return true;
+            return success;
         }
 
         /// <summary>

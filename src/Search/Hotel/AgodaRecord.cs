@@ -212,8 +212,8 @@ namespace Velnefen.Search.Hotel
             };
         /// <summary>
         /// Hotel name keyed by the language in CurrentArea at fetch time; GetExtendedInfo reads the
-        /// entry for CurrentArea, so it throws if the area changed after the fetch or the name span
-        /// was absent.
+        /// entry for CurrentArea, empty if the area changed after the fetch or the name span was
+        /// absent.
         /// </summary>
         private IDictionary<Nation, string> _nameDic = new Dictionary<Nation, string>();
 
@@ -295,8 +295,7 @@ namespace Velnefen.Search.Hotel
                             // data-original or title throws and ends the whole parse.
                             _imageUri.Add(pics1.Attributes["data-original"].Value);
                             // URLs and descriptions are paired by index when written out, so a
-                            // photo with neither a title nor a strong tag leaves the two lists out
-                            // of step.
+                            // photo with neither a title nor a strong tag gets an empty description.
                             if (!pics1.Attributes["title"].Value.Equals(""))
                             {
                                 _imageDesc.Add(pics1.Attributes["title"].Value);
@@ -304,10 +303,7 @@ namespace Velnefen.Search.Hotel
                             else
                             {//include both featured and non-featured searches. for non-featured the tag will be different. 
                                 HtmlNode title_node=pics.SelectSingleNode(".//strong");
-                                if(title_node!=null)
-                                {
-                                    _imageDesc.Add(HtmlDoc.Decode(title_node.InnerText));
-                                }
+                                _imageDesc.Add(title_node != null ? HtmlDoc.Decode(title_node.InnerText) : string.Empty);
                             }
                         }
                     }
@@ -317,12 +313,15 @@ namespace Velnefen.Search.Hotel
                 HtmlNode feature_content_node=html.SelectSingleNode(".//div[@class = \"content_facility\"]");
                 if(feature_content_node != null)
                 {
-                    // Searches the whole body, not only the facility div; black marks an available
-                    // facility and gray an unavailable one. A repeated label throws on Add.
-                    HtmlNodeCollection features = html.SelectNodes(".//p[@class = \"black\"]|.//p[@class = \"gray\"]");
-                    foreach (HtmlNode feature in features)
+                    // Searches the facility div only; black marks an available facility and gray an
+                    // unavailable one. A repeated label keeps its last mark.
+                    HtmlNodeCollection features = feature_content_node.SelectNodes(".//p[@class = \"black\"]|.//p[@class = \"gray\"]");
+                    if (features != null)
                     {
-                        _feature.Add(feature.InnerText, feature.Attributes["class"].Value.Equals("black"));
+                        foreach (HtmlNode feature in features)
+                        {
+                            _feature[feature.InnerText] = feature.Attributes["class"].Value.Equals("black");
+                        }
                     }
                 }
 
@@ -517,7 +516,7 @@ namespace Velnefen.Search.Hotel
         {
             _info["URL"] = _link;
             _info["Name"] = _name;
-            _info["Name" + AgodaRecord.CurrentArea] = this._nameDic[CurrentArea];
+            _info["Name" + AgodaRecord.CurrentArea] = this._nameDic.ContainsKey(CurrentArea) ? this._nameDic[CurrentArea] : string.Empty;
             _info["continent"] = _continent;
             _info["country"] = _country;
             for (int i = 0; i < _area.Length; i++)
