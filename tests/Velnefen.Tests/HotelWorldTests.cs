@@ -159,6 +159,8 @@ namespace Velnefen.Tests
             Assert.Equal("13.7400,100.4950", inn["latitude"] + "," + inn["longitude"]);
             Assert.Equal("バンコク", inn["area_1"]);
             Assert.Equal("Riverside Inn", infos["シーロム・ホテル"]["name_en"]);
+            // Each hotel page reads through, so refreshing its details succeeds.
+            Assert.All(records, r => Assert.True(r.RefreshDetails()));
         }
 
         [Fact]

@@ -182,21 +182,24 @@ namespace Velnefen.Search.Hotel
 						cat["nation"] = japan ? "jp" : "";
 						cat["type"] = navi;
 						// A Japanese hotel entry is swapped for the matching hotel-search area,
-						// which is loaded once and shared across threads.
+						// which is loaded once and shared across threads; loading and renaming it
+						// are locked.
 						if(japan && li.SelectSingleNode("./img").Attributes["alt"].Value.Contains("ホテル")){
-							if(_japanHotelList == null){
-								_japanHotelList = _LoadCategoryJpHotel();
-							}
-							// Takes the first hotel area whose name contains the prefecture name;
-							// that shared entry is renamed in place.
-							var jp = _japanHotelList.FirstOrDefault(h => h["name"].Contains(site["name"]));
-							if(jp != null){
-								jp["name"] = cat["name"];
-								jp["csvName"] = cat["csvName"];
-								jp["type"] = navi;
-								_list.Add(jp);
-							}else{
-								_list.Add(cat);
+							lock (_myLock) {
+								if(_japanHotelList == null){
+									_japanHotelList = _LoadCategoryJpHotel();
+								}
+								// Takes the first hotel area whose name contains the prefecture name;
+								// that shared entry is renamed in place.
+								var jp = _japanHotelList.FirstOrDefault(h => h["name"].Contains(site["name"]));
+								if(jp != null){
+									jp["name"] = cat["name"];
+									jp["csvName"] = cat["csvName"];
+									jp["type"] = navi;
+									_list.Add(jp);
+								}else{
+									_list.Add(cat);
+								}
 							}
 						}else{
 							_list.Add(cat);

@@ -38,8 +38,7 @@ namespace Velnefen.Search.Hotel {
 
         /// <summary>
         /// Fills _info from the detail page. Any failure, including a missing breadcrumb or a null
-        /// node, is caught and only traced under "Check", and the method returns false even when
-        /// every field was read.
+        /// node, is caught and only traced under "Check", and the method then returns false.
         /// </summary>
         public override bool RefreshDetails() {
             bool res = false;
@@ -156,7 +155,7 @@ namespace Velnefen.Search.Hotel {
                     else if (one.InnerText.Contains("利用形態："))
                         _info["good_for"] = HtmlDoc.Decode(one.SelectSingleNode("./dd").InnerText);
                 }
-
+                res = true;
             }
             catch (Exception) {
                 System.Diagnostics.Trace.WriteLine(_link, "Check");
