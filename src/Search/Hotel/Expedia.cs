@@ -71,7 +71,7 @@ namespace Velnefen.Search.Hotel
 
             _Category.Add(main.ToArray());
 
-            return true;
+            return jpHotels.Count > 0 && overHotels.Count > 0;
         }
 
         private List<SiteCategory> _LoadCategoryJp()

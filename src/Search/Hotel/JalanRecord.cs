@@ -173,10 +173,9 @@ namespace Velnefen.Search.Hotel
                             }
                             else
                             {
-                                // TrimStart removes any leading characters that occur in the key's
-                                // own text, so a value starting with one of those characters loses
-                                // it as well.
-                                _infomation[key] = Velnefen.Net.HtmlDoc.Decode(node.InnerText).Trim().TrimStart(key.ToCharArray()).Trim();
+                                // The row's text starts with its label (the key), which is cut off.
+                                string text = Velnefen.Net.HtmlDoc.Decode(node.InnerText).Trim();
+                                _infomation[key] = (text.StartsWith(key) ? text.Substring(key.Length) : text).Trim();
                             }
                         }
                     }
