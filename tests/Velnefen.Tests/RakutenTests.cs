@@ -90,6 +90,18 @@ namespace Velnefen.Tests
         }
 
         [Fact]
+        public void CategoryReadsALevelOfMoreThanAHundredCategories()
+        {
+            const string coins = "http://www.rakuten.com/SR/SearchResults.aspx?&sid=33";
+            List<SiteCategory> cats = new Rakuten().Category(coins).ToList();
+
+            Assert.Equal(101, cats.Count);
+            SiteCategory last = cats.Single(c => c["name"] == "2013");
+            Assert.Equal(coins + "&tcid=7113", last["url"]);
+            Assert.Equal("54", last["count"]);
+        }
+
+        [Fact]
         public void ScrapReadsEachLeafPageByPageAndALargeLeafBrandByBrand()
         {
             Rakuten r = new Rakuten();

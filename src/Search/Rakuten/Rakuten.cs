@@ -766,10 +766,7 @@ namespace Velnefen.Search.Rakuten
         }
         private IEnumerable<SiteCategory> _ParseSubCategory(string url, string body, int level)
         {
-            // At most 100 categories fit per level. A 101st throws IndexOutOfRange, which is not
-            // caught here.
-            SiteCategory[] list = new SiteCategory[100];
-            int i = 0;
+            List<SiteCategory> list = new List<SiteCategory>();
             //{ "count": 21243, "id": 3016, "name": "Fountain Pen Inks", "children": [{ "count": 89, "id": 16570, "name": "Bottled Ink", "children": [] },
             Regex myRegex = new Regex("\\{\"id\":[0-9]*, \"name\":\"[^\"]*\", \"count\":[0-9]*[\\},]");
             MatchCollection matches = myRegex.Matches(body);
@@ -829,7 +826,7 @@ namespace Velnefen.Search.Rakuten
                         {
                             result.AppendChild(item);
                         }
-                        list[i++] = result;
+                        list.Add(result);
                         // The children's text is taken out of body so that later matches of those
                         // nodes are skipped at this level.
                         body = body.Replace(next, "");
@@ -848,7 +845,7 @@ namespace Velnefen.Search.Rakuten
                         result["url"] = url + "&tcid=" + cid;
                         result["id"] = cid;
                         result["count"] = ccnt;
-                        list[i++] = result;
+                        list.Add(result);
                     }
                     else
                     {
