@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Xml;
 using Velnefen.Search;
 using Velnefen.Search.Rakuten;
 using Xunit;
@@ -190,6 +191,16 @@ namespace Velnefen.Tests
             Assert.Equal("540円", genmai.Price);
             Assert.Equal("http://item.rakuten.co.jp/teashop/genmai-02/", genmai.Uri);
             Assert.Equal("genmai-02", genmai.ID[Code.OTHER]);
+        }
+
+        [Fact]
+        public void JpScrapOfASearchWithoutHitsGivesNoRecords()
+        {
+            SiteCategory search = new SiteCategory(new XmlDocument(), "L0");
+            search["name"] = "抹茶 ラーメン";
+            search["url"] = "http://search.rakuten.co.jp/search/mall?v=&s=&p=&min=&max=&g=&sitem=matcha+ramen&st=&nitem=";
+
+            Assert.Empty(new RakutenJp().Scrap(search));
         }
 
         [Fact]

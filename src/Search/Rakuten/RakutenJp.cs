@@ -397,6 +397,8 @@ namespace Velnefen.Search.Rakuten
             string _url = string.Format("{0}-min.{1}-max.{2}", url, min, max);
             int numberPerPage;
             int _resultNum = GetPageResultNum(ref _url, out numberPerPage);
+            // A slice without the count box (no hits) has no pages.
+            if (numberPerPage == 0) return li;
             // A price range is split in half only while its result count would need more than
             // _MaxPage pages and the range is wider than 100; narrower ranges are kept even if
             // some pages stay unreachable, which stops the recursion. Example: 70,000 results at
@@ -425,6 +427,8 @@ namespace Velnefen.Search.Rakuten
             List<SiteCategory> li = new List<SiteCategory>();
             int numberPerPage;
             int _resultNum = GetPageResultNum(ref url, out numberPerPage);
+            // A search without the count box (no hits) has no pages.
+            if (numberPerPage == 0) return li;
             // When the whole result set needs more than _MaxPage pages, the search restarts as
             // price slices covering 0 to 10,000,000, each of which may split further in the ranged
             // overload.
@@ -449,6 +453,7 @@ namespace Velnefen.Search.Rakuten
         {
             var _list = new List<Record>();
             var li = getPageList(url);
+            if (li.Count == 0) return _list;
             // Page lists run at a quarter of the parallelism because each one starts its own
             // parallel page loop in DoScrapSub.
             Parallel.ForEach(li, new ParallelOptions() { MaxDegreeOfParallelism = Math.Min(li.Count(), MaxDegreeOfParallelism / 4) }, (_cat, state) =>
