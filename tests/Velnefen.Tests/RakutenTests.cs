@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Xml;
 using Velnefen.Search;
 using Velnefen.Search.Rakuten;
 using Xunit;
@@ -87,6 +88,18 @@ namespace Velnefen.Tests
             Assert.Equal(Books + "&tcid=3016", fiction["url"]);
             Assert.Equal("Fantasy,Mystery", Names(fiction.SubCategory));
             Assert.Equal(Books + "&tcid=3018", Child(fiction, "Fantasy")["url"]);
+        }
+
+        [Fact]
+        public void CategoryReadsALevelOfMoreThanAHundredCategories()
+        {
+            const string coins = "http://www.rakuten.com/SR/SearchResults.aspx?&sid=33";
+            List<SiteCategory> cats = new Rakuten().Category(coins).ToList();
+
+            Assert.Equal(101, cats.Count);
+            SiteCategory last = cats.Single(c => c["name"] == "2013");
+            Assert.Equal(coins + "&tcid=7113", last["url"]);
+            Assert.Equal("54", last["count"]);
         }
 
         [Fact]
@@ -178,6 +191,16 @@ namespace Velnefen.Tests
             Assert.Equal("540円", genmai.Price);
             Assert.Equal("http://item.rakuten.co.jp/teashop/genmai-02/", genmai.Uri);
             Assert.Equal("genmai-02", genmai.ID[Code.OTHER]);
+        }
+
+        [Fact]
+        public void JpScrapOfASearchWithoutHitsGivesNoRecords()
+        {
+            SiteCategory search = new SiteCategory(new XmlDocument(), "L0");
+            search["name"] = "抹茶 ラーメン";
+            search["url"] = "http://search.rakuten.co.jp/search/mall?v=&s=&p=&min=&max=&g=&sitem=matcha+ramen&st=&nitem=";
+
+            Assert.Empty(new RakutenJp().Scrap(search));
         }
 
         [Fact]
