@@ -31,6 +31,7 @@ namespace Velnefen.Tests
     public class ZapposTests
     {
         private const string Shoes = "http://www.zappos.com/adidas-shoes";
+        private const string AsicsShoes = "http://www.zappos.com/asics-shoes";
 
         public ZapposTests()
         {
@@ -86,6 +87,15 @@ namespace Velnefen.Tests
             Assert.Empty(pages);
         }
 
+        [Fact]
+        public void DoReadsACategoryCountedInThousands()
+        {
+            List<Record> records = new Zappos().Do(new Condition { Category = AsicsShoes });
+            Assert.Equal(new[] { "Gel-Kayano", "Gel-Nimbus" }, records.Select(r => r.Name));
+            List<string> pages = new List<string>();
+            Assert.Equal(1234, new Zappos().Do(new Condition { Category = AsicsShoes }, ref pages));
+        }
+
         private static List<SearchEventArgs> RunAsync(Zappos zappos, string url)
         {
             List<SearchEventArgs> events = new List<SearchEventArgs>();
@@ -114,6 +124,25 @@ namespace Velnefen.Tests
             Assert.Equal(0, events.Count(e => e.Count != 0));
             Assert.Equal(100.0, events.Last().Progress);
             Assert.Equal(2, zappos.temp.Count);
+        }
+
+        [Fact]
+        public void DoAsyncAgainBeforeTheFirstEndsKeepsTheSearchesApart()
+        {
+            Zappos zappos = new Zappos();
+            CountdownEvent done = new CountdownEvent(2);
+            EventHandler handler = (sender, e) =>
+            {
+                SearchEventArgs ev = (SearchEventArgs)e;
+                if (ev.Product == null && (int)ev.Progress == 100 && !done.IsSet)
+                    done.Signal();
+            };
+            zappos.OnProgressChanged += handler;
+            Assert.True(zappos.DoAsync(new Condition { Category = Shoes }));
+            Assert.True(zappos.DoAsync(new Condition { Category = AsicsShoes }));
+            Assert.True(done.Wait(10000), "no Progress of 100");
+            zappos.OnProgressChanged -= handler;
+            Assert.Equal(new[] { "Gel-Kayano", "Gel-Nimbus" }, zappos.temp.Select(r => r.Name));
         }
 
         [Fact]
@@ -216,6 +245,23 @@ namespace Velnefen.Tests
         }
 
         [Fact]
+        public void YesAsiaFindsAProductNumberWithASpaceAndAPlusAndCountsWithCommas()
+        {
+            List<Record> records = new Ccr().Do(new Condition { Category = "http://www.ccr.com.tw/category.php?i=22" });
+
+            // UPCH-9 (CD+DVD): 1,234 results in either language.
+            IDictionary<string, string> five = Music.Info(Item(records, "Album Five"));
+            Assert.Equal("2015-03-04", five["発売日"]);
+            Assert.Equal("2015-03-04", five["Release Date"]);
+            Assert.Equal("http://www.yesasia.com/global/album-five/1005-0-0-0-en/info.html", five["URL(YesAsia)"]);
+
+            // Japanese: found among 1,234 out-of-stock items.
+            IDictionary<string, string> six = Music.Info(Item(records, "Album Six"));
+            Assert.Equal("2015-03-04", six["発売日"]);
+            Assert.Equal("http://www.yesasia.com/global/album-five/1005-0-0-0-ja/info.html", six["URL(YesAsia)"]);
+        }
+
+        [Fact]
         public void ScrapTakesTheChildrenThenTheCategoryItself()
         {
             Ccr ccr = new Ccr();
@@ -295,6 +341,9 @@ namespace Velnefen.Tests
             List<Record> records = new _5Music().Scrap(Category("A", Site + "listartb.asp", "stxt=A&area=x"));
             Assert.Equal(new[] { "1002" }, records.Select(r => r.Name));
             Assert.Equal(Site + "CDList-C.asp?cdno=1002", records[0].Uri);
+            // A list with a select box of pages posts the category's body again with each page.
+            records = new _5Music().Scrap(Category("B", Site + "listartb.asp", "stxt=B&area=x"));
+            Assert.Equal(new[] { "1001", "1003" }, records.Select(r => r.Name).OrderBy(n => n));
         }
 
         [Fact]

@@ -109,8 +109,8 @@ namespace Velnefen.Search.YesAsia
 
         private string _GetPostArticle(string keyword)
         {
-            // The keyword goes into the form body as given, with no URL encoding applied here.
-            return string.Format("idf0_hf_0=&search={0}&searchHandlerBeanId=browse.search.handler", keyword);
+            // The keyword goes into the form body URL-encoded in UTF-8, the encoding GetByPost sends.
+            return string.Format("idf0_hf_0=&search={0}&searchHandlerBeanId=browse.search.handler", HttpUtility.UrlEncode(keyword));
         }
 
         private List<Record> DoSearch(string keyword, int capacity)
@@ -141,6 +141,11 @@ namespace Velnefen.Search.YesAsia
                 // Get a brief of albums.
                 foreach (HtmlNode dd in body.SelectNodes(@".//dd[@class = ""description""]"))
                 {
+                    // A capacity of 0 means no limit.
+                    if (capacity > 0 && list.Count >= capacity)
+                    {
+                        break;
+                    }
                     HtmlNode a = dd.SelectSingleNode(@"./a[@class = ""title""]");
                     if (a != null)
                     {
@@ -174,7 +179,7 @@ namespace Velnefen.Search.YesAsia
             try
             {
                 // Get number of query result.
-                Regex regex = new Regex(keyword + "の検索結果 \\(全[0-9 ]*件\\)");
+                Regex regex = new Regex(Regex.Escape(keyword) + "の検索結果 \\(全[0-9, ]*件\\)");
                 Match m = regex.Match(resultmsg_div.InnerText);
                 if (m.Success)
                 {
@@ -191,11 +196,11 @@ namespace Velnefen.Search.YesAsia
                 {
                     HtmlNode a_node = outofstock_a.First();
                     resultmsg_div = a_node.ParentNode;
-                    regex = new Regex("\\([0-9]*\\)");
+                    regex = new Regex("\\([0-9,]*\\)");
                     m = regex.Match(resultmsg_div.InnerText);
                     if (m.Success)
                     {
-                        result_number = int.Parse(m.Value.Replace("(", "").Replace(")", ""));
+                        result_number = int.Parse(m.Value.Replace("(", "").Replace(")", "").Replace(",", ""));
                     }
                     if (result_number > 0)
                     {
@@ -223,12 +228,12 @@ namespace Velnefen.Search.YesAsia
             try
             {
                 // Get number of query result.
-                Regex regex = new Regex("Your search results for \"" + keyword + "\" \\([0-9]* results\\)");
+                Regex regex = new Regex("Your search results for \"" + Regex.Escape(keyword) + "\" \\([0-9,]* results\\)");
                 Match m = regex.Match(resultmsg_div.InnerText);
                 if (m.Success)
                 {
-                    // The pattern allows only digits, so a count written with a comma fails to
-                    // match and stays 0.
+                    // The pattern allows digits and commas; the commas are stripped before parsing,
+                    // so "(1,234 results)" gives 1234.
                     result_number = int.Parse(m.Value.Replace("Your search results for \"" + keyword + "\" (", "").Replace(" results)", "").Replace(",", ""));
                 }
 
@@ -238,11 +243,11 @@ namespace Velnefen.Search.YesAsia
                 {
                     HtmlNode a_node = outofstock_a.First();
                     resultmsg_div = a_node.ParentNode;
-                    regex = new Regex("\\([0-9]*\\)");
+                    regex = new Regex("\\([0-9,]*\\)");
                     m = regex.Match(resultmsg_div.InnerText);
                     if (m.Success)
                     {
-                        result_number = int.Parse(m.Value.Replace("(", "").Replace(")", ""));
+                        result_number = int.Parse(m.Value.Replace("(", "").Replace(")", "").Replace(",", ""));
                     }
                     if (result_number > 0)
                     {

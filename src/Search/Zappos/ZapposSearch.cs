@@ -377,9 +377,9 @@ namespace Velnefen.Search.Zappos
                     {
                         string s = div.InnerText.Replace("\"", "");
                         // The number sits between "we found" and "items"; e.g. "we found 1,234
-                        // items" fails Int32.Parse and yields 0.
+                        // items" gives 1234 once the commas are stripped.
                         string[] e = s.Split(new string[] { "we found", "items" }, StringSplitOptions.None);
-                        result = Int32.Parse(e[1]);
+                        result = Int32.Parse(e[1].Replace(",", ""));
                         break;
                     }
                 }
@@ -403,16 +403,17 @@ namespace Velnefen.Search.Zappos
         }
 
         /// <summary>
-        /// Filled by the background task of DoAsync; cleared at the start of each call.
+        /// Filled by the background task of DoAsync; each call starts a new list, so a task still
+        /// running from an earlier call fills its own list.
         /// </summary>
         public List<Record> temp = new List<Record>();
         public override bool DoAsync(Condition cond)
         {
-            temp.Clear();
+            List<Record> list = temp = new List<Record>();
 
             Task.Factory.StartNew(() =>
                 {
-                    _GetProductListFromCategory(cond.Category, ref temp);
+                    _GetProductListFromCategory(cond.Category, ref list);
                     return;
                 });
             return true;

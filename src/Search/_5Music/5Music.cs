@@ -213,9 +213,9 @@ namespace Velnefen.Search._5Music
                 Boolean isPost = page.needPostRsq && !url.Contains("listartb.asp");
                 // A POST page's URL is split at the first "?" into the form action and its query
                 // string, and the query string becomes the prefix of each page's post body.
-                // Results from listartb.asp are not split. For "listartb.asp?x=1" the action would
-                // be "listartb.asp" with prefix "x=1".
-                hasMore = this._pageList(doc, out pageList, isPost ? url.Substring(0, url.IndexOf("?")) : "", isPost ? url.Substring(url.IndexOf("?") + 1) : "");//還有其他頁則 hasMore = True
+                // Results from listartb.asp are not split: its pages post to the same URL with the
+                // category's own post body as the prefix.
+                hasMore = this._pageList(doc, out pageList, isPost ? url.Substring(0, url.IndexOf("?")) : (page.needPostRsq ? url : ""), isPost ? url.Substring(url.IndexOf("?") + 1) : page["post"]);//還有其他頁則 hasMore = True
                 // When there is no page index, the category is one result page. It is recorded as
                 // "Page1" and still counts as having pages, so Scrap fetches it.
                 if (!hasMore)
