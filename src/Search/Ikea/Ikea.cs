@@ -17,7 +17,7 @@ namespace Velnefen.Search.Ikea
         /// </summary>
         private static Dictionary<string,string> area = new Dictionary<string,string>(){{"jp","/jp/ja"}};
         /// <summary>
-        /// Search keywords are appended directly after "query=".
+        /// Search keywords are appended URL-encoded after "query=".
         /// </summary>
         private static string urlQuery = site + area["jp"] +  "/search/?query=";
         /// <summary>
@@ -65,9 +65,9 @@ namespace Velnefen.Search.Ikea
         public static List<IkeaRecord> Search(string keywords)
         {
             //  キーワード置換
-            string keySearch = keywords.Replace(" ", "+");
+            string keySearch = System.Web.HttpUtility.UrlEncode(keywords);
             HtmlDoc hd = new HtmlDoc();
-            // Spaces become '+'. Other characters are passed unescaped.
+            // Spaces become '+', and '&', '#', '%', '+' and non-ASCII characters are escaped in UTF-8.
             Velnefen.Search.HtmlParser.HtmlDocument htmldoc = hd.Get(urlQuery + keySearch, "UTF-8");
             List<IkeaRecord> list = new List<IkeaRecord>();
 

@@ -305,10 +305,15 @@ namespace Velnefen.Search.Ikea
             {
                 if (response.ContentType.StartsWith("image", StringComparison.OrdinalIgnoreCase))
                 {
+                    // GDI+ reads a bitmap's stream for the bitmap's whole life, so the picture is
+                    // copied into a memory stream that stays open with it.
+                    MemoryStream image = new MemoryStream();
                     using (Stream value = response.GetResponseStream())
                     {
-                        _image = new Bitmap(value);
+                        value.CopyTo(image);
                     }
+                    image.Position = 0;
+                    _image = new Bitmap(image);
                     return true;
                 }
             }
