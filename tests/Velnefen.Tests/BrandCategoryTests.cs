@@ -72,29 +72,15 @@ namespace Velnefen.Tests
         {
             List<int> progress = new List<int>();
             ManualResetEventSlim done = new ManualResetEventSlim();
-            _control.Data = new[] { _zappos["Adidas"], _zappos["Asics"] };
-            _control.OnProgressChanged += (sender, percentage) => progress.Add(percentage);
-            _control.OnFetchAllCompleted += (sender, e) => done.Set();
-            _control.FetchAll();
-            PumpUntil(done);
-            File.Delete("Adidas.csv");
-            File.Delete("Asics.csv");
-            Assert.Equal(100, progress.Max());
-        }
-
-        [Fact]
-        public void FetchAllGoesOnPastABrandWithoutCategories()
-        {
-            File.Delete("Adidas.csv");
-            List<int> progress = new List<int>();
-            ManualResetEventSlim done = new ManualResetEventSlim();
-            _control.Data = new[] { _zappos["Bogs"], _zappos["Adidas"] };
+            // Bogs has no categories; the fetch goes on past it.
+            _control.Data = new[] { _zappos["Bogs"], _zappos["Adidas"], _zappos["Asics"] };
             _control.OnProgressChanged += (sender, percentage) => progress.Add(percentage);
             _control.OnFetchAllCompleted += (sender, e) => done.Set();
             _control.FetchAll();
             PumpUntil(done);
             Assert.True(File.Exists("Adidas.csv"));
             File.Delete("Adidas.csv");
+            File.Delete("Asics.csv");
             Assert.Equal(100, progress.Max());
         }
 
