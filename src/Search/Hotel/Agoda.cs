@@ -74,7 +74,8 @@ namespace Velnefen.Search.Hotel {
         /// <summary>
         /// Reads world.html: each continent heading (p) pairs by position with the content div that
         /// follows it, so the tree is built only when both counts match. Any error leaves a partial
-        /// or empty list, which is still stored but reported as failure, as is an empty tree.
+        /// or empty list, which is still stored but is not exported and is reported as failure, as
+        /// is an empty tree.
         /// </summary>
         public override bool LoadCategory() {
             List<SiteCategory> list = new List<SiteCategory>();
@@ -141,8 +142,9 @@ namespace Velnefen.Search.Hotel {
             _Category.Add(list.ToArray());
 
 
-            // The tree is exported to XML only when the agoda.com setting reads "True".
-            if (_setting["agoda.com", "Xml"].Equals("True"))
+            // The tree is exported to XML only when the agoda.com setting reads "True" and the
+            // world page was read.
+            if (success && _setting["agoda.com", "Xml"].Equals("True"))
                 CategoryExportXml(Xml);
             return success;
         }
