@@ -170,7 +170,10 @@ namespace Velnefen.Net
                             req = GetNewRequest(new Uri(req.RequestUri, response.Headers["Location"]).AbsoluteUri);
 
                             if (req == null)
+                            {
+                                response = null;
                                 break;
+                            }
                             response = req.GetResponse() as HttpWebResponse;
                         }
 
@@ -266,7 +269,10 @@ namespace Velnefen.Net
                     req = GetNewRequest(new Uri(req.RequestUri, response.Headers["Location"]).AbsoluteUri);
 
                     if (req == null)
+                    {
+                        response = null;
                         break;
+                    }
                     response = req.GetResponse() as HttpWebResponse;
                 }
 

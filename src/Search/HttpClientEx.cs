@@ -223,6 +223,7 @@ namespace Velnefen.Search
                             req = this.GetNewRequest(new Uri(req.RequestUri, resp.Headers["Location"]).AbsoluteUri);
                             if (req == null)
                             {
+                                resp = null;
                                 break;
                             }
                             resp = (HttpWebResponse)req.GetResponse();
@@ -348,6 +349,7 @@ namespace Velnefen.Search
                     req = this.GetNewRequest(new Uri(req.RequestUri, resp.Headers["Location"]).AbsoluteUri);
                     if (req == null)
                     {
+                        resp = null;
                         break;
                     }
                 }

@@ -199,9 +199,13 @@ namespace Velnefen.Tests
         }
 
         [Fact]
-        public void LoadCategoryOfASiteThatCannotBeReached()
+        public void LoadCategoryOfASiteThatCannotBeReachedOrReadToTheEnd()
         {
             Assert.False(new Amazon(Nation.Germany).LoadCategory());
+            // The drop-down's separator has no value, which ends the load after two departments
+            Amazon canada = new Amazon(Nation.Canada);
+            Assert.False(canada.LoadCategory());
+            Assert.Empty(canada.MainCategories);
         }
 
         [Fact]

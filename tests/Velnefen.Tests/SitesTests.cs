@@ -104,8 +104,10 @@ namespace Velnefen.Tests
                 Assert.Equal("http://www.example.com/second.html", res.ResponseUri.ToString());
             using (HttpWebResponse res = post("http://www.example.com/comment", new BinaryReader(new MemoryStream(Encoding.UTF8.GetBytes("text=hello")))))
                 Assert.Equal("http://www.example.com/second.html", res.ResponseUri.ToString());
-            // A redirect to a page that is gone, and a post to an address written without http://
+            // A redirect to a page that is gone or off HTTP, and a post to an address written without http:// or moved off HTTP
             Assert.Null(get("http://www.example.com/retired"));
+            Assert.Null(get("http://www.example.com/files"));
+            Assert.Null(post("http://www.example.com/upload", new BinaryReader(new MemoryStream(Encoding.UTF8.GetBytes("text=hello")))));
             Assert.Null(post("www.example.com/comment", new BinaryReader(new MemoryStream(Encoding.UTF8.GetBytes("text=hello")))));
         }
     }

@@ -508,6 +508,9 @@ namespace Velnefen.Search.Amazon {
             }
             catch (Exception ex)
             {
+                // An error ends the load with no tree, so a partial one is neither kept,
+                // exported nor reported as loaded.
+                dir1.Clear();
             }
 
             // Departments are sorted by name, because collection order follows the page rather

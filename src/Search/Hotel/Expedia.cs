@@ -136,6 +136,8 @@ namespace Velnefen.Search.Hotel
             }
             catch (Exception)
             {
+                // A page that fails part way gives no list rather than a partial one.
+                hotels.Clear();
             }
             hotels.Sort(CompareByCategoryName);
             return hotels;
@@ -203,6 +205,8 @@ namespace Velnefen.Search.Hotel
             }
             catch (Exception)
             {
+                // A page that fails part way gives no list rather than a partial one.
+                hotels.Clear();
             }
             hotels.Sort(CompareByCategoryName);
             return hotels;
