@@ -132,18 +132,7 @@ namespace Velnefen.IO
       /// </summary>
       public void flush(string encoding = "shift_jis")
       {
-         lock (thisLock)
-         {
-            int result;
-            while ((result = Write(this, _file, Encoding.GetEncoding(encoding), FileMode.Append, ",")) == 6) ;
-            // Rows are cleared after writing so later flushes append only new rows; a failed write
-            // keeps them.
-            if (result == 0)
-            {
-               Clear();
-               _RowCount = Count;
-            }
-         }
+         flush(Encoding.GetEncoding(encoding));
       }
 
       /// <summary>
@@ -157,6 +146,8 @@ namespace Velnefen.IO
          {
             int result;
             while ((result = Write(this, _file, encoding, FileMode.Append, ",")) == 6) ;
+            // Rows are cleared after writing so later flushes append only new rows; a failed write
+            // keeps them.
             if (result == 0)
             {
                Clear();
