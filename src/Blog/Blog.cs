@@ -11,11 +11,11 @@ namespace Velnefen.Blog
    /// </summary>
    public class Blog : IBlog
    {
-      private Email _self;
+      private Email _account;
       private string _Address = string.Empty;
       public Blog(Email account)
       {
-         this._self = account;
+         this._account = account;
       }
 
       public Blog(Email account, string mailaddress)
@@ -26,7 +26,7 @@ namespace Velnefen.Blog
 
       protected Email Account
       {
-         get { return this._self; }
+         get { return this._account; }
       }
 
       /// <summary>
