@@ -87,7 +87,7 @@ namespace Velnefen.IO
       public static string GetFilePath(string base_path = @"./img", int max = 2000)
       {
          var path = base_path; int i = 0; string pathName = path + i.ToString();
-         string[] vs = null;
+         string[] files = null;
          while (true)
          {
             i++;
@@ -97,8 +97,8 @@ namespace Velnefen.IO
                Directory.CreateDirectory(pathName);
                break;
             }
-            vs = Directory.GetFiles(pathName);
-            if (vs.Length < max)
+            files = Directory.GetFiles(pathName);
+            if (files.Length < max)
                break;
          }
          return pathName;
@@ -106,13 +106,13 @@ namespace Velnefen.IO
 
       public static string ImageLocalPath(string url)
       {
-         string[] args = url.Split('/');
+         string[] parts = url.Split('/');
          string pathName = string.Empty;
-         string fileName = args[args.Length - 1];
+         string fileName = parts[parts.Length - 1];
          string random = string.Empty;
          fileName = fileName.ToLower().Replace("%", "");
          fileName = fileName.Replace("_", "");
-         args = fileName.Split('.');
+         parts = fileName.Split('.');
          // Takes the random name's part before the dot and keeps appending characters from it
          // until the path is unused.
          random = Path.GetRandomFileName().Split('.').First();
@@ -123,7 +123,7 @@ namespace Velnefen.IO
             int sample = R.Next(random.Length);
             char ch = random[sample];
             random += ch;
-            string strfile = random + "." + args[args.Length - 1];
+            string strfile = random + "." + parts[parts.Length - 1];
             pathName = GetFilePath(@"./img", 2000) + @"/" + strfile;
          } while (File.Exists(pathName));
          return pathName;

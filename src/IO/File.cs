@@ -13,7 +13,7 @@ namespace Velnefen.IO
         /// </summary>
         static public T CategoryImportXml(string name)
         {
-            T ftp = default(T);
+            T result = default(T);
             try
             {
                 XmlSerializer xs = new XmlSerializer(typeof(T));
@@ -21,7 +21,7 @@ namespace Velnefen.IO
                 XmlReaderSettings settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, IgnoreWhitespace = true };
                 using (XmlReader reader = XmlReader.Create(fs, settings))
                 {
-                    ftp = (T)xs.Deserialize(reader);
+                    result = (T)xs.Deserialize(reader);
                 }
                 fs.Close();
             }
@@ -34,7 +34,7 @@ namespace Velnefen.IO
                 Console.WriteLine(e.ToString());
             }
 
-            return ftp;
+            return result;
         }
     }
 }

@@ -261,23 +261,23 @@ namespace Velnefen.IO
             csvReader.TextFieldType = Microsoft.VisualBasic.FileIO.FieldType.Delimited;
             csvReader.SetDelimiters(spliter);
 
-            var dObj = 0;
+            var row = 0;
             while (!csvReader.EndOfData)
             {
                string[] fields = csvReader.ReadFields();
 
-               var fObj = 0;
+               var column = 0;
                // A row wider than the first row overflows its array and throws.
                foreach (var item in fields)
                {
-                  string i = item;
+                  string cell = item;
                   // Line breaks inside fields become "n" and spaces become "_".
-                  i = i.Replace("\r\n", "n");
-                  i = i.Replace(" ", "_");
-                  this[dObj][fObj] = i;
-                  fObj++;
+                  cell = cell.Replace("\r\n", "n");
+                  cell = cell.Replace(" ", "_");
+                  this[row][column] = cell;
+                  column++;
                }
-               dObj++;
+               row++;
             }
          }
 
