@@ -50,7 +50,7 @@ namespace Velnefen.Format
          {
             // Counts non-null entries only; nulls are never added here, so this equals the list
             // length.
-            int row_size = _Array.Cast<string>().Count(i => i != null);
+            int row_size = _Array.Count(i => i != null);
             if (row_size < this.Capacity)
                return false;
 
@@ -64,7 +64,7 @@ namespace Velnefen.Format
       /// </summary>
       public virtual bool Add(string formated_string)
       {
-         int row_size = this._Array.Cast<string>().Count(i => i != null);
+         int row_size = this._Array.Count(i => i != null);
          if (row_size >= this.Capacity)
             return false;
 

@@ -91,7 +91,7 @@ namespace Velnefen.Format
       /// </summary>
       public bool Add(Record product)
       {
-         int row_size = this._Array.Cast<string>().Count(i => i != null);
+         int row_size = this._Array.Count(i => i != null);
          if (row_size >= this.Capacity)
             return false;
 
