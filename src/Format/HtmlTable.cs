@@ -119,26 +119,26 @@ namespace Velnefen.Format
       /// </summary>
       public string Pull()
       {
-         string[] vs = this._Array.ToArray();
-         StringBuilder commnad = new StringBuilder();
-         commnad.Append(@"<table border='1px' cellpadding='5' cellspacing='0' ");
-         commnad.Append(@"style='border: solid 1px Pink; font-size: small;'>");
+         string[] cells = this._Array.ToArray();
+         StringBuilder html = new StringBuilder();
+         html.Append(@"<table border='1px' cellpadding='5' cellspacing='0' ");
+         html.Append(@"style='border: solid 1px Pink; font-size: small;'>");
 
          for (int y = 0; y < this._row; y++)
          {
-            commnad.Append(@"<tr align='left' valign='top'>");
+            html.Append(@"<tr align='left' valign='top'>");
             for (int x = 0; x < this._col; x++)
             {
-               commnad.Append(@"<td align='left' valign='top'>");
-               commnad.Append(vs[y * this._col + x]);
-               commnad.Append(@"</td>");
+               html.Append(@"<td align='left' valign='top'>");
+               html.Append(cells[y * this._col + x]);
+               html.Append(@"</td>");
             }
-            commnad.Append(@"</tr>");
+            html.Append(@"</tr>");
          }
-         commnad.Append(@"</table>");
+         html.Append(@"</table>");
          // Clearing lets the same instance fill the next table.
          this._Array.Clear();
-         return commnad.ToString();
+         return html.ToString();
       }
    }
 }

@@ -34,12 +34,12 @@ namespace Velnefen.Format
             return string.Empty;
 
          var partnerid = match.Value.Replace("tag=", "");
-         var format = string.Format(_baseFormat, partnerid, product.ID[Code.ASIN]);
+         var widgetUrl = string.Format(_baseFormat, partnerid, product.ID[Code.ASIN]);
 
-         var command = new StringBuilder();
-         command.Append(string.Format(@"<iframe src=""{0}"" style=""width:120px;height:240px;"" scrolling=""no"" marginwidth=""0"" marginheight=""0"" frameborder=""0"">", format));
-         command.Append(@"</iframe>");
-         return command.ToString();
+         var html = new StringBuilder();
+         html.Append(string.Format(@"<iframe src=""{0}"" style=""width:120px;height:240px;"" scrolling=""no"" marginwidth=""0"" marginheight=""0"" frameborder=""0"">", widgetUrl));
+         html.Append(@"</iframe>");
+         return html.ToString();
       }
       private string FormatImageNamePriceRank(Record product)
       {
@@ -52,21 +52,21 @@ namespace Velnefen.Format
             return string.Empty;
 
          var partnerid = match.Value.Replace("tag=", "");
-         var format = string.Format(_baseFormat, partnerid, product.ID[Code.ASIN]);
+         var widgetUrl = string.Format(_baseFormat, partnerid, product.ID[Code.ASIN]);
 
-         var command = new StringBuilder();
-         command.Append(@"<div>");
-         command.Append(string.Format(@"<iframe src=""{0}"" style=""width:120px;height:240px;"" scrolling=""no"" marginwidth=""0"" marginheight=""0"" frameborder=""0"">", format));
-         command.Append(@"</iframe>");
+         var html = new StringBuilder();
+         html.Append(@"<div>");
+         html.Append(string.Format(@"<iframe src=""{0}"" style=""width:120px;height:240px;"" scrolling=""no"" marginwidth=""0"" marginheight=""0"" frameborder=""0"">", widgetUrl));
+         html.Append(@"</iframe>");
          // The rank heading is added only when a rank is present.
          if (product.Rank.Length > 0)
          {
-            command.Append(@"<span>");
-            command.Append(string.Format(@"<h2>{0}</h2>", product.Rank));
-            command.Append(@"</span>");
+            html.Append(@"<span>");
+            html.Append(string.Format(@"<h2>{0}</h2>", product.Rank));
+            html.Append(@"</span>");
          }
-         command.Append(@"</div>");
-         return command.ToString();
+         html.Append(@"</div>");
+         return html.ToString();
       }
       public override string Format(Record product, Formats format = Formats.ImageNamePrice)
       {
