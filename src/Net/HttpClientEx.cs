@@ -346,9 +346,9 @@ namespace Velnefen.Net
             // is read by reflection. This depends on the .NET Framework field name m_domainTable.
             Hashtable table = (Hashtable)_cookie.GetType().InvokeMember("m_domainTable", BindingFlags.NonPublic | BindingFlags.GetField | BindingFlags.Instance, null, _cookie, new object[] { });
 
-            foreach (object pathList in table.Keys)
+            foreach (object domainKey in table.Keys)
             {
-                string tableKey = (string)pathList;
+                string tableKey = (string)domainKey;
                 // Keys for domain cookies begin with a dot; it is removed so the key can be used
                 // as a host name in the Uri below.
                 if (tableKey[0] == '.')
@@ -358,7 +358,7 @@ namespace Velnefen.Net
                     // The path argument is compared with the domain table key, not with the
                     // cookie's Path, so callers must pass the domain key, with a leading dot where
                     // the key has one.
-                    if (path.Equals(pathList as string) && c.Name.Equals(name))
+                    if (path.Equals(domainKey as string) && c.Name.Equals(name))
                         return c.Value;
                 }
             }
@@ -372,10 +372,10 @@ namespace Velnefen.Net
                 return;
 
             Hashtable table = (Hashtable)_cookie.GetType().InvokeMember("m_domainTable", BindingFlags.NonPublic | BindingFlags.GetField | BindingFlags.Instance, null, _cookie, new object[] { });
-            foreach (object pathList in table.Keys)
+            foreach (object domainKey in table.Keys)
             {
                 
-                string tableKey = (string)pathList;
+                string tableKey = (string)domainKey;
                 if(tableKey[0] == '.')
                     tableKey = tableKey.Substring(1);
                 foreach (Cookie cook in _cookie.GetCookies(new Uri(String.Format("http://{0}/", tableKey))))
