@@ -262,16 +262,16 @@ namespace Velnefen.Search
 		{
 			get
 			{
-				List<SiteCategory> fi = new List<SiteCategory>();
+				List<SiteCategory> categories = new List<SiteCategory>();
 				// Returns an empty array rather than null before categories are loaded.
 				if (_Category.Count > 0 && _Category[0] != null)
 				{
-					foreach (SiteCategory site in _Category[0])
+					foreach (SiteCategory category in _Category[0])
 					{
-						fi.Add(site);
+						categories.Add(category);
 					}
 				}
-				return fi.ToArray();
+				return categories.ToArray();
 			}
 		}
 
@@ -280,15 +280,15 @@ namespace Velnefen.Search
 		{
 			get
 			{
-				List<SiteCategory> fi = new List<SiteCategory>();
+				List<SiteCategory> categories = new List<SiteCategory>();
 				if (_Category.Count > 1 && _Category[1] != null)
 				{
-					foreach (SiteCategory site in _Category[1])
+					foreach (SiteCategory category in _Category[1])
 					{
-						fi.Add(site);
+						categories.Add(category);
 					}
 				}
-				return fi.ToArray();
+				return categories.ToArray();
 			}
 		}
 
@@ -368,22 +368,22 @@ namespace Velnefen.Search
 		/// </summary>
 		public void CategoryImport(Search s)
 		{
-			List<SiteCategory> @ma = new List<SiteCategory>();
+			List<SiteCategory> mainCategories = new List<SiteCategory>();
 			foreach (SiteCategory c in s.MainCategories)
 			{
-				@ma.Add(c);
+				mainCategories.Add(c);
 			}
 
-			_Category.Add(@ma.ToArray());
+			_Category.Add(mainCategories.ToArray());
 
 			{
-				List<SiteCategory> @sb = new List<SiteCategory>();
+				List<SiteCategory> subCategories = new List<SiteCategory>();
 				foreach (SiteCategory c in s.SubCategories)
 				{
-					@sb.Add(c);
+					subCategories.Add(c);
 				}
 
-				_Category.Add(@sb.ToArray());
+				_Category.Add(subCategories.ToArray());
 			}
 		}
 
@@ -425,7 +425,7 @@ namespace Velnefen.Search
 			xml.ReadToDescendant("MainCategories");
 			// Throws if the Number attribute is missing or not an integer.
 			int num = int.Parse(xml.GetAttribute("Number"));
-			List<SiteCategory> fi = new List<SiteCategory>();
+			List<SiteCategory> categories = new List<SiteCategory>();
 
 			if (num > 0)
 			{
@@ -435,13 +435,13 @@ namespace Velnefen.Search
 					XmlSerializer ser = new XmlSerializer(typeof(XmlElement));
 
 					XmlElement node = ser.Deserialize(xml) as XmlElement;
-					fi.Add(new SiteCategory(node));
+					categories.Add(new SiteCategory(node));
 				}
 				while (xml.Name.Equals("L0"));
 			}
-			_Category.Add(fi.ToArray());
+			_Category.Add(categories.ToArray());
 
-			fi = new List<SiteCategory>();
+			categories = new List<SiteCategory>();
 			xml.ReadToNextSibling("SubCategories");
 			xml.MoveToElement();
 
@@ -459,12 +459,12 @@ namespace Velnefen.Search
 					XmlSerializer ser = new XmlSerializer(typeof(XmlElement));
 
 					XmlElement node = ser.Deserialize(xml) as XmlElement;
-					fi.Add(new SiteCategory(node));
+					categories.Add(new SiteCategory(node));
 				}
 				while (xml.Name.Equals("L0"));
 			}
 			// An empty array is still added so index 1 always exists after a read.
-			_Category.Add(fi.ToArray());
+			_Category.Add(categories.ToArray());
 		}
 
 		public void WriteXml(XmlWriter xml)
@@ -477,10 +477,10 @@ namespace Velnefen.Search
 			xml.WriteStartElement("MainCategories");
 			// The count is written first so ReadXml knows whether any L0 elements follow.
 			xml.WriteAttributeString("Number", MainCategories.Count().ToString());
-			foreach (SiteCategory pro in MainCategories)
+			foreach (SiteCategory category in MainCategories)
 			{
-				XmlSerializer ser = new XmlSerializer(pro.GetType());
-				ser.Serialize(xml, pro);
+				XmlSerializer ser = new XmlSerializer(category.GetType());
+				ser.Serialize(xml, category);
 			}
 
 			xml.WriteEndElement();
@@ -492,10 +492,10 @@ namespace Velnefen.Search
 
 				if (SubCategories.Count() > 0)
 				{
-					foreach (SiteCategory pro in SubCategories)
+					foreach (SiteCategory category in SubCategories)
 					{
-						XmlSerializer ser = new XmlSerializer(pro.GetType());
-						ser.Serialize(xml, pro);
+						XmlSerializer ser = new XmlSerializer(category.GetType());
+						ser.Serialize(xml, category);
 					}
 				}
 
