@@ -150,9 +150,9 @@ namespace Velnefen.Search
             }
             // Progress of 100 ends the fetch: the handlers are removed and FetchCompleted receives
             // the collected list.
-            if ((int)ev.Progress == (int)100)
+            if ((int)ev.Progress == 100)
             {
-                this.ProgressChanged((int)100);
+                this.ProgressChanged(100);
                 search.OnProgressChanged -= new EventHandler(search_OnProgressChanged);
                 _search.Status.PropertyChanged -= new PropertyChangedEventHandler(Status_PropertyChanged);
                 this.FetchCompleted(_list);

@@ -33,7 +33,7 @@ namespace Velnefen.Search
         /// This is static, so the in-flight request count covers every HttpClientEx in the process,
         /// not each instance.
         /// </summary>
-        private static object lock_request_cnt = (object)new object();
+        private static object lock_request_cnt = new object();
         /// <summary>
         /// Poll interval in milliseconds (30 seconds) while waiting for the in-flight count to
         /// drop.

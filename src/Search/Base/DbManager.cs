@@ -80,10 +80,10 @@ namespace Velnefen.Search.Base
             lvList.Clear();
 
             ListRecordDbGlobVar.TotalRec = sqlData.Rows.Count;
-            ListRecordDbGlobVar.TotalPages = (Int32)ListRecordDbGlobVar.TotalRec / ListRecordDbGlobVar.NRPP;
-            if ((Int32)ListRecordDbGlobVar.TotalRec % ListRecordDbGlobVar.NRPP > 0)
+            ListRecordDbGlobVar.TotalPages = ListRecordDbGlobVar.TotalRec / ListRecordDbGlobVar.NRPP;
+            if (ListRecordDbGlobVar.TotalRec % ListRecordDbGlobVar.NRPP > 0)
             {
-                ListRecordDbGlobVar.TotalPages = (Int32)ListRecordDbGlobVar.TotalPages + 1;
+                ListRecordDbGlobVar.TotalPages = ListRecordDbGlobVar.TotalPages + 1;
             }
 
             for (i = 0; i <= sqlData.Columns.Count - 1; i++)
@@ -91,8 +91,8 @@ namespace Velnefen.Search.Base
                 lvList.Columns.Add(sqlData.Columns[i].ColumnName);
             }
 
-            Int32 iBlankRec = (Int32)(ListRecordDbGlobVar.Page - 1) * ListRecordDbGlobVar.NRPP;
-            Int32 iActualRecs = (Int32)ListRecordDbGlobVar.Page * ListRecordDbGlobVar.NRPP;
+            Int32 iBlankRec = (ListRecordDbGlobVar.Page - 1) * ListRecordDbGlobVar.NRPP;
+            Int32 iActualRecs = ListRecordDbGlobVar.Page * ListRecordDbGlobVar.NRPP;
 
             ListRecordDbGlobVar.RecStart = iBlankRec + 1;
 
@@ -126,7 +126,7 @@ namespace Velnefen.Search.Base
 
             for (i = 0; i <= sqlData.Columns.Count - 1; i++)
             {
-                Int32 colWidth = (Int32)(lvList.Width / sqlData.Columns.Count) - 8; // 這裡減法好暴力...
+                Int32 colWidth = (lvList.Width / sqlData.Columns.Count) - 8; // 這裡減法好暴力...
                 if (colWidth > 1450)
                 {
                     lvList.Columns[i].Width = colWidth;
