@@ -63,8 +63,7 @@ namespace Velnefen.Search
             Match m = rx.Match(code);
             if (m.Success)
             {
-                string results = m.Value.Substring(function.Length + 1, m.Value.Length - (function.Length + 3));
-                parameter = results;
+                parameter = m.Value.Substring(function.Length + 1, m.Value.Length - (function.Length + 3));
             }
             return parameter;
         }

@@ -12,12 +12,10 @@ namespace Velnefen.Search
         public SiteCategory(XmlNode ele) : base("", ele.Name, "", ele.OwnerDocument)
         {
             foreach (XmlAttribute attr in ele.Attributes) {
-                XmlAttribute xa = (XmlAttribute)attr.Clone();
-                Attributes.Append(xa);
+                Attributes.Append((XmlAttribute)attr.Clone());
             }
             foreach (XmlNode xnode in ele.ChildNodes) {
-                XmlNode xslv = xnode.Clone();
-                this.AppendChild(xslv);
+                this.AppendChild(xnode.Clone());
             }
         }
 

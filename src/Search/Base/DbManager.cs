@@ -57,8 +57,7 @@ namespace Velnefen.Search.Base
             try
             {
                 OleDbConnection sqlCon = new OleDbConnection(ListRecordDbGlobVar.ConStr);
-                String accSQL = SQLQuery;
-                OleDbDataAdapter sqlDA = new OleDbDataAdapter(accSQL, sqlCon);
+                OleDbDataAdapter sqlDA = new OleDbDataAdapter(SQLQuery, sqlCon);
                 OleDbCommandBuilder sqlCB = new OleDbCommandBuilder(sqlDA);
 
                 ListRecordDbGlobVar.sqlDataTable.Reset();
