@@ -198,19 +198,19 @@ namespace Velnefen.Search
 
             worker.ReportProgress(0);
             int index = 0;
-            foreach (SiteCategory pair in data)
+            foreach (SiteCategory brand in data)
             {
                 // The header row has ten columns, matching the 10 passed to the CSV constructor.
-                CSV _csv = new CSV(10, 0, pair["name"] + ".csv", true);
+                CSV _csv = new CSV(10, 0, brand["name"] + ".csv", true);
                 _csv.Add(new string[]{
                         "商品ＵＲＬ","商品カテゴリ","商品名","商品名　日本語","商品イメージ画像１","商品イメージ画像２","商品イメージ画像３","商品説明文","商品説明文　日本語","商品価格"
                     }
                 );
-                List<SiteCategory> categories = pair.SubCategory;
+                List<SiteCategory> categories = brand.SubCategory;
                 ParallelOptions _parallelOptions = new ParallelOptions();
                 // Caps at 8 parallel categories and keeps at least 1, which ParallelOptions needs
                 // for a brand with zero categories.
-                _parallelOptions.MaxDegreeOfParallelism = Math.Max(Math.Min(pair.SubCategory.Count, 8), 1);
+                _parallelOptions.MaxDegreeOfParallelism = Math.Max(Math.Min(brand.SubCategory.Count, 8), 1);
                 Parallel.ForEach(categories, _parallelOptions, (category, loopState) =>
                 {                    
                     List<string> urls = new List<string>();
@@ -227,12 +227,12 @@ namespace Velnefen.Search
                     }
 
                     ParallelOptions parallelOptions = new ParallelOptions();
-                    parallelOptions.MaxDegreeOfParallelism = Math.Min(pair.SubCategory.Count, 8);
+                    parallelOptions.MaxDegreeOfParallelism = Math.Min(brand.SubCategory.Count, 8);
                     Parallel.ForEach(urls, parallelOptions, url =>
                     {
                         List<Record> list = this._search.Do(new Condition { Category = url });
 
-                        System.Diagnostics.Trace.WriteLine(string.Format("{0}[{1}]:{2}個 URL:[{3}]", pair["name"], category["name"], list.Count, url));
+                        System.Diagnostics.Trace.WriteLine(string.Format("{0}[{1}]:{2}個 URL:[{3}]", brand["name"], category["name"], list.Count, url));
                         if (list.Count > 0)
                         {
                             // Records with no description and no images get their details fetched,
