@@ -196,9 +196,9 @@ namespace Velnefen.Search
                         req = this.GetNewRequest(url);
                         if (headers != null)
                         {
-                            foreach (string hh in headers)
+                            foreach (string header in headers)
                             {
-                                req.Headers.Add(hh);
+                                req.Headers.Add(header);
                             }
                         }
                         if (referer != null)
@@ -307,9 +307,9 @@ namespace Velnefen.Search
 
                 if (headers != null)
                 {
-                    foreach (string hh in headers)
+                    foreach (string header in headers)
                     {
-                        req.Headers.Add(hh);
+                        req.Headers.Add(header);
                     }
                 }
                 if (referer != null)
@@ -444,9 +444,9 @@ namespace Velnefen.Search
         /// <returns>値</returns>
         public string CookieValue( string name ,string path)
         {
-            string strNum = string.Empty;
+            string notFound = string.Empty;
             // Returns empty when the instance has no cookie container.
-            if(_cookie == null) return strNum;
+            if(_cookie == null) return notFound;
 
             // Enumerates domains by reading the container's non-public field m_domainTable through
             // reflection. This depends on that field name in the .NET Framework CookieContainer.
@@ -474,7 +474,7 @@ namespace Velnefen.Search
                     }
                 }
             }
-            return strNum;
+            return notFound;
         }
 
         public void PrintCookies()
