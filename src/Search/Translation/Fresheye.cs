@@ -497,14 +497,14 @@ namespace Velnefen.Search.Translation
     {
         private const int gear_change = 300;
 
-        private static List<ITranslator> _myCore;
+        private static List<ITranslator> _translators;
         /// <summary>
         /// Only services that answer with OK at type initialisation are registered, so this blocks
         /// on network calls. The Google instance is created but never added to the list.
         /// </summary>
         static Translator()
         {
-            _myCore = new List<ITranslator>();
+            _translators = new List<ITranslator>();
 
             Google google = new Google();
             google.Priority = 0;
@@ -520,18 +520,18 @@ namespace Velnefen.Search.Translation
 
             if (fresheye.Accessibility)
             {
-                _myCore.Add(fresheye);
+                _translators.Add(fresheye);
             }
 
             if (baidu.Accessibility)
             {
-                _myCore.Add(baidu);
+                _translators.Add(baidu);
             }
 
 
             if (babylon.Accessibility)
             {
-                _myCore.Add(babylon);
+                _translators.Add(babylon);
             }
         }
 
@@ -557,12 +557,12 @@ namespace Velnefen.Search.Translation
             }
 
             // 優先度を比較する
-            _myCore.Sort(CompareByPriority);
+            _translators.Sort(CompareByPriority);
 
 
             // The first service that returns non-empty text wins. A service that returns an empty
             // string is demoted, and the loop moves on to the next service.
-            foreach (ITranslator translator in _myCore)
+            foreach (ITranslator translator in _translators)
             {
                 if (translator.ICanTrans(from, to))
                 {
@@ -598,10 +598,10 @@ namespace Velnefen.Search.Translation
         private void change2lowest(ITranslator translator)
         {
             // 翻訳順位を入れてくる
-            translator.Priority = _myCore.Max(t => t.Priority) + 1;
+            translator.Priority = _translators.Max(t => t.Priority) + 1;
 
             // 翻訳順位を下げる
-            foreach (ITranslator trans in _myCore)
+            foreach (ITranslator trans in _translators)
             {
                 trans.Priority -= 1;
             }
