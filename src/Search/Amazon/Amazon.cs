@@ -162,8 +162,7 @@ namespace Velnefen.Search.Amazon {
             }
             _header = new List<string>() {"Department", "ASIN", "URL"};
 
-            Nation temp = area;
-            switch (temp)
+            switch (area)
             {
                 case Nation.Japan:
                     Encoding = "SHIFT-JIS";

@@ -201,7 +201,7 @@ namespace Velnefen.Search.AmazonPai
             // The task runs in the background and this returns true at once, before any request is
             // made. Records land in temp only when Do finishes, so callers follow progress through
             // ProgressChanged.
-            Task task = Task.Factory.StartNew(() => temp = this.Do(cond));
+            Task.Factory.StartNew(() => temp = this.Do(cond));
             return true;
         }
         public override List<Record> Do(Condition cond)

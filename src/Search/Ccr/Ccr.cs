@@ -249,13 +249,12 @@ namespace Velnefen.Search.Ccr
             }
             temp.Clear();
 
-            var task = Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
             {
                 // Busy is set inside the task rather than before StartNew. A second DoAsync call
                 // made right away can still see Idle.
                 Status.Value = SearchStats.Busy;
-                var cat = cond.Category;
-                _GetProductListUrl(cat, ref temp);
+                _GetProductListUrl(cond.Category, ref temp);
                 Status.Value = SearchStats.Idle;
             });
 
@@ -265,8 +264,7 @@ namespace Velnefen.Search.Ccr
         public override List<Record> Do(Condition cond)
         {
             var result = new List<Record>();
-            var cat = cond.Category;
-            _GetProductListUrl(cat, ref result);
+            _GetProductListUrl(cond.Category, ref result);
 
             return result;
         }
@@ -502,7 +500,6 @@ namespace Velnefen.Search.Ccr
             {
                 // code starts with "0", so the else branch is never reached for it. Only the
                 // leading zero is dropped, for example "0123" becomes "123".
-                var i = code.IndexOf(m.Value);
                 code = code.Substring(1, code.Length - 1);
             }
             else
