@@ -1359,10 +1359,10 @@ namespace Velnefen.Search.Amazon {
                         // A trailing "(1,234)" in the link text becomes count "1234" and is
                         // removed from the name.
                         Regex reg = new Regex(@"\([0-9,]*\)");
-                        Match math = reg.Match(text);
-                        if(math.Success) {
-                            text = text.Replace(math.Value, "");
-                            category["count"] = math.Value.Replace("(", "").Replace(")", "").Replace(",", "");
+                        Match match = reg.Match(text);
+                        if(match.Success) {
+                            text = text.Replace(match.Value, "");
+                            category["count"] = match.Value.Replace("(", "").Replace(")", "").Replace(",", "");
                         }
                         category["name"] = text.Trim();
                         category["url"] = sub_url;
@@ -1391,10 +1391,10 @@ namespace Velnefen.Search.Amazon {
                         SiteCategory category = new SiteCategory(_CategoryNodeDoc, "L" + level.ToString());
                         string text = HtmlDoc.Decode(a.InnerText.Trim());
                         Regex reg = new Regex(@"\([0-9,]*\)");
-                        Match math = reg.Match(text);
-                        if(math.Success) {
-                            text = text.Replace(math.Value, "");
-                            category["count"] = math.Value.Replace("(", "").Replace(")", "").Replace(",", "");
+                        Match match = reg.Match(text);
+                        if(match.Success) {
+                            text = text.Replace(match.Value, "");
+                            category["count"] = match.Value.Replace("(", "").Replace(")", "").Replace(",", "");
                         }
                         category["name"] = text.Trim();
                         category["url"] = sub_url;
@@ -1607,25 +1607,25 @@ namespace Velnefen.Search.Amazon {
             if (Nation.France == Area && priceName.Contains("Plus"))
             {
                 Regex reg = new Regex(@"Plusde[0-9,]*");
-                Match math = reg.Match(priceName);
-                if (!math.Success)
+                Match match = reg.Match(priceName);
+                if (!match.Success)
                 {
                     Trace.WriteLine(priceName, "Check");
                     return urlList;
                 }
                 high = 100000000;
-                low = int.Parse(HtmlDoc.ScrapeValue(math.Value.Replace("Plusde", "")));
+                low = int.Parse(HtmlDoc.ScrapeValue(match.Value.Replace("Plusde", "")));
             }
             else {
                 Regex reg = new Regex(@"[0-9,]*-[0-9,]*");
-                Match math = reg.Match(priceName);
+                Match match = reg.Match(priceName);
                 // A name with no "low-high" range is traced and gives no slices.
-                if (!math.Success)
+                if (!match.Success)
                 {
                     Trace.WriteLine(priceName, "Check");
                     return urlList;
                 }
-                string[] values = math.Value.Split(new string[] { "-" }, StringSplitOptions.RemoveEmptyEntries);
+                string[] values = match.Value.Split(new string[] { "-" }, StringSplitOptions.RemoveEmptyEntries);
                 high  = int.Parse(HtmlDoc.ScrapeValue(values[1]));
                 low   = int.Parse(HtmlDoc.ScrapeValue(values[0]));
             }
