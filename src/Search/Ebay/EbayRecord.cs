@@ -115,11 +115,11 @@ namespace Velnefen.Search.Ebay
 				#region Get Item Specifics
 				HtmlNode itemSpecifics = _body.SelectSingleNode(".//div[@id = \"vi-desc-maincntr\"]");
 				if(itemSpecifics != null){
-					HtmlNode prevNodes = itemSpecifics.SelectSingleNode(".//div[contains(@class, \"u-flL iti-act-num\")]");
-					if(prevNodes != null){
+					HtmlNode itemNumberNode = itemSpecifics.SelectSingleNode(".//div[contains(@class, \"u-flL iti-act-num\")]");
+					if(itemNumberNode != null){
 						// The first run of digits, after any label such as "eBay item number:".
 						Regex reg = new Regex ("[0-9]+");
-						Match m = reg.Match(prevNodes.InnerText.Replace("\n", ""));
+						Match m = reg.Match(itemNumberNode.InnerText.Replace("\n", ""));
 						if(m.Success){
 							ID[Code.OTHER] = m.Value;
 						}
@@ -290,12 +290,12 @@ namespace Velnefen.Search.Ebay
 
 		private string _GetCategory (HtmlNodeCollection tds, string aspect)
 		{
-			var divs = from tr in tds where tr.Id != null && tr.Id.Equals (aspect) select tr;
-			int num = divs.Count ();
+			var cells = from td in tds where td.Id != null && td.Id.Equals (aspect) select td;
+			int num = cells.Count ();
 			// A category is returned only when exactly one breadcrumb cell matches; the deepest
 			// (last) link wins.
 			if (num == 1) {
-				HtmlNodeCollection categories = divs.ToArray () [0].SelectNodes (".//a");
+				HtmlNodeCollection categories = cells.ToArray () [0].SelectNodes (".//a");
 				return categories [categories.Count - 1].InnerText;
 			}
 			return string.Empty;

@@ -869,11 +869,11 @@ namespace Velnefen.Search.Ebay
             if (high > 0)
                 category["url"] = category["url"] + String.Format("&_udhi={0:f3}", high);
             //Check if exist record
-            int dummy = 0;
-            _GetProductListUrlResultNum(category["url"], out dummy);
+            int numOfResult = 0;
+            _GetProductListUrlResultNum(category["url"], out numOfResult);
             // Categories with no results after the filter are returned as null, and their parent
             // drops them.
-            if (dummy == 0)
+            if (numOfResult == 0)
                 return null;
             // recursive setting
             List<SiteCategory> childNodes = new List<SiteCategory>();
@@ -891,7 +891,7 @@ namespace Velnefen.Search.Ebay
             {
                 category.AppendChild(c);
             }
-            category["count"] = dummy.ToString();
+            category["count"] = numOfResult.ToString();
             return category;
         }
         public SiteCategory SetFilterBuyItNow(SiteCategory category)
@@ -905,9 +905,9 @@ namespace Velnefen.Search.Ebay
                 return category;
             category["url"] = String.Format("{1}&{0}", CondButItNow,url);
 
-            int dummy = 0;
-            _GetProductListUrlResultNum(category["url"], out dummy);
-            if (dummy == 0)
+            int numOfResult = 0;
+            _GetProductListUrlResultNum(category["url"], out numOfResult);
+            if (numOfResult == 0)
                 return null;
             List<SiteCategory> childNodes = new List<SiteCategory>();
             while (category.ChildNodes.Count > 0)
@@ -922,7 +922,7 @@ namespace Velnefen.Search.Ebay
             {
                 category.AppendChild(n);
             }
-            category["count"] = dummy.ToString();
+            category["count"] = numOfResult.ToString();
             return category;
         }
         public SiteCategory SetFilterLocation(SiteCategory category, string place)
@@ -936,9 +936,9 @@ namespace Velnefen.Search.Ebay
                 return category;
             category["url"] = url + _Location[place];
 
-            int dummy = 0;
-            _GetProductListUrlResultNum(category["url"], out dummy);
-            if (dummy == 0)
+            int numOfResult = 0;
+            _GetProductListUrlResultNum(category["url"], out numOfResult);
+            if (numOfResult == 0)
                 return null;
             List<SiteCategory> childNodes = new List<SiteCategory>();
             while (category.ChildNodes.Count > 0)
@@ -953,7 +953,7 @@ namespace Velnefen.Search.Ebay
             {
                 category.AppendChild(n);
             }
-            category["count"] = dummy.ToString();
+            category["count"] = numOfResult.ToString();
             return category;
         }
         /// <summary>
@@ -1007,9 +1007,9 @@ namespace Velnefen.Search.Ebay
                                     // The condition parameter is appended to the URL of the
                                     // original category, not to the URL of the clone.
                                     cloneCategory["url"] = url + "&" + match.Value;
-                                    int dummy = 0;
-                                    _GetProductListUrlResultNum(cloneCategory["url"], out dummy);
-                                    if(dummy!=0)
+                                    int numOfResult = 0;
+                                    _GetProductListUrlResultNum(cloneCategory["url"], out numOfResult);
+                                    if(numOfResult!=0)
                                     {
                                         var childNodes = new List<SiteCategory>();
                                         // Each matching condition gets the filtered subtree of the
@@ -1022,7 +1022,7 @@ namespace Velnefen.Search.Ebay
                                         {
                                             cloneCategory.AppendChild(c);
                                         }
-                                        cloneCategory["count"] = dummy.ToString();
+                                        cloneCategory["count"] = numOfResult.ToString();
                                         result.Add(cloneCategory);
                                     }
                                 }
@@ -1032,9 +1032,9 @@ namespace Velnefen.Search.Ebay
                                 if (!HtmlDoc.Decode(condition.InnerText).Contains("New"))
                                 {
                                     cloneCategory["url"] = url + "&" + match.Value;
-                                    int dummy = 0;
-                                    _GetProductListUrlResultNum(cloneCategory["url"], out dummy);
-                                    if (dummy != 0)
+                                    int numOfResult = 0;
+                                    _GetProductListUrlResultNum(cloneCategory["url"], out numOfResult);
+                                    if (numOfResult != 0)
                                     {
                                         var childNodes = new List<SiteCategory>();
                                         foreach (XmlNode node in category.ChildNodes)
@@ -1045,7 +1045,7 @@ namespace Velnefen.Search.Ebay
                                         {
                                             cloneCategory.AppendChild(c);
                                         }
-                                        cloneCategory["count"] = dummy.ToString();
+                                        cloneCategory["count"] = numOfResult.ToString();
                                         result.Add(cloneCategory);
                                     }
                                 }
