@@ -66,22 +66,22 @@ namespace Velnefen.Search.Ccr
                 // get html/body
                 HtmlNode element = document.DocumentNode.SelectSingleNode("//html[1]//body[1]");
 
-                var _nodeTable = (from td in element.SelectNodes(".//td")
+                var _nodeMainTable = (from td in element.SelectNodes(".//td")
                                    where (td.Id != null && td.Id.Equals("mainmenu_list"))
                                    select td);
 
-                var _nodeTable2 = (from td in element.SelectNodes(".//td")
+                var _nodeSubTable = (from td in element.SelectNodes(".//td")
                                    where (td.Id != null && td.Id.Equals("submenu_list"))
                                    select td);
 
                 // The main menu and the submenu must each be a single cell. The i-th submenu div
                 // belongs to the i-th main entry, so the counts have to match.
-                if (_nodeTable.Count() != 1 || _nodeTable2.Count() != 1)
+                if (_nodeMainTable.Count() != 1 || _nodeSubTable.Count() != 1)
                 {
                     return false;
                 }
-                var _nodeMainMeun = _nodeTable.First().SelectNodes("./ul//li").ToArray();
-                var _nodeSubMeun = _nodeTable2.First().SelectNodes("./div").ToArray();
+                var _nodeMainMeun = _nodeMainTable.First().SelectNodes("./ul//li").ToArray();
+                var _nodeSubMeun = _nodeSubTable.First().SelectNodes("./div").ToArray();
 
                 if (_nodeMainMeun.Count() != _nodeSubMeun.Count())
                 {
@@ -520,10 +520,10 @@ namespace Velnefen.Search.Ccr
 
         private void _GetInfo(HtmlNode body)
         {
-            HtmlNode body2 = body.SelectSingleNode(".//table[@id = \"goodsdata\"]");
-            if (body2 != null)
+            HtmlNode goodsData = body.SelectSingleNode(".//table[@id = \"goodsdata\"]");
+            if (goodsData != null)
             {
-                foreach (HtmlNode node in body2.SelectNodes(".//th"))
+                foreach (HtmlNode node in goodsData.SelectNodes(".//th"))
                 {
                     string key = node.InnerText.Replace("：", "");
                     if (_info.Keys.Contains(key))
@@ -538,25 +538,25 @@ namespace Velnefen.Search.Ccr
                         _info[key] = HtmlDoc.Decode(nextSibling.InnerText.Replace("[發行商品]", ""));
                     }
                 }
-                var iHtm = body2.SelectSingleNode(".//div[@class = \"g_shopcar\"]");
-                if (iHtm != null)
+                var cart = goodsData.SelectSingleNode(".//div[@class = \"g_shopcar\"]");
+                if (cart != null)
                 {
                     // These checks run in order, so when several cart markers are present the last
                     // one found wins. "未公開" is used only when none matched.
                     _stock = "有り";
                 }
-                var iHtm2 = body2.SelectSingleNode(".//div[@class = \"g_shopcar_empty\"]");
-                if (iHtm2 != null)
+                var emptyCart = goodsData.SelectSingleNode(".//div[@class = \"g_shopcar_empty\"]");
+                if (emptyCart != null)
                 {
                     _stock = "無し";
                 }
-                var iHtm3 = body2.SelectSingleNode(".//div[@class = \"g_shopcar_low\"]");
-                if (iHtm3 != null)
+                var lowCart = goodsData.SelectSingleNode(".//div[@class = \"g_shopcar_low\"]");
+                if (lowCart != null)
                 {
                     _stock = "残り僅か";
                 }
-                var iHtm4 = body2.SelectSingleNode(".//div[@class = \"g_shopcar_stopsell\"]");
-                if (iHtm4 != null)
+                var stopSellCart = goodsData.SelectSingleNode(".//div[@class = \"g_shopcar_stopsell\"]");
+                if (stopSellCart != null)
                 {
                     _stock = "販売停止";
                 }
@@ -565,7 +565,7 @@ namespace Velnefen.Search.Ccr
                     _stock = "未公開";
                 }
 
-                var bigimage = body2.SelectSingleNode(".//a[@rel = \"Article_BIG\"]");
+                var bigimage = goodsData.SelectSingleNode(".//a[@rel = \"Article_BIG\"]");
                 if (bigimage != null) {
                     _imageUri.Add(HtmlDoc.Decode(bigimage.Attributes["href"].Value));
                 }
