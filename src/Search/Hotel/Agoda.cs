@@ -206,9 +206,9 @@ namespace Velnefen.Search.Hotel {
                     viewstate = HtmlDoc.Encode(viewstatenode.Attributes["value"].Value);
 
 
-                HtmlNodeCollection nnn = body.SelectNodes(".//div[contains(@id,\"ContentMain_rptSearchResult\") and contains(@id,\"pnlaResult\")]");
-                if (nnn != null && nnn.Count > 0) {
-                    foreach (HtmlNode node in nnn) {
+                HtmlNodeCollection results = body.SelectNodes(".//div[contains(@id,\"ContentMain_rptSearchResult\") and contains(@id,\"pnlaResult\")]");
+                if (results != null && results.Count > 0) {
+                    foreach (HtmlNode node in results) {
                         HtmlNode atag = node.SelectSingleNode(".//a[@id and @href]");
                         HtmlNode countspan = node.SelectSingleNode(".//*[contains(@id ,\"lnkResult\")]");
                         if (atag != null && countspan != null) {
@@ -220,13 +220,13 @@ namespace Velnefen.Search.Hotel {
                                 fontxlarge != null &&
                                 !fontxlarge.InnerText.Equals(System.String.Empty) &&
                                 fontmedium.InnerText.EndsWith(cat["name"])) {
-                                SiteCategory kt = new SiteCategory(_CategoryNodeDoc, "L2");
-                                kt["name"] = fontmedium.InnerText.Trim();
-                                kt["url"] = HtmlDoc.Decode(url);
-                                kt["count"] = fontxlarge.InnerText.Trim();
+                                SiteCategory area = new SiteCategory(_CategoryNodeDoc, "L2");
+                                area["name"] = fontmedium.InnerText.Trim();
+                                area["url"] = HtmlDoc.Decode(url);
+                                area["count"] = fontxlarge.InnerText.Trim();
                                 string target = HtmlDoc.Decode(atag.Attributes["href"].Value).Split('\'')[1];
-                                kt["document"] = base.htmldoc.GetByPost(url, url, "__EVENTTARGET=" + HtmlDoc.Encode(target) + "&__EVENTARGUMENT=&__VIEWSTATE=" + viewstate, "UTF-8").DocumentNode.OuterHtml;
-                                list.Add(kt);
+                                area["document"] = base.htmldoc.GetByPost(url, url, "__EVENTTARGET=" + HtmlDoc.Encode(target) + "&__EVENTARGUMENT=&__VIEWSTATE=" + viewstate, "UTF-8").DocumentNode.OuterHtml;
+                                list.Add(area);
                             }
                         }
                     }
