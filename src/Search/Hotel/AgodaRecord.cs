@@ -288,17 +288,17 @@ namespace Velnefen.Search.Hotel
                     HtmlNodeCollection pics_table = imgcon_node.SelectNodes(".//td");
                     foreach (HtmlNode pics in pics_table)
                     {
-                        HtmlNode pics1 = pics.SelectSingleNode(".//img[@src]"); //img is in td tag.
-                        if (pics1 != null)
+                        HtmlNode img = pics.SelectSingleNode(".//img[@src]"); //img is in td tag.
+                        if (img != null)
                         {
                             // Uses the lazy-load attribute rather than src; an img without
                             // data-original or title throws and ends the whole parse.
-                            _imageUri.Add(pics1.Attributes["data-original"].Value);
+                            _imageUri.Add(img.Attributes["data-original"].Value);
                             // URLs and descriptions are paired by index when written out, so a
                             // photo with neither a title nor a strong tag gets an empty description.
-                            if (!pics1.Attributes["title"].Value.Equals(""))
+                            if (!img.Attributes["title"].Value.Equals(""))
                             {
-                                _imageDesc.Add(pics1.Attributes["title"].Value);
+                                _imageDesc.Add(img.Attributes["title"].Value);
                             }
                             else
                             {//include both featured and non-featured searches. for non-featured the tag will be different. 
