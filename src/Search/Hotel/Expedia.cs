@@ -32,19 +32,19 @@ namespace Velnefen.Search.Hotel
         /// </summary>
         public Expedia(Search search) : this()
         {
-            var search1 = new List<SiteCategory>();
+            var main = new List<SiteCategory>();
             foreach (var item in search.MainCategories)
             {
-                search1.Add(item);
+                main.Add(item);
             }
-            _Category.Add(search1.ToArray());
+            _Category.Add(main.ToArray());
 
-            var search2 = new List<SiteCategory>();
+            var sub = new List<SiteCategory>();
             foreach (var item in search.SubCategories)
             {
-                search2.Add(item);
+                sub.Add(item);
             }
-            _Category.Add(search2.ToArray());
+            _Category.Add(sub.ToArray());
         }
 
         public override bool LoadCategory()
