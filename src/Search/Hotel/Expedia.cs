@@ -166,31 +166,31 @@ namespace Velnefen.Search.Hotel
                     // the remainder is expected to be the JSON object.
                     string json = script.InnerText.Trim("var jpHotelDropDown =".ToCharArray());
                     var obj = JsonParser.FromJson(json);
-                    List<object> countries = _LoadCategoryOverseaJson(obj,"region");
-                    foreach (IDictionary<string, object> country in countries)
+                    List<object> regions = _LoadCategoryOverseaJson(obj,"region");
+                    foreach (IDictionary<string, object> region in regions)
                     {
                         //not to load otherwise and default.
-                        if (!(country["airportCode"] as string).Equals("Other")
-                            && !(country["airportCode"] as string).Equals("Default"))
+                        if (!(region["airportCode"] as string).Equals("Other")
+                            && !(region["airportCode"] as string).Equals("Default"))
                         {
                             SiteCategory hotel = new SiteCategory(_CategoryNodeDoc, "L1");
-                            hotel["name"] = HtmlDoc.Decode(country["name"] as string);
-                            hotel["airportCode"] = country["airportCode"] as string;
+                            hotel["name"] = HtmlDoc.Decode(region["name"] as string);
+                            hotel["airportCode"] = region["airportCode"] as string;
 
                             // Collects every list under a "country" key at any depth beneath this
                             // entry.
-                            List<object> citys = _LoadCategoryOverseaJson(country, "country");
-                            foreach (IDictionary<string, object> city in citys)
+                            List<object> countries = _LoadCategoryOverseaJson(region, "country");
+                            foreach (IDictionary<string, object> country in countries)
                             {
                                 SiteCategory item = new SiteCategory(_CategoryNodeDoc, "L2");
-                                item["name"] = HtmlDoc.Decode(city["name"] as string);
+                                item["name"] = HtmlDoc.Decode(country["name"] as string);
 
-                                List<object> datas = _LoadCategoryOverseaJson(city, "city");
-                                foreach (IDictionary<string, object> data in datas)
+                                List<object> cities = _LoadCategoryOverseaJson(country, "city");
+                                foreach (IDictionary<string, object> city in cities)
                                 {
                                     SiteCategory item2 = new SiteCategory(_CategoryNodeDoc, "L3");
-                                    item2["name"] = HtmlDoc.Decode(data["name"] as string);
-                                    item2["airportCode"] = data["airportCode"] as string;
+                                    item2["name"] = HtmlDoc.Decode(city["name"] as string);
+                                    item2["airportCode"] = city["airportCode"] as string;
                                     // The search URL is keyed by the city's airport code.
                                     item2["url"] = string.Format("http://www.expedia.co.jp/Hotel-Search?destination={0}", item2["airportCode"]);
                                     item.AppendChild(item2);
