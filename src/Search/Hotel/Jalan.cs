@@ -100,15 +100,15 @@ namespace Velnefen.Search.Hotel
             _Category.Add(cat.ToArray());
 
             {
-                List<SiteCategory> cat0 = new List<SiteCategory>();
+                List<SiteCategory> sub = new List<SiteCategory>();
 
                 foreach (SiteCategory m in search.SubCategories)
                 {
-                    cat0.Add(m);
+                    sub.Add(m);
                 }
 
 
-                _Category.Add(cat0.ToArray());
+                _Category.Add(sub.ToArray());
             }
         }
         private string AllCategoriesUrl = String.Empty;
@@ -128,8 +128,8 @@ namespace Velnefen.Search.Hotel
             SiteCategory jp = new SiteCategory(_CategoryNodeDoc, "L0");
             jp["name"] = "日本";
 
-            List<SiteCategory> cat0 = _LoadCategoryJp();
-            foreach (SiteCategory m in cat0)
+            List<SiteCategory> children = _LoadCategoryJp();
+            foreach (SiteCategory m in children)
             {
                 jp.AppendChild(m);
             }
@@ -138,8 +138,8 @@ namespace Velnefen.Search.Hotel
 
             SiteCategory oversea = new SiteCategory(_CategoryNodeDoc, "L0");
             oversea["name"] = "海外";
-            cat0 = _LoadCategoryOversea();
-            foreach (SiteCategory m in cat0)
+            children = _LoadCategoryOversea();
+            foreach (SiteCategory m in children)
             {
                 oversea.AppendChild(m);
             }
@@ -197,11 +197,11 @@ namespace Velnefen.Search.Hotel
                         if (!c["name"].Contains("海外"))
                         {
                             c["url"] = Site + Velnefen.Net.HtmlDoc.Decode(m.Attributes["href"].Value);
-                            List<SiteCategory> cat0 = _LoadJpArea(c["url"]);
+                            List<SiteCategory> children = _LoadJpArea(c["url"]);
 
-                            foreach (SiteCategory m0 in cat0)
+                            foreach (SiteCategory child in children)
                             {
-                                c.AppendChild(m0);
+                                c.AppendChild(child);
                             }
                             cat.Add(c);
 
@@ -248,9 +248,9 @@ namespace Velnefen.Search.Hotel
                         c["name"] = Velnefen.Net.HtmlDoc.Decode(aNode.InnerText);
                         c["url"] = _OverSea + "/" + Velnefen.Net.HtmlDoc.Decode(aNode.Attributes["href"].Value);
 
-                        List<SiteCategory> cat0 = _LoadOverseaArea(c["url"]);
+                        List<SiteCategory> children = _LoadOverseaArea(c["url"]);
 
-                        foreach (SiteCategory m in cat0)
+                        foreach (SiteCategory m in children)
                         {
                             c.AppendChild(m);
                         }
@@ -298,9 +298,9 @@ namespace Velnefen.Search.Hotel
                     {
                         SiteCategory c = new SiteCategory(_CategoryNodeDoc, "L" + level.ToString());
                         c["name"] = Velnefen.Net.HtmlDoc.Decode(aNode.InnerText);
-                        List<SiteCategory> cat0 = _LoadJpArea(Site + aNode.Attributes["href"].Value, level + 1);
+                        List<SiteCategory> children = _LoadJpArea(Site + aNode.Attributes["href"].Value, level + 1);
 
-                        foreach (SiteCategory m in cat0)
+                        foreach (SiteCategory m in children)
                         {
                             c.AppendChild(m);
                         }
@@ -310,9 +310,9 @@ namespace Velnefen.Search.Hotel
 
                 // If no "s12_66" items exist, ToArray on null throws, and the catch returns only
                 // the nodes collected above.
-                HtmlNode[] nodes1 = html.SelectNodes(".//li[@class = \"s12_66\"]").ToArray();
+                HtmlNode[] leaves = html.SelectNodes(".//li[@class = \"s12_66\"]").ToArray();
 
-                foreach (HtmlNode node in nodes1)
+                foreach (HtmlNode node in leaves)
                 {
                     HtmlNode aNode = node.SelectSingleNode("./a[@href]");
 
