@@ -467,8 +467,8 @@ namespace Velnefen.Search.Hotel
 
                         // Paging is done by rewriting idx: replace an existing idx, append one, or
                         // for POST-based pages also append the hidden form fields and vosFlg=6.
-                        Regex str = new Regex("idx=[0-9]*");
-                        Match m = str.Match(url);
+                        Regex regex = new Regex("idx=[0-9]*");
+                        Match m = regex.Match(url);
                         if (m.Success)
                         {
                             nextUrl = url.Replace(m.Value, string.Format("idx={0}", nextIdx));

@@ -243,15 +243,15 @@ namespace Velnefen.Search.Hotel
 
                     // First tries the degree-style strings with four dot-separated numbers; their
                     // text is kept as it is, not converted.
-                    Regex str = new Regex("lon = String\\(degreeToMilsec\\(\\\"[0-9]*\\.[0-9]*\\.[0-9]*\\.[0-9]*\\\"\\)\\)");
-                    Match m = str.Match(doc.DocumentNode.InnerText);
+                    Regex regex = new Regex("lon = String\\(degreeToMilsec\\(\\\"[0-9]*\\.[0-9]*\\.[0-9]*\\.[0-9]*\\\"\\)\\)");
+                    Match m = regex.Match(doc.DocumentNode.InnerText);
                     if (m.Success)
                     {
                         _lon = m.Value.Replace("lon = String(degreeToMilsec(\"", "").Replace("\"))", "");
                     }
-                    str = new Regex("lat = String\\(degreeToMilsec\\(\\\"[0-9]*\\.[0-9]*\\.[0-9]*\\.[0-9]*\\\"\\)\\)");
+                    regex = new Regex("lat = String\\(degreeToMilsec\\(\\\"[0-9]*\\.[0-9]*\\.[0-9]*\\.[0-9]*\\\"\\)\\)");
 
-                    m = str.Match(doc.DocumentNode.InnerText);
+                    m = regex.Match(doc.DocumentNode.InnerText);
                     if (m.Success)
                     {
                         _lat = m.Value.Replace("lat = String(degreeToMilsec(\"", "").Replace("\"))", "");
@@ -261,15 +261,15 @@ namespace Velnefen.Search.Hotel
                     // when either of the first pair is missing.
                     if (_lat.Equals(string.Empty) || _lon.Equals(string.Empty))
                     {
-                        str = new Regex("iniPx = [0-9\\.\\-]*");
-                        m = str.Match(doc.DocumentNode.InnerText);
+                        regex = new Regex("iniPx = [0-9\\.\\-]*");
+                        m = regex.Match(doc.DocumentNode.InnerText);
                         if (m.Success)
                         {
                             _lon = m.Value.Replace("iniPx =", "").Replace(";", "").Trim();
                         }
-                        str = new Regex("iniPy = [0-9\\.\\-]*");
+                        regex = new Regex("iniPy = [0-9\\.\\-]*");
 
-                        m = str.Match(doc.DocumentNode.InnerText);
+                        m = regex.Match(doc.DocumentNode.InnerText);
                         if (m.Success)
                         {
                             _lat = m.Value.Replace("iniPy =", "").Replace(";", "").Trim();
