@@ -134,9 +134,9 @@ namespace Velnefen.Search.Hotel
 				string data = htmldoc.GetJavascript("http://img.4travel.jp/js/areadata.js", "EUC-Japan");
 				//new AreaObject('7f00000101liaics','yunotake');
 				System.Text.RegularExpressions.Regex reg = new System.Text.RegularExpressions.Regex ("new AreaObject\\(\\'[^\\']*\\',\\'[^\\']*\\'\\);");
-				var completed = reg.Matches(data);
-				if(completed.Count > 0){
-					foreach(System.Text.RegularExpressions.Match d in completed){
+				var matches = reg.Matches(data);
+				if(matches.Count > 0){
+					foreach(System.Text.RegularExpressions.Match d in matches){
 						if(d.Success){
 							// Splitting on quotes gives the code at index 1 and the name at index
 							// 3, as in the sample line above.
