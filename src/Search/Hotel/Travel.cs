@@ -329,9 +329,8 @@ namespace Velnefen.Search.Hotel
 		public override List<Record> Scrap (SiteCategory category)
 		{
 			List<Record> _list = new List<Record> ();
-			SiteCategory child = category;
 			int num, cnt, pages;
-			if (_GetResultNum (child, out num, out cnt)) {
+			if (_GetResultNum (category, out num, out cnt)) {
 				// Rounds up for a partial last page: 45 results at 20 per page give 3 pages; a
 				// zero per-page value throws, which is not caught here.
 				if (num > cnt && num % cnt > 0) {
@@ -348,7 +347,7 @@ namespace Velnefen.Search.Hotel
 			Parallel.For(0, pages, options, (page) => {
 				// Pages are requested as 1-based numbers, appending to an existing query when
 				// there is one.
-				string link = child["url"].Contains("?") ? string.Format("{0}&page={1}", child["url"], page + 1) : string.Format("{0}?page={1}", child["url"], page + 1);
+				string link = category["url"].Contains("?") ? string.Format("{0}&page={1}", category["url"], page + 1) : string.Format("{0}?page={1}", category["url"], page + 1);
 				try {
 					HtmlDocument doc = htmldoc.Get (link, "UTF-8");
 					if (doc == null || doc.DocumentNode == null) {
