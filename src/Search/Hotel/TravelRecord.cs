@@ -116,17 +116,17 @@ namespace Velnefen.Search.Hotel {
                     else {
                         // Without a center parameter, latitude and longitude are looked for
                         // separately as lat= and lon=, so either one may be found alone.
-                        System.Text.RegularExpressions.Regex n =
+                        System.Text.RegularExpressions.Regex latRegex =
                             new System.Text.RegularExpressions.Regex("lat=[0-9\\.]*");
-                        System.Text.RegularExpressions.Match k = n.Match(mapnode.Attributes["src"].Value);
-                        if (k.Success)
-                            _info["latitude"] = k.Value.Replace("lat=", "");
+                        System.Text.RegularExpressions.Match lat = latRegex.Match(mapnode.Attributes["src"].Value);
+                        if (lat.Success)
+                            _info["latitude"] = lat.Value.Replace("lat=", "");
 
-                        System.Text.RegularExpressions.Regex o =
+                        System.Text.RegularExpressions.Regex lonRegex =
                             new System.Text.RegularExpressions.Regex("lon=[0-9\\.]*");
-                        System.Text.RegularExpressions.Match j = o.Match(mapnode.Attributes["src"].Value);
-                        if (j.Success)
-                            _info["longitude"] = j.Value.Replace("lon=", "");
+                        System.Text.RegularExpressions.Match lon = lonRegex.Match(mapnode.Attributes["src"].Value);
+                        if (lon.Success)
+                            _info["longitude"] = lon.Value.Replace("lon=", "");
                     }
                 }
 
