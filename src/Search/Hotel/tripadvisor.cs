@@ -558,10 +558,10 @@ namespace Velnefen.Search.Hotel
 					this._info["post_code"] = Velnefen.Net.HtmlDoc.Decode(postCode.InnerText);
 
 				// 片区
-				HtmlNode area4 = body.SelectSingleNode(".//span[@class = \"format_address\"]");
-				if (area4 != null)
+				HtmlNode address = body.SelectSingleNode(".//span[@class = \"format_address\"]");
+				if (address != null)
 				{
-					this._info["address"] = Velnefen.Net.HtmlDoc.Decode(area4.InnerText);
+					this._info["address"] = Velnefen.Net.HtmlDoc.Decode(address.InnerText);
 					// Assumes _info returns "" for keys never set, since post_code may not be
 					// present.
 					if (!this._info["post_code"].Equals(""))
