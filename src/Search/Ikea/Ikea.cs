@@ -80,12 +80,12 @@ namespace Velnefen.Search.Ikea
                     if (body != null && body.Id != "productDisplay")
                     {
                         // 製品一覧
-                        HtmlNode eroma = HtmlDoc.GetInner(body, "div", "id", "allContent");
-                        eroma = HtmlDoc.GetInner(eroma, "div", "id", "mainPadding");
-                        eroma = HtmlDoc.GetInner(eroma, "div", "id", "main");
-                        eroma = HtmlDoc.GetInner(eroma, "div", "class", "rightContent");
-                        eroma = HtmlDoc.GetInner(eroma, "div", "id", "productsContainer");
-                        HtmlNode TableBase = HtmlDoc.GetInner(eroma, "table", "id", "productsTable");
+                        HtmlNode element = HtmlDoc.GetInner(body, "div", "id", "allContent");
+                        element = HtmlDoc.GetInner(element, "div", "id", "mainPadding");
+                        element = HtmlDoc.GetInner(element, "div", "id", "main");
+                        element = HtmlDoc.GetInner(element, "div", "class", "rightContent");
+                        element = HtmlDoc.GetInner(element, "div", "id", "productsContainer");
+                        HtmlNode TableBase = HtmlDoc.GetInner(element, "table", "id", "productsTable");
                         // If the table is missing this throws, and the catch below returns the
                         // records gathered so far.
                         if (TableBase.Id == "productsTable")

@@ -23,13 +23,13 @@ namespace Velnefen.Search.Ikea
             Velnefen.Search.HtmlParser.HtmlDocument htmlDoc = doc.Get(baseUrl + keyword, "UTF-8");
             if (htmlDoc == null) return false;
             HtmlNode body = htmlDoc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
-            HtmlNode eroma = HtmlDoc.GetInner(body, "div", "id", "allContent");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "mainPadding");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "main");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "erroPage");
+            HtmlNode element = HtmlDoc.GetInner(body, "div", "id", "allContent");
+            element = HtmlDoc.GetInner(element, "div", "id", "mainPadding");
+            element = HtmlDoc.GetInner(element, "div", "id", "main");
+            element = HtmlDoc.GetInner(element, "div", "id", "erroPage");
             // The page counts as found whenever any div in the chain is missing, not only when the
             // error div is absent.
-            if (eroma == null)
+            if (element == null)
                 return true;
             return false;
         }
@@ -40,13 +40,13 @@ namespace Velnefen.Search.Ikea
             Velnefen.Search.HtmlParser.HtmlDocument htmlDoc = doc.Get(baseUrl + keyword, "UTF-8");
             if (htmlDoc == null) return string.Empty;
             HtmlNode body = htmlDoc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
-            HtmlNode eroma = HtmlDoc.GetInner(body, "div", "id", "allContent");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "mainPadding");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "main");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "erroPage");
+            HtmlNode element = HtmlDoc.GetInner(body, "div", "id", "allContent");
+            element = HtmlDoc.GetInner(element, "div", "id", "mainPadding");
+            element = HtmlDoc.GetInner(element, "div", "id", "main");
+            element = HtmlDoc.GetInner(element, "div", "id", "erroPage");
             // Same rule as Contain: the url is returned unless the whole chain down to erroPage
             // exists.
-            if (eroma == null)
+            if (element == null)
                 return baseUrl + keyword;
             return string.Empty;
         }

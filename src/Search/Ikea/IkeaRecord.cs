@@ -170,12 +170,12 @@ namespace Velnefen.Search.Ikea
         private string GetDescription(HtmlNode header)
         {
             string result = string.Empty;
-            HtmlNode eroma = HtmlDoc.GetInner(header, "meta", "name", "description");
-            if (eroma != null)
+            HtmlNode element = HtmlDoc.GetInner(header, "meta", "name", "description");
+            if (element != null)
             {
                 // Throws if the meta tag has no content attribute. The constructor's catch absorbs
                 // it.
-                result = eroma.Attributes["content"].Value.Trim();
+                result = element.Attributes["content"].Value.Trim();
             }
             return result;
         }
@@ -183,10 +183,10 @@ namespace Velnefen.Search.Ikea
         private string GetPartNumber(HtmlNode header)
         {
             string result = string.Empty;
-            HtmlNode eroma = HtmlDoc.GetInner(header, "meta", "name", "partnumber");
-            if (eroma != null)
+            HtmlNode element = HtmlDoc.GetInner(header, "meta", "name", "partnumber");
+            if (element != null)
             {
-                result = eroma.Attributes["content"].Value.Trim();
+                result = element.Attributes["content"].Value.Trim();
             }
             return result;
         }
@@ -194,21 +194,21 @@ namespace Velnefen.Search.Ikea
         private string GetItemNumber(HtmlNode body)
         {
             string result = string.Empty;
-            HtmlNode eroma = HtmlDoc.GetInner(body, "div", "id", "allContent");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "mainPadding");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "main");
-            eroma = HtmlDoc.GetInner(eroma, "div", "class", "rightContent");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "pipContainer");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "rightNavContainer");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "rightNavInfoDiv");
-            eroma = HtmlDoc.GetInner(eroma, "div", "class", "itemNumber");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "itemNumber");
-            if(eroma != null)
+            HtmlNode element = HtmlDoc.GetInner(body, "div", "id", "allContent");
+            element = HtmlDoc.GetInner(element, "div", "id", "mainPadding");
+            element = HtmlDoc.GetInner(element, "div", "id", "main");
+            element = HtmlDoc.GetInner(element, "div", "class", "rightContent");
+            element = HtmlDoc.GetInner(element, "div", "id", "pipContainer");
+            element = HtmlDoc.GetInner(element, "div", "id", "rightNavContainer");
+            element = HtmlDoc.GetInner(element, "div", "id", "rightNavInfoDiv");
+            element = HtmlDoc.GetInner(element, "div", "class", "itemNumber");
+            element = HtmlDoc.GetInner(element, "div", "id", "itemNumber");
+            if(element != null)
             {
                 // A div without a class attribute throws here, which the constructor catches.
-                if(eroma.Attributes["class"].Value.Trim() == "floatLeft")
+                if(element.Attributes["class"].Value.Trim() == "floatLeft")
                 {
-                    result = eroma.InnerText.Trim();
+                    result = element.InnerText.Trim();
                 }
             }
             return result;
@@ -217,22 +217,22 @@ namespace Velnefen.Search.Ikea
         private string GetProductName(HtmlNode body)
         {
             string result = string.Empty;
-            HtmlNode eroma = HtmlDoc.GetInner(body, "div", "id", "allContent");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "mainPadding");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "main");
-            eroma = HtmlDoc.GetInner(eroma, "div", "class", "rightContent");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "pipContainer");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "rightNavContainer");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "rightNavInfoDiv");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "productInfoWrapper1");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "productInfoWrapper2");
-            eroma = HtmlDoc.GetInner(eroma, "h1", string.Empty, string.Empty);
-            eroma = HtmlDoc.GetInner(eroma, "div", "class", "productName");
-            if (eroma != null)
+            HtmlNode element = HtmlDoc.GetInner(body, "div", "id", "allContent");
+            element = HtmlDoc.GetInner(element, "div", "id", "mainPadding");
+            element = HtmlDoc.GetInner(element, "div", "id", "main");
+            element = HtmlDoc.GetInner(element, "div", "class", "rightContent");
+            element = HtmlDoc.GetInner(element, "div", "id", "pipContainer");
+            element = HtmlDoc.GetInner(element, "div", "id", "rightNavContainer");
+            element = HtmlDoc.GetInner(element, "div", "id", "rightNavInfoDiv");
+            element = HtmlDoc.GetInner(element, "div", "id", "productInfoWrapper1");
+            element = HtmlDoc.GetInner(element, "div", "id", "productInfoWrapper2");
+            element = HtmlDoc.GetInner(element, "h1", string.Empty, string.Empty);
+            element = HtmlDoc.GetInner(element, "div", "class", "productName");
+            if (element != null)
             {
-                if (eroma.Id == "name")
+                if (element.Id == "name")
                 {
-                    result = eroma.InnerText.Trim();
+                    result = element.InnerText.Trim();
                 }
             }
             return result;
@@ -241,25 +241,25 @@ namespace Velnefen.Search.Ikea
         private string GetPackagePrice(HtmlNode body)
         {
             string result = string.Empty;
-            HtmlNode eroma = HtmlDoc.GetInner(body, "div", "id", "allContent");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "mainPadding");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "main");
-            eroma = HtmlDoc.GetInner(eroma, "div", "class", "rightContent");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "pipContainer");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "rightNavContainer");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "rightNavInfoDiv");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "productInfoWrapper1");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "productInfoWrapper2");
-            eroma = HtmlDoc.GetInner(eroma, "div", "class", "priceContainer");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "prodPrice");
-            eroma = HtmlDoc.GetInner(eroma, "span", "class", "packagePrice");
+            HtmlNode element = HtmlDoc.GetInner(body, "div", "id", "allContent");
+            element = HtmlDoc.GetInner(element, "div", "id", "mainPadding");
+            element = HtmlDoc.GetInner(element, "div", "id", "main");
+            element = HtmlDoc.GetInner(element, "div", "class", "rightContent");
+            element = HtmlDoc.GetInner(element, "div", "id", "pipContainer");
+            element = HtmlDoc.GetInner(element, "div", "id", "rightNavContainer");
+            element = HtmlDoc.GetInner(element, "div", "id", "rightNavInfoDiv");
+            element = HtmlDoc.GetInner(element, "div", "id", "productInfoWrapper1");
+            element = HtmlDoc.GetInner(element, "div", "id", "productInfoWrapper2");
+            element = HtmlDoc.GetInner(element, "div", "class", "priceContainer");
+            element = HtmlDoc.GetInner(element, "div", "id", "prodPrice");
+            element = HtmlDoc.GetInner(element, "span", "class", "packagePrice");
 
 
-            if (eroma != null)
+            if (element != null)
             {
-                if (eroma.Id == "price1")
+                if (element.Id == "price1")
                 {
-                    result = eroma.InnerText.Trim();
+                    result = element.InnerText.Trim();
                 }
             }
             return result;
@@ -268,20 +268,20 @@ namespace Velnefen.Search.Ikea
         private string GetImageLink(HtmlNode body)
         {
             string result = string.Empty;
-            HtmlNode eroma = HtmlDoc.GetInner(body, "div", "id", "allContent");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "mainPadding");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "main");
-            eroma = HtmlDoc.GetInner(eroma, "div", "class", "rightContent");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "pipContainer");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "leftMainContainer");
-            eroma = HtmlDoc.GetInner(eroma, "div", "id", "mainImgConatiner");
-            eroma = HtmlDoc.GetInner(eroma, "img", "id", "productImg");
-            if (eroma != null)
+            HtmlNode element = HtmlDoc.GetInner(body, "div", "id", "allContent");
+            element = HtmlDoc.GetInner(element, "div", "id", "mainPadding");
+            element = HtmlDoc.GetInner(element, "div", "id", "main");
+            element = HtmlDoc.GetInner(element, "div", "class", "rightContent");
+            element = HtmlDoc.GetInner(element, "div", "id", "pipContainer");
+            element = HtmlDoc.GetInner(element, "div", "id", "leftMainContainer");
+            element = HtmlDoc.GetInner(element, "div", "id", "mainImgConatiner");
+            element = HtmlDoc.GetInner(element, "img", "id", "productImg");
+            if (element != null)
             {
-                if (eroma.Id == "productImg")
+                if (element.Id == "productImg")
                 {
                     // src is site-relative, so the site root is prepended.
-                    result = site + eroma.Attributes["src"].Value.Trim();
+                    result = site + element.Attributes["src"].Value.Trim();
                 }
             }
             return result;
