@@ -30,7 +30,7 @@ namespace Velnefen.Search.Ikea
         /// </summary>
         public delegate void _IkeaEvent(IkeaRecord newrecord);
         // Ikea検索 メタ情報
-        private static _IkeaEvent kk = null;
+        private static _IkeaEvent handlers = null;
 
         /// <summary>
         /// 検索イベント型
@@ -38,8 +38,8 @@ namespace Velnefen.Search.Ikea
         public static event _IkeaEvent IkeaEventHander
         {
             // Handlers are shared by all callers because the event is static.
-            add { kk += value; }
-            remove { kk -= value; }
+            add { handlers += value; }
+            remove { handlers -= value; }
         }
 
         /// <summary>
@@ -108,9 +108,9 @@ namespace Velnefen.Search.Ikea
 
                                             // Handlers run synchronously, once per valid record,
                                             // in page order.
-                                            if (kk != null)
+                                            if (handlers != null)
                                             {
-                                                kk(record);
+                                                handlers(record);
                                             }
                                         }
 
@@ -129,9 +129,9 @@ namespace Velnefen.Search.Ikea
                         {
                             list.Add(record);
 
-                            if (kk != null)
+                            if (handlers != null)
                             {
-                                kk(record);
+                                handlers(record);
                             }
                         }
                     }
@@ -148,9 +148,9 @@ namespace Velnefen.Search.Ikea
                         {
                             list.Add(record);
 
-                            if (kk != null)
+                            if (handlers != null)
                             {
-                                kk(record);
+                                handlers(record);
                             }
                         }
                     }
