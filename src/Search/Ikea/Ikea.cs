@@ -90,18 +90,18 @@ namespace Velnefen.Search.Ikea
                         // records gathered so far.
                         if (TableBase.Id == "productsTable")
                         {
-                            foreach (HtmlNode table in TableBase.SelectNodes("tr"))
+                            foreach (HtmlNode tr in TableBase.SelectNodes("tr"))
                             {
-                                foreach (HtmlNode tr in table.SelectNodes("td"))
+                                foreach (HtmlNode td in tr.SelectNodes("td"))
                                 {
                                     // 各行
-                                    HtmlNode div = tr.SelectSingleNode(".//div[1]");
+                                    HtmlNode div = td.SelectSingleNode(".//div[1]");
                                     if (div != null && div.Attributes["class"].Value.Trim() == "productContainer")
                                     {
                                         count++;
-                                        HtmlNode url = div.SelectSingleNode(".//div[1]//div[1]//a");
+                                        HtmlNode a = div.SelectSingleNode(".//div[1]//div[1]//a");
                                         // 新規レコード追加
-                                        IkeaRecord record = new IkeaRecord(site + url.Attributes["href"].Value.Trim());
+                                        IkeaRecord record = new IkeaRecord(site + a.Attributes["href"].Value.Trim());
                                         if (record.isValid)
                                         {
                                             list.Add(record);
