@@ -312,15 +312,14 @@ namespace Velnefen.Search.Rakuten
         /// 製品一覧ページを解析し、次ページも続けて取得する
         /// </summary>
         /// <returns></returns>
-        private List<Record> _GetProductListUrlSub(string cat)
+        private List<Record> _GetProductListUrlSub(string url)
         {
             List<Record> total = new List<Record>();
-            // The url parameter is named cat, but it holds a search URL. It is rewritten to the
-            // ajax form before fetching.
-            string json = _ChgSearchUrl2AjaxUrl(cat);
+            // The search URL is rewritten to the ajax form before fetching.
+            string ajax = _ChgSearchUrl2AjaxUrl(url);
             try
             {
-                HtmlDocument doc = htmldoc.Get(json, "UTF-8");
+                HtmlDocument doc = htmldoc.Get(ajax, "UTF-8");
                 if (doc == null || doc.DocumentNode == null)
                 {
                     throw new Exception();
@@ -335,10 +334,10 @@ namespace Velnefen.Search.Rakuten
                 // products come before the later pages' products in total.
                 Task<IEnumerable<Record>> task = Task<IEnumerable<Record>>.Factory.StartNew(() =>
                 {
-                    return _ParseSearchResult(json, divs);
+                    return _ParseSearchResult(ajax, divs);
                 });
                 total.AddRange(task.Result);
-                total.AddRange(_ParsePageResult(json, divs));
+                total.AddRange(_ParsePageResult(ajax, divs));
             }
             #region "catch"
             catch (Exception)
@@ -356,7 +355,7 @@ namespace Velnefen.Search.Rakuten
         /// 価格帯で分割して最小単位で420件以下になる様にする
         /// </summary>
         /// <returns></returns>
-        private List<Record> _GetProductListUrl(string cat)
+        private List<Record> _GetProductListUrl(string url)
         {
             List<Record> total = new List<Record>();
             try
@@ -364,7 +363,7 @@ namespace Velnefen.Search.Rakuten
                 #region "最大表示件数を越えた為、カテゴリから検索の場合"
                 //並列処理開始
                 object myLock = new object();
-                string[] lists = _GetPriceList(cat);
+                string[] lists = _GetPriceList(url);
                 // _GetPriceList sets _SearchResultNum as a side effect. When the count is 0,
                 // nothing is fetched, and only the final 100% progress is reported.
                 if (_SearchResultNum > 0)
@@ -409,13 +408,13 @@ namespace Velnefen.Search.Rakuten
         /// <summary>
         /// 次ページが最大表示件数を越えた場合検索条件を自動フィルタリングする
         /// </summary>
-        /// <param name="cat"></param>
+        /// <param name="url"></param>
         /// <returns></returns>
-        private string[] _GetPriceList(string cat)
+        private string[] _GetPriceList(string url)
         {
             List<string> filter = new List<string>();
-            var list = _GetProductListUrlResultNum(cat, out _SearchResultNum);     //url:http://www.rakuten.com/sr/searchresults.aspx?cat=11
-            Trace.WriteLine(string.Format("URL[{1}]:{0} ", cat, _SearchResultNum));
+            var list = _GetProductListUrlResultNum(url, out _SearchResultNum);     //url:http://www.rakuten.com/sr/searchresults.aspx?cat=11
+            Trace.WriteLine(string.Format("URL[{1}]:{0} ", url, _SearchResultNum));
 
             if (_SearchResultNum > _DisplayMaxItemNumber)
             {
@@ -431,13 +430,13 @@ namespace Velnefen.Search.Rakuten
                         // double.Parse fails if a label is not a plain number after "$" is
                         // removed. That exception is not caught here; it reaches the caller's
                         // catch in _GetProductListUrl.
-                        _SetPriceFilter(ref filter, cat, double.Parse(pricelabels[0]), double.Parse(pricelabels[1]));
+                        _SetPriceFilter(ref filter, url, double.Parse(pricelabels[0]), double.Parse(pricelabels[1]));
                     }
                 }
             }
             else
             {
-                filter.Add(cat);
+                filter.Add(url);
             }
             return filter.ToArray();
         }
@@ -500,14 +499,14 @@ namespace Velnefen.Search.Rakuten
         /// This returns the result page's div nodes and reports the header count through total.
         /// When the page cannot be loaded or parsed, total is 0.
         /// </summary>
-        private HtmlNodeCollection _GetProductListUrlResultNum(string cat, out int total)
+        private HtmlNodeCollection _GetProductListUrlResultNum(string url, out int total)
         {
             total = 0;
             HtmlNodeCollection ret = null;
-            string json = _ChgSearchUrl2AjaxUrl(cat);
+            string ajax = _ChgSearchUrl2AjaxUrl(url);
             try
             {
-                HtmlDocument doc = htmldoc.Get(json, "UTF-8");
+                HtmlDocument doc = htmldoc.Get(ajax, "UTF-8");
                 if (doc == null || doc.DocumentNode == null)
                 {
                     throw new Exception();
