@@ -445,9 +445,9 @@ namespace Velnefen.Search.Rakuten
         {
             // The range goes into the query as two fixed-point numbers with three decimals, joined
             // by an encoded comma. For example, low 12 and high 34 give "&prc=12.000%2C34.000".
-            string fux = string.Format("{2}&prc={0:f3}%2C{1:f3}", low, high, url);
+            string priceUrl = string.Format("{2}&prc={0:f3}%2C{1:f3}", low, high, url);
             int cnt;
-            _GetProductListUrlResultNum(fux, out cnt);
+            _GetProductListUrlResultNum(priceUrl, out cnt);
             // Each range is kept below 80% of the display limit, so 1750 * 0.8 = 1400 items. This
             // leaves room for counts that drift between requests.
             if (cnt > _DisplayMaxItemNumber * 0.8)
@@ -465,13 +465,13 @@ namespace Velnefen.Search.Rakuten
                 }
                 else
                 {
-                    Trace.WriteLine(string.Format("Debug:{0}:{1}", cnt, fux));
-                    list.Add(fux);
+                    Trace.WriteLine(string.Format("Debug:{0}:{1}", cnt, priceUrl));
+                    list.Add(priceUrl);
                 }
             }
             else if (cnt > 0)
             {
-                list.Add(fux);
+                list.Add(priceUrl);
             }
         }
         /// <summary>
@@ -857,7 +857,7 @@ namespace Velnefen.Search.Rakuten
         public override IEnumerable<SiteCategory> Division(string keywords, Action<double> report)
         {
             NewRequst();
-            List<SiteCategory> exam = new List<SiteCategory>();
+            List<SiteCategory> categories = new List<SiteCategory>();
             // Spaces in the keywords become '+' for the query string.
             string searchUrl = string.Format("{0}{1}", _Query, keywords.Replace(" ", "+"));
             var list = _LoadSubCategory(searchUrl, 0);
@@ -866,17 +866,17 @@ namespace Velnefen.Search.Rakuten
                 // Progress is reported before and after each top-level category. It reaches 100
                 // after the last one.
                 if (report != null)
-                    report(100.0 * exam.Count / list.Count);
+                    report(100.0 * categories.Count / list.Count);
                 var children = _LoadSubCategory(sitecate["url"], 1);
                 foreach (SiteCategory node in children)
                 {
                     sitecate.AppendChild(node);
                 }
-                exam.Add(sitecate);
+                categories.Add(sitecate);
                 if (report != null)
-                    report(100.0 * exam.Count / list.Count);
+                    report(100.0 * categories.Count / list.Count);
             }
-            return exam;
+            return categories;
         }
         /// <summary>
         /// メーカーの記事一覧をロードする
