@@ -739,12 +739,12 @@ namespace Velnefen.Search.Rakuten
         {
             // Each pattern takes the first match in body. id and count come from the text after
             // the colon, and name with its quotes removed.
-            Regex myRegex = new Regex("\"id\"[:0-9]*");
-            Match idmatch = myRegex.Match(body);
-            Regex myRegex2 = new Regex("\"name\":\"[^\"]*\"");
-            Match namematch = myRegex2.Match(body);
-            Regex myRegex3 = new Regex("\"count\"[:0-9]*");
-            Match cntmatch = myRegex3.Match(body);
+            Regex idRegex = new Regex("\"id\"[:0-9]*");
+            Match idmatch = idRegex.Match(body);
+            Regex nameRegex = new Regex("\"name\":\"[^\"]*\"");
+            Match namematch = nameRegex.Match(body);
+            Regex cntRegex = new Regex("\"count\"[:0-9]*");
+            Match cntmatch = cntRegex.Match(body);
 
             id = name = cnt = string.Empty;
             if (namematch.Success && idmatch.Success && cntmatch.Success)
@@ -783,13 +783,13 @@ namespace Velnefen.Search.Rakuten
                         SiteCategory result = new SiteCategory(_CategoryNodeDoc, "L" + level.ToString());
 
                         result["name"] = cname;
-                        Regex myRegex6 = new Regex(@"&tcid=[^&]*");
-                        Match match6 = myRegex6.Match(url);
-                        if (match6.Success)
+                        Regex tcidRegex = new Regex(@"&tcid=[^&]*");
+                        Match tcidMatch = tcidRegex.Match(url);
+                        if (tcidMatch.Success)
                         {
                             // Any earlier tcid is removed before this node's tcid is added, so
                             // each URL carries exactly one category id.
-                            url = url.Replace(match6.Value, "");
+                            url = url.Replace(tcidMatch.Value, "");
                         }
                         result["url"] = url + "&tcid=" + cid;
                         result["id"] = cid;
@@ -835,11 +835,11 @@ namespace Velnefen.Search.Rakuten
                     {
                         SiteCategory result = new SiteCategory(_CategoryNodeDoc, "L" + level.ToString());
                         result["name"] = cname;
-                        Regex myRegex6 = new Regex(@"&tcid=[^&]*");
-                        Match match6 = myRegex6.Match(url);
-                        if (match6.Success)
+                        Regex tcidRegex = new Regex(@"&tcid=[^&]*");
+                        Match tcidMatch = tcidRegex.Match(url);
+                        if (tcidMatch.Success)
                         {
-                            url = url.Replace(match6.Value, "");
+                            url = url.Replace(tcidMatch.Value, "");
                         }
                         result["url"] = url + "&tcid=" + cid;
                         result["id"] = cid;
