@@ -124,7 +124,7 @@ namespace Velnefen.Search.Rakuten
                 // nodes already found.
                 var _lis1 = _lis.First().ParentNode.ParentNode;
                 var _lis2 = _lis1.SelectNodes("./*[contains(@class, \"riFtBd\")]");
-                if (_lis2 != null) _lis = _lis.Union(_lis2.Cast<HtmlNode>());
+                if (_lis2 != null) _lis = _lis.Union(_lis2);
 
                 Parallel.ForEach(_lis, new ParallelOptions() { MaxDegreeOfParallelism = Math.Min(MaxDegreeOfParallelism, _lis.Count()) }, (li) =>
                 {
@@ -273,7 +273,7 @@ namespace Velnefen.Search.Rakuten
                 {
                     Action<HtmlNode> _whileLoop = null;
 
-                    IEnumerable<HtmlNode> _lis = _ul.SelectNodes("./li").Cast<HtmlNode>();
+                    IEnumerable<HtmlNode> _lis = _ul.SelectNodes("./li");
                     if (_lis == null || _lis.Count() <= 0) break;
 
                     Parallel.ForEach(_lis, new ParallelOptions() { MaxDegreeOfParallelism = Math.Min(MaxDegreeOfParallelism, _lis.Count()) }

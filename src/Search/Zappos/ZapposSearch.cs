@@ -292,7 +292,7 @@ namespace Velnefen.Search.Zappos
             get 
             {
                 List<SiteCategory> brands = _Category[0].ToList();
-                SiteCategory root = SiteCategory.Get(brands.Cast<SiteCategory>(), brand);
+                SiteCategory root = SiteCategory.Get(brands, brand);
                 if (root != null)
                 {
                     List<SiteCategory> subs = _GetCategory(root["url"]);
