@@ -279,8 +279,7 @@ namespace Velnefen.Search.YesAsia
 
             // A page that cannot be parsed makes this return false, so the caller skips the
             // record.
-            string link = _link;
-            HtmlDocument doc = htmldoc.Get(link);
+            HtmlDocument doc = htmldoc.Get(_link);
             try
             {
                 if (doc == null || doc.DocumentNode == null)

@@ -100,9 +100,8 @@ namespace Velnefen.Search._5Music
         public override List<Record> Scrap(SiteCategory category)
         {
             List<Record> _list = new List<Record>();
-            SiteCategory start = category;
             List<SiteCategory> pageList;
-            this._GetResultNum(start, out pageList);
+            this._GetResultNum(category, out pageList);
             if (pageList.Count == 0) { return _list; }
             Parallel.ForEach(pageList, new ParallelOptions { MaxDegreeOfParallelism = Math.Min(this.MaxDegreeOfParallelism, pageList.Count) }, page =>
             {
