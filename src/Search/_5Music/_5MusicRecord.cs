@@ -57,11 +57,11 @@ namespace Velnefen.Search._5Music
             {
                 HtmlDocument doc = this.htmldoc.Get(this._link, ("UTF-8"));
                 if (doc == null || doc.DocumentNode == null) throw new Exception();
-                HtmlNode a = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
+                HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
                 for (int ind = 1; ind < this._info.Keys.Count - 1; ind++)
                 {
                     string key = this._info.Keys.ToList()[ind];
-                    HtmlNode node = a.SelectSingleNode(string.Format(@".//tr/td[starts-with (. , ""{0} :"")]", key));
+                    HtmlNode node = body.SelectSingleNode(string.Format(@".//tr/td[starts-with (. , ""{0} :"")]", key));
                     if (node != null)
                     {
                         HtmlNode value = node.NextSibling;
@@ -94,14 +94,14 @@ namespace Velnefen.Search._5Music
                         this._info["發行公司/日期"] = inst.Substring(0, ind - 1) + "|" + inst.Substring(ind);
                     }
                 }
-                HtmlNode imgN = a.SelectSingleNode(@".//div[@oncontextmenu = ""return false""]/img[contains(@src , ""cdpic"")]");
+                HtmlNode imgN = body.SelectSingleNode(@".//div[@oncontextmenu = ""return false""]/img[contains(@src , ""cdpic"")]");
                 if (imgN != null)
                 {
                     this._info["Image"] = Engine.Site + HtmlDoc.Decode(imgN.Attributes["src"].Value);
                 }
-                HtmlNode buyString = a.SelectSingleNode(@".//input[@onclick = ""addshop()""]");
-                this._info["BUYIT有無"] += (buyString == null) ? "無" : "有";
-                HtmlNode infoNode1 = a.SelectSingleNode(@".//div[@class = ""block01""]");
+                HtmlNode buyButton = body.SelectSingleNode(@".//input[@onclick = ""addshop()""]");
+                this._info["BUYIT有無"] += (buyButton == null) ? "無" : "有";
+                HtmlNode infoNode1 = body.SelectSingleNode(@".//div[@class = ""block01""]");
                 if (infoNode1 != null)
                 {
                     if (infoNode1.ChildNodes.Where(s => s.NodeType == HtmlNodeType.Text || s.Name == "br") != null)
@@ -112,7 +112,7 @@ namespace Velnefen.Search._5Music
                         }
                     }
                 }
-                HtmlNode infoNode2 = a.SelectSingleNode(@".//div[@class = ""block02""]");
+                HtmlNode infoNode2 = body.SelectSingleNode(@".//div[@class = ""block02""]");
                 if (infoNode2 != null)
                 {
                     if (infoNode2.SelectNodes(".//tr") != null)
