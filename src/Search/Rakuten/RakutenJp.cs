@@ -122,9 +122,9 @@ namespace Velnefen.Search.Rakuten
 
                 // Items in the sibling list two levels up are merged in with Union, which drops
                 // nodes already found.
-                var _lis1 = _lis.First().ParentNode.ParentNode;
-                var _lis2 = _lis1.SelectNodes("./*[contains(@class, \"riFtBd\")]");
-                if (_lis2 != null) _lis = _lis.Union(_lis2);
+                var _grandParent = _lis.First().ParentNode.ParentNode;
+                var _outerLis = _grandParent.SelectNodes("./*[contains(@class, \"riFtBd\")]");
+                if (_outerLis != null) _lis = _lis.Union(_outerLis);
 
                 Parallel.ForEach(_lis, new ParallelOptions() { MaxDegreeOfParallelism = Math.Min(MaxDegreeOfParallelism, _lis.Count()) }, (li) =>
                 {
