@@ -30,7 +30,7 @@ namespace Velnefen.Search.Ikea
         /// </summary>
         public delegate void _IkeaEvent(IkeaRecord newrecord);
         // Ikea検索 メタ情報
-        private static _IkeaEvent kk = null;
+        private static _IkeaEvent handlers = null;
 
         /// <summary>
         /// 検索イベント型
@@ -38,8 +38,8 @@ namespace Velnefen.Search.Ikea
         public static event _IkeaEvent IkeaEventHander
         {
             // Handlers are shared by all callers because the event is static.
-            add { kk += value; }
-            remove { kk -= value; }
+            add { handlers += value; }
+            remove { handlers -= value; }
         }
 
         /// <summary>
@@ -80,37 +80,37 @@ namespace Velnefen.Search.Ikea
                     if (body != null && body.Id != "productDisplay")
                     {
                         // 製品一覧
-                        HtmlNode eroma = HtmlDoc.GetInner(body, "div", "id", "allContent");
-                        eroma = HtmlDoc.GetInner(eroma, "div", "id", "mainPadding");
-                        eroma = HtmlDoc.GetInner(eroma, "div", "id", "main");
-                        eroma = HtmlDoc.GetInner(eroma, "div", "class", "rightContent");
-                        eroma = HtmlDoc.GetInner(eroma, "div", "id", "productsContainer");
-                        HtmlNode TableBase = HtmlDoc.GetInner(eroma, "table", "id", "productsTable");
+                        HtmlNode element = HtmlDoc.GetInner(body, "div", "id", "allContent");
+                        element = HtmlDoc.GetInner(element, "div", "id", "mainPadding");
+                        element = HtmlDoc.GetInner(element, "div", "id", "main");
+                        element = HtmlDoc.GetInner(element, "div", "class", "rightContent");
+                        element = HtmlDoc.GetInner(element, "div", "id", "productsContainer");
+                        HtmlNode TableBase = HtmlDoc.GetInner(element, "table", "id", "productsTable");
                         // If the table is missing this throws, and the catch below returns the
                         // records gathered so far.
                         if (TableBase.Id == "productsTable")
                         {
-                            foreach (HtmlNode table in TableBase.SelectNodes("tr"))
+                            foreach (HtmlNode tr in TableBase.SelectNodes("tr"))
                             {
-                                foreach (HtmlNode tr in table.SelectNodes("td"))
+                                foreach (HtmlNode td in tr.SelectNodes("td"))
                                 {
                                     // 各行
-                                    HtmlNode div = tr.SelectSingleNode(".//div[1]");
+                                    HtmlNode div = td.SelectSingleNode(".//div[1]");
                                     if (div != null && div.Attributes["class"].Value.Trim() == "productContainer")
                                     {
                                         count++;
-                                        HtmlNode url = div.SelectSingleNode(".//div[1]//div[1]//a");
+                                        HtmlNode a = div.SelectSingleNode(".//div[1]//div[1]//a");
                                         // 新規レコード追加
-                                        IkeaRecord record = new IkeaRecord(site + url.Attributes["href"].Value.Trim());
+                                        IkeaRecord record = new IkeaRecord(site + a.Attributes["href"].Value.Trim());
                                         if (record.isValid)
                                         {
                                             list.Add(record);
 
                                             // Handlers run synchronously, once per valid record,
                                             // in page order.
-                                            if (kk != null)
+                                            if (handlers != null)
                                             {
-                                                kk(record);
+                                                handlers(record);
                                             }
                                         }
 
@@ -129,9 +129,9 @@ namespace Velnefen.Search.Ikea
                         {
                             list.Add(record);
 
-                            if (kk != null)
+                            if (handlers != null)
                             {
-                                kk(record);
+                                handlers(record);
                             }
                         }
                     }
@@ -148,9 +148,9 @@ namespace Velnefen.Search.Ikea
                         {
                             list.Add(record);
 
-                            if (kk != null)
+                            if (handlers != null)
                             {
-                                kk(record);
+                                handlers(record);
                             }
                         }
                     }

@@ -312,15 +312,14 @@ namespace Velnefen.Search.Rakuten
         /// 製品一覧ページを解析し、次ページも続けて取得する
         /// </summary>
         /// <returns></returns>
-        private List<Record> _GetProductListUrlSub(string cat)
+        private List<Record> _GetProductListUrlSub(string url)
         {
             List<Record> total = new List<Record>();
-            // The url parameter is named cat, but it holds a search URL. It is rewritten to the
-            // ajax form before fetching.
-            string json = _ChgSearchUrl2AjaxUrl(cat);
+            // The search URL is rewritten to the ajax form before fetching.
+            string ajax = _ChgSearchUrl2AjaxUrl(url);
             try
             {
-                HtmlDocument doc = htmldoc.Get(json, "UTF-8");
+                HtmlDocument doc = htmldoc.Get(ajax, "UTF-8");
                 if (doc == null || doc.DocumentNode == null)
                 {
                     throw new Exception();
@@ -335,10 +334,10 @@ namespace Velnefen.Search.Rakuten
                 // products come before the later pages' products in total.
                 Task<IEnumerable<Record>> task = Task<IEnumerable<Record>>.Factory.StartNew(() =>
                 {
-                    return _ParseSearchResult(json, divs);
+                    return _ParseSearchResult(ajax, divs);
                 });
                 total.AddRange(task.Result);
-                total.AddRange(_ParsePageResult(json, divs));
+                total.AddRange(_ParsePageResult(ajax, divs));
             }
             #region "catch"
             catch (Exception)
@@ -356,7 +355,7 @@ namespace Velnefen.Search.Rakuten
         /// 価格帯で分割して最小単位で420件以下になる様にする
         /// </summary>
         /// <returns></returns>
-        private List<Record> _GetProductListUrl(string cat)
+        private List<Record> _GetProductListUrl(string url)
         {
             List<Record> total = new List<Record>();
             try
@@ -364,7 +363,7 @@ namespace Velnefen.Search.Rakuten
                 #region "最大表示件数を越えた為、カテゴリから検索の場合"
                 //並列処理開始
                 object myLock = new object();
-                string[] lists = _GetPriceList(cat);
+                string[] lists = _GetPriceList(url);
                 // _GetPriceList sets _SearchResultNum as a side effect. When the count is 0,
                 // nothing is fetched, and only the final 100% progress is reported.
                 if (_SearchResultNum > 0)
@@ -409,13 +408,13 @@ namespace Velnefen.Search.Rakuten
         /// <summary>
         /// 次ページが最大表示件数を越えた場合検索条件を自動フィルタリングする
         /// </summary>
-        /// <param name="cat"></param>
+        /// <param name="url"></param>
         /// <returns></returns>
-        private string[] _GetPriceList(string cat)
+        private string[] _GetPriceList(string url)
         {
             List<string> filter = new List<string>();
-            var list = _GetProductListUrlResultNum(cat, out _SearchResultNum);     //url:http://www.rakuten.com/sr/searchresults.aspx?cat=11
-            Trace.WriteLine(string.Format("URL[{1}]:{0} ", cat, _SearchResultNum));
+            var list = _GetProductListUrlResultNum(url, out _SearchResultNum);     //url:http://www.rakuten.com/sr/searchresults.aspx?cat=11
+            Trace.WriteLine(string.Format("URL[{1}]:{0} ", url, _SearchResultNum));
 
             if (_SearchResultNum > _DisplayMaxItemNumber)
             {
@@ -431,13 +430,13 @@ namespace Velnefen.Search.Rakuten
                         // double.Parse fails if a label is not a plain number after "$" is
                         // removed. That exception is not caught here; it reaches the caller's
                         // catch in _GetProductListUrl.
-                        _SetPriceFilter(ref filter, cat, double.Parse(pricelabels[0]), double.Parse(pricelabels[1]));
+                        _SetPriceFilter(ref filter, url, double.Parse(pricelabels[0]), double.Parse(pricelabels[1]));
                     }
                 }
             }
             else
             {
-                filter.Add(cat);
+                filter.Add(url);
             }
             return filter.ToArray();
         }
@@ -446,9 +445,9 @@ namespace Velnefen.Search.Rakuten
         {
             // The range goes into the query as two fixed-point numbers with three decimals, joined
             // by an encoded comma. For example, low 12 and high 34 give "&prc=12.000%2C34.000".
-            string fux = string.Format("{2}&prc={0:f3}%2C{1:f3}", low, high, url);
+            string priceUrl = string.Format("{2}&prc={0:f3}%2C{1:f3}", low, high, url);
             int cnt;
-            _GetProductListUrlResultNum(fux, out cnt);
+            _GetProductListUrlResultNum(priceUrl, out cnt);
             // Each range is kept below 80% of the display limit, so 1750 * 0.8 = 1400 items. This
             // leaves room for counts that drift between requests.
             if (cnt > _DisplayMaxItemNumber * 0.8)
@@ -466,13 +465,13 @@ namespace Velnefen.Search.Rakuten
                 }
                 else
                 {
-                    Trace.WriteLine(string.Format("Debug:{0}:{1}", cnt, fux));
-                    list.Add(fux);
+                    Trace.WriteLine(string.Format("Debug:{0}:{1}", cnt, priceUrl));
+                    list.Add(priceUrl);
                 }
             }
             else if (cnt > 0)
             {
-                list.Add(fux);
+                list.Add(priceUrl);
             }
         }
         /// <summary>
@@ -500,14 +499,14 @@ namespace Velnefen.Search.Rakuten
         /// This returns the result page's div nodes and reports the header count through total.
         /// When the page cannot be loaded or parsed, total is 0.
         /// </summary>
-        private HtmlNodeCollection _GetProductListUrlResultNum(string cat, out int total)
+        private HtmlNodeCollection _GetProductListUrlResultNum(string url, out int total)
         {
             total = 0;
             HtmlNodeCollection ret = null;
-            string json = _ChgSearchUrl2AjaxUrl(cat);
+            string ajax = _ChgSearchUrl2AjaxUrl(url);
             try
             {
-                HtmlDocument doc = htmldoc.Get(json, "UTF-8");
+                HtmlDocument doc = htmldoc.Get(ajax, "UTF-8");
                 if (doc == null || doc.DocumentNode == null)
                 {
                     throw new Exception();
@@ -740,12 +739,12 @@ namespace Velnefen.Search.Rakuten
         {
             // Each pattern takes the first match in body. id and count come from the text after
             // the colon, and name with its quotes removed.
-            Regex myRegex = new Regex("\"id\"[:0-9]*");
-            Match idmatch = myRegex.Match(body);
-            Regex myRegex2 = new Regex("\"name\":\"[^\"]*\"");
-            Match namematch = myRegex2.Match(body);
-            Regex myRegex3 = new Regex("\"count\"[:0-9]*");
-            Match cntmatch = myRegex3.Match(body);
+            Regex idRegex = new Regex("\"id\"[:0-9]*");
+            Match idmatch = idRegex.Match(body);
+            Regex nameRegex = new Regex("\"name\":\"[^\"]*\"");
+            Match namematch = nameRegex.Match(body);
+            Regex cntRegex = new Regex("\"count\"[:0-9]*");
+            Match cntmatch = cntRegex.Match(body);
 
             id = name = cnt = string.Empty;
             if (namematch.Success && idmatch.Success && cntmatch.Success)
@@ -784,13 +783,13 @@ namespace Velnefen.Search.Rakuten
                         SiteCategory result = new SiteCategory(_CategoryNodeDoc, "L" + level.ToString());
 
                         result["name"] = cname;
-                        Regex myRegex6 = new Regex(@"&tcid=[^&]*");
-                        Match match6 = myRegex6.Match(url);
-                        if (match6.Success)
+                        Regex tcidRegex = new Regex(@"&tcid=[^&]*");
+                        Match tcidMatch = tcidRegex.Match(url);
+                        if (tcidMatch.Success)
                         {
                             // Any earlier tcid is removed before this node's tcid is added, so
                             // each URL carries exactly one category id.
-                            url = url.Replace(match6.Value, "");
+                            url = url.Replace(tcidMatch.Value, "");
                         }
                         result["url"] = url + "&tcid=" + cid;
                         result["id"] = cid;
@@ -836,11 +835,11 @@ namespace Velnefen.Search.Rakuten
                     {
                         SiteCategory result = new SiteCategory(_CategoryNodeDoc, "L" + level.ToString());
                         result["name"] = cname;
-                        Regex myRegex6 = new Regex(@"&tcid=[^&]*");
-                        Match match6 = myRegex6.Match(url);
-                        if (match6.Success)
+                        Regex tcidRegex = new Regex(@"&tcid=[^&]*");
+                        Match tcidMatch = tcidRegex.Match(url);
+                        if (tcidMatch.Success)
                         {
-                            url = url.Replace(match6.Value, "");
+                            url = url.Replace(tcidMatch.Value, "");
                         }
                         result["url"] = url + "&tcid=" + cid;
                         result["id"] = cid;
@@ -858,7 +857,7 @@ namespace Velnefen.Search.Rakuten
         public override IEnumerable<SiteCategory> Division(string keywords, Action<double> report)
         {
             NewRequst();
-            List<SiteCategory> exam = new List<SiteCategory>();
+            List<SiteCategory> categories = new List<SiteCategory>();
             // Spaces in the keywords become '+' for the query string.
             string searchUrl = string.Format("{0}{1}", _Query, keywords.Replace(" ", "+"));
             var list = _LoadSubCategory(searchUrl, 0);
@@ -867,17 +866,17 @@ namespace Velnefen.Search.Rakuten
                 // Progress is reported before and after each top-level category. It reaches 100
                 // after the last one.
                 if (report != null)
-                    report(100.0 * exam.Count / list.Count);
+                    report(100.0 * categories.Count / list.Count);
                 var children = _LoadSubCategory(sitecate["url"], 1);
                 foreach (SiteCategory node in children)
                 {
                     sitecate.AppendChild(node);
                 }
-                exam.Add(sitecate);
+                categories.Add(sitecate);
                 if (report != null)
-                    report(100.0 * exam.Count / list.Count);
+                    report(100.0 * categories.Count / list.Count);
             }
-            return exam;
+            return categories;
         }
         /// <summary>
         /// メーカーの記事一覧をロードする
