@@ -221,7 +221,7 @@ namespace Velnefen.Net
         }
 
         /// <summary>
-        /// The encoding of a name as the callers write it ("Shift-JIS", "EUC-Japan", ...); UTF-8
+        /// The encoding of a name as the callers write it ("Shift-JIS", "EUC-JP", ...); UTF-8
         /// for a name that is not known.
         /// </summary>
         public static Encoding GetEncoding(string name)
@@ -229,8 +229,6 @@ namespace Velnefen.Net
             string key = (name ?? string.Empty).ToUpperInvariant().Replace("_", "-");
             if (key == "SHIFT-JIS" || key == "SJIS")
                 name = "shift_jis";
-            else if (key == "EUC-JAPAN")
-                name = "euc-jp";
             try
             {
                 return Encoding.GetEncoding(name);

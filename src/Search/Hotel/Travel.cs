@@ -131,7 +131,7 @@ namespace Velnefen.Search.Hotel
 			string url = string.Format(@"http://4travel.jp/domestic/hotel_search/?t_code={0}&s_code=&stay_date={1}&stay_count=1&room_user_count=2&room_count=1&meal_flag=", "{0}", DateTime.Now.AddDays(1).Date.ToString("yyyy-MM-dd"));
 			List<SiteCategory> _list = new List<SiteCategory> ();
 			try{
-				string data = htmldoc.GetJavascript("http://img.4travel.jp/js/areadata.js", "EUC-Japan");
+				string data = htmldoc.GetJavascript("http://img.4travel.jp/js/areadata.js", "EUC-JP");
 				//new AreaObject('7f00000101liaics','yunotake');
 				System.Text.RegularExpressions.Regex reg = new System.Text.RegularExpressions.Regex ("new AreaObject\\(\\'[^\\']*\\',\\'[^\\']*\\'\\);");
 				var matches = reg.Matches(data);
