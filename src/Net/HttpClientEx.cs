@@ -73,7 +73,7 @@ namespace Velnefen.Net
                 myReq = WebRequest.Create(uri) as HttpWebRequest;
                 myReq.UserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.31 (KHTML, like Gecko) Chrome/26.0.1410.64 Safari/537.31";
                 myReq.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
-                myReq.Headers.Add("Accept-Language", "ja,zh-China;q=0.8,zh;q=0.6");
+                myReq.Headers.Add("Accept-Language", "ja,zh-CN;q=0.8,zh;q=0.6");
                 myReq.Headers.Add("Accept-Charset", "Shift_JIS,utf-8;q=0.7,*;q=0.3");
                 myReq.Headers.Add("Accept-Encoding", "gzip,deflate,sdch");
                 myReq.Timeout = timeout;

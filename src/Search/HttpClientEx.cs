@@ -104,7 +104,7 @@ namespace Velnefen.Search
                 req = (HttpWebRequest)WebRequest.Create(remoteUri);
                 req.UserAgent = @"Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.31 (KHTML, like Gecko) Chrome/26.0.1410.64 Safari/537.31";
                 req.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
-                req.Headers.Add("Accept-Language", "ja,zh-China;q=0.8,zh;q=0.6");
+                req.Headers.Add("Accept-Language", "ja,zh-CN;q=0.8,zh;q=0.6");
                 req.Headers.Add("Accept-Charset", "Shift_JIS,utf-8;q=0.7,*;q=0.3");
                 // This advertises gzip and deflate, and automatic decompression is not enabled.
                 // Response bodies must therefore be read through ExtractResponse.
