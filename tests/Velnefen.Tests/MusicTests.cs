@@ -221,11 +221,11 @@ namespace Velnefen.Tests
             Assert.Equal("環球", info["發行公司"]);
             Assert.Equal("有り", info["在庫有無"]);
             Assert.Equal("http://www.ccr.com.tw/img/101.jpg", info["画像URL"]);
-            Assert.Equal("第一張專輯。<Brazil>第二行。", info["專輯簡介"]);
+            Assert.Equal("第一張專輯。<BR>第二行。", info["專輯簡介"]);
             Assert.Equal("1. 開始<br>2. 結束<br>", info["專輯曲目"]);
             // YesAsia, Japanese
             Assert.Equal("US$ 25.99", info["Our Price"]);
-            Assert.Equal("ファースト・アルバム。<Brazil>二枚組。", info["YesAsia.com 内容紹介"]);
+            Assert.Equal("ファースト・アルバム。<BR>二枚組。", info["YesAsia.com 内容紹介"]);
             Assert.Equal("2010-05-18", info["発売日"]);
             Assert.Equal("日本語", info["言語"]);
             Assert.Equal("山田太郎", info["アーティスト名"]);

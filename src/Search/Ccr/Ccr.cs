@@ -403,7 +403,7 @@ namespace Velnefen.Search.Ccr
                         {
                             // Newlines are swapped for a marker so that the description stays on
                             // one line in the output.
-                            _description = HtmlDoc.Decode(_node.InnerText).Replace("\n","<Brazil>");
+                            _description = HtmlDoc.Decode(_node.InnerText).Replace("\n","<BR>");
                         }
                     }
                 }

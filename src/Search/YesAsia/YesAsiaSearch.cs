@@ -337,7 +337,7 @@ namespace Velnefen.Search.YesAsia
             if (info_div != null && _info.ContainsKey(HtmlDoc.Decode(header.InnerText)))
             {
                 // Line breaks are replaced with a marker so the value stays on one line.
-                _info[HtmlDoc.Decode(header.InnerText)] = HtmlDoc.Decode(info_div.InnerText).Replace("\n", "<Brazil>");
+                _info[HtmlDoc.Decode(header.InnerText)] = HtmlDoc.Decode(info_div.InnerText).Replace("\n", "<BR>");
             }
         }
 
