@@ -62,7 +62,7 @@ namespace Velnefen.Search.Ebay
         };
         private string AllCategoriesUrl = String.Empty;
         private static IDictionary<string, string> _Location = new Dictionary<string, string> {
-            {"UnitedStates Only", "&LH_PrefLoc=1"},
+            {"US Only", "&LH_PrefLoc=1"},
             {"NorthAmerica", "&LH_PrefLoc=3"},
             {"worldwide", "&LH_PrefLoc=2"}
         };
